@@ -1,0 +1,4 @@
+namespace LanraTix.Hyperion.Instrument.Commanding
+{
+    public delegate CommandResponse CommandDelegate(CommandRequest request);
+}

@@ -1,0 +1,7 @@
+namespace LanraTix.Hyperion.Instrument.Commanding
+{
+    public interface ICommandProvider
+    {
+        Command[] Commands { get; }        
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace LanraTix.Hyperion.Instrument.Commanding
+{
+    public interface ICommandServer : INetworkService
+    {
+        Func<CommandRequest, CommandResponse> ProcessRequest { get; set; }
+    }
+}

@@ -1,0 +1,43 @@
+namespace LanraTix.Hyperion.Instrument.Device
+{
+    public class DiagnosticController
+    {
+        IDeviceDriver _deviceDriver;
+
+        public DiagnosticController(IDeviceDriver deviceDriver)
+        {
+            _deviceDriver = deviceDriver;
+        }
+
+        internal double GetFbgTemperature()
+        {
+            uint msblsb = _deviceDriver.ReadRegister(Registers.TS, true);
+
+            // The low 16 bits hold the sensor reading; shifting left by 2 then back right
+            // sign-extends a 14-bit value, scaled at 0.03125 degrees per step.
+            int lsb = (short)((msblsb & 0x0000FFFF) << 2);
+
+            lsb >>= 2;
+
+            int value = lsb;
+
+            double temp = (double)value * 0.03125;
+
+            return (double)temp;
+        }
+
+        internal double GetBoardTemperature()
+        {
+            uint msblsb = _deviceDriver.ReadRegister(Registers.TS, true);
+
+            // Moves the high 16 bits down to the low half, shifted left by 2, so the following
+            // shift right sign-extends a 14-bit value like the sensor reading.
+            int msb = (short)((msblsb & 0xFFFF0000) >> 14);
+            msb >>= 2;
+            int value = msb;
+            double temp = (double)value * 0.03125;
+
+            return (double)temp;
+        }
+    }
+}

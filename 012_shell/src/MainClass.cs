@@ -1,0 +1,57 @@
+using System.Threading;
+using LanraTix.Hyperion.Instrument.Commanding;
+using LanraTix.Hyperion.Instrument.Server;
+using LanraTix.Hyperion.Communication;
+using System.Net.Sockets;
+using static Mono.Unix.Native.Signum;
+using Mono.Unix;
+using System.Threading.Tasks;
+using CommandResponse = LanraTix.Hyperion.Instrument.Commanding.CommandResponse;
+
+namespace shell
+{
+	class MainClass
+	{
+		const string HYPERION_IP_ADDRESS = "127.0.0.1";
+
+		public static void Main(string[] args)
+		{
+			var waitHandle = new AutoResetEvent(false);
+
+			var ccs = new ConsoleCommandServer(waitHandle);
+			ccs.ProcessRequest = ProcessRequest;
+			ccs.Start();
+
+			_= Task.Run(() =>
+			{
+				UnixSignal[] signals = new UnixSignal[]
+					{
+						new UnixSignal(SIGTERM)
+					};
+				int id= UnixSignal.WaitAny(signals, -1);
+				// Signals the main thread whatever WaitAny returned; id goes unused.
+				waitHandle.Set();
+			});
+
+			// Blocks the main thread so the process stays alive; only the SIGTERM task releases
+			// it, and Main then returns.
+			waitHandle.WaitOne();
+		}
+
+		public static CommandResponse ProcessRequest(CommandRequest commandRequest )
+		{
+			// A new connection per request, disposed on return, so no socket outlives a command.
+			using (var tcpClient= new TcpClient())
+			{
+				tcpClient.Connect(HYPERION_IP_ADDRESS, 51_971);
+				var networkStream = tcpClient.GetStream();
+				var commandResponseV1 =Command.Execute(networkStream, CommandOptions.InstrumentTransaction,
+					commandRequest.Name, commandRequest.Content);
+				// Maps any status other than Success to Failure.
+				return new CommandResponse(commandResponseV1.Status== CommandStatus.Success?
+					CommandExitStatus.Success : CommandExitStatus.Failure,
+					commandResponseV1.Message, commandResponseV1.Content);
+			}
+		}
+	}
+}
