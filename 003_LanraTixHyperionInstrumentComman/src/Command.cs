@@ -4,13 +4,21 @@ namespace LanraTix.Hyperion.Instrument.Commanding
 {
     public class Command
     {
-        public Command(string name, string description, CommandDelegate commandDelegate, string group, bool exposeToUser = false, bool binaryTransferRequired = false, Features requiredFeatures = Features.None)
+        /// <summary>
+        /// The named flags after requiredFeatures come from other versions of this constructor.
+        /// Those that say who may see the command (canReturnValue in place of exposeToUser,
+        /// exposeToUI, internalCommand, isHidden) decide ExposeToUser; the others change nothing.
+        /// </summary>
+        public Command(string name, string description, CommandDelegate commandDelegate, string group, bool exposeToUser = false, bool binaryTransferRequired = false, Features requiredFeatures = Features.None,
+                       bool? canReturnValue = null, bool exposeToUI = true, bool internalCommand = false, bool isHidden = false,
+                       bool isVersioned = false, bool isConfigurable = false, bool isPersistent = false,
+                       bool addPaddingToSmallResponses = false, bool adjustReturnValueToLongValue = false)
         {
             Name = name;
             Description = description;
             Group = group;
             Execute = commandDelegate;
-            ExposeToUser = exposeToUser;
+            ExposeToUser = (canReturnValue ?? exposeToUser) && exposeToUI && !internalCommand && !isHidden;
             RequiredFeatures = requiredFeatures;
             BinaryTransferRequired = binaryTransferRequired;
         }

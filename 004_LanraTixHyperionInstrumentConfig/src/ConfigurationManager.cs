@@ -125,7 +125,7 @@ namespace LanraTix.Hyperion.Instrument.Configuration
         /// The value is decoded as ASCII. A missing or zero-length entry keeps defaultValue, so an
         /// empty string can never be stored in a way that overrides a non-empty default.
         /// </summary>
-        public static void UpdateFromConfiguration(InstrumentConfiguration configuration, string key, Action<string> action, string defaultValue)
+        public static void UpdateFromConfiguration(InstrumentConfiguration configuration, string key, Action<string> action, string defaultValue = null)
         {
             byte[] configurationBytes = null;
             string updateValue = defaultValue;
@@ -143,7 +143,7 @@ namespace LanraTix.Hyperion.Instrument.Configuration
         /// A zero-length stored array is passed on as it is; only a missing entry gives
         /// defaultValue.
         /// </summary>
-        public static void UpdateFromConfiguration(InstrumentConfiguration configuration, string key, Action<byte[]> action, byte[] defaultValue)
+        public static void UpdateFromConfiguration(InstrumentConfiguration configuration, string key, Action<byte[]> action, byte[] defaultValue = null)
         {
             byte[] updateValue = defaultValue;
             byte[] configurationBytes = null;

@@ -12,7 +12,9 @@ namespace LanraTix.Hyperion.Instrument.Configuration
         Startup,
         User,
         OEM,
-        Sensor
+        Sensor,
+        Evaluation = Internal,
+        Workstation = OEM,
     }
 
     public class InstrumentConfiguration : IEnumerable<KeyValuePair<string, byte[]>>

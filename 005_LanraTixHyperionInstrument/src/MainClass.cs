@@ -6,7 +6,6 @@ using System.Linq;
 using Mono.Unix.Native;
 using Mono.Unix;
 
-using LanraTix.Hyperion.Manufacturing;
 using LanraTix.Hyperion.Instrument.Device;
 using LanraTix.Hyperion.Instrument.Host;
 using LanraTix.Hyperion.Instrument.Server;
@@ -393,7 +392,7 @@ namespace LanraTix.Hyperion.Instrument
 			var configurationCommandProvider = new LanraTix.Hyperion.Instrument.Configuration.ConfigurationCommandProvider (evaluationConfigurationManager,
 				startupConfigurationManager, oemConfigurationManager, userConfigurationManager, sensorConfigurationManager);
 			var registerCommandProvider = new RegisterCommandProvider (deviceDriver);
-			var versionCommandProvider = new VersionCommandProvider (versionController);
+			var versionCommandProvider = new Device.VersionCommandProvider (versionController);
 			var systemCommandProvider = new LanraTix.Hyperion.Instrument.Host.SystemCommandProvider (systemController, oemController);
 			var diagnosticCommandProvider = new DiagnosticCommandProvider (diagnosticController);
 			var laserCommandProvider = new LaserCommandProvider (laserController);
@@ -530,7 +529,7 @@ namespace LanraTix.Hyperion.Instrument
 
                 // Configure Hardware Notifications - Register for "important" events
                 System.Console.WriteLine("-------------------------------- Before Config HW Notifications -------------------------------------");
-                systemController.ConfigureHardwareNotifications(HardwareNotifications.NotifyOverTemperature | HardwareNotifications.NotifyButtonPress | HardwareNotifications.NotifySupplyPower | HardwareNotifications.NotifyCommandLoss);
+                systemController.ConfigureHardwareNotifications(Device.HardwareNotifications.All);
 
                 // Start Data Controllers
                 rawPeakDataController.Start();
@@ -569,7 +568,7 @@ namespace LanraTix.Hyperion.Instrument
                 buttonController.StopMonitoring();
 
                 // Shutdown LED
-                systemController.ConfigureHardwareNotifications(HardwareNotifications.NotifyNone);
+                systemController.ConfigureHardwareNotifications(Device.HardwareNotifications.None);
 
                 // Close the Driver
                 deviceDriver.Close();

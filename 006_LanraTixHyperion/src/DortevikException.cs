@@ -38,4 +38,12 @@ namespace LanraTix.Hyperion
             return allMessages;
         }
     }
+
+    public static class ExceptionExtensions
+    {
+        public static String GetAllMessages(this Exception ex)
+        {
+            return DortevikException.GetAllMessages(ex);
+        }
+    }
 }

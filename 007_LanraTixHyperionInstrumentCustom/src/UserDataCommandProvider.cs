@@ -74,7 +74,7 @@ namespace LanraTix.Hyperion.Instrument.Customer
                 textResult = UserPeakDataConverter.CreateUserPeakDataMessage(binaryResult, _detectionController.UserDutChannelCount);
             }
 
-            return new CommandResponse(CommandExitStatus.Success, textResult, binaryResult, bufferId: _lastUserDataBuffer);
+            return new CommandResponse(CommandExitStatus.Success, textResult, binaryResult, actualContentLength: _lastUserDataBuffer);
         }
 
         private CommandResponse GetSpectrum(CommandRequest request)
@@ -123,7 +123,7 @@ namespace LanraTix.Hyperion.Instrument.Customer
 
             // A null channel index asks the controller for every active channel, and a number asks
             // for that single channel.
-            lastUserDataBuffer = _userFullSpectrumDataController.GetNextReceivedDataBuffer(ref binaryPayload, paramCount > 0 ? (paramCount - 1) : default(int?));
+            lastUserDataBuffer = _userFullSpectrumDataController.GetNextReceivedDataBuffer(out binaryPayload, paramCount > 0 ? (paramCount - 1) : default(int?));
 
             // The text goes in the fourth argument and textPayload stays null here, so the text
             // and binary payload slots differ from the other handlers.

@@ -3,7 +3,6 @@ using System.Threading;
 
 namespace LanraTix.Hyperion.Instrument.Device
 {
-    using LanraTix.Hyperion.Instrument.Device.Daq;
 
     /// <summary>
     /// This will call the event that the data controller uses to processed the incoming data whenever it is activated.

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using LanraTix.Hyperion.Instrument.Device.Daq;
 
 namespace LanraTix.Hyperion.Instrument.Device
 {

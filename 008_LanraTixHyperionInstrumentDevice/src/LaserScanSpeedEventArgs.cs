@@ -1,6 +1,5 @@
 namespace LanraTix.Hyperion.Instrument.Device
 {
-    using LanraTix.Hyperion.Instrument.Device.Daq;
     /// <summary>
     /// Event arguments used to notify of settings having changed programmatically or by the user.
     /// </summary>

@@ -4,7 +4,6 @@ using LanraTix.Hyperion.Instrument.Commanding;
 
 namespace LanraTix.Hyperion.Instrument.Device
 {
-    using LanraTix.Hyperion.Instrument.Device.Daq;
     /// <summary>
     /// Provides commands for reading peak / spectrum data from hardware in raw format (no repackaging, no translations, etc.).
     /// </summary>

@@ -178,7 +178,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                     int skipIteration = 0;
                     // With full redundancy and simultaneous spectra, each average uses two raw
                     // spectra, so the count doubles (e.g. 10 averages read 20 raw spectra).
-                    useMegablockCheckerboard = _redundancy == RedundancyType.FullRedundancy && _laserController.IsAcquiringSimultaneousFullSpectra;
+                    useMegablockCheckerboard = _redundancy == RedundancyType.Full && _laserController.IsAcquiringSimultaneousFullSpectra;
                     if (useMegablockCheckerboard)
                     {
                                 localNumAvg = _numberOfAverages * 2;

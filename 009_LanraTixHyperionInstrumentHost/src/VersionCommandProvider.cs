@@ -39,7 +39,7 @@ namespace LanraTix.Hyperion.Instrument.Host
             CommandExitStatus exitStatus;
             try
             {
-                string driverVersion = _deviceDriver.GetDeviceDriverVersion();
+                string driverVersion = _deviceDriver.GetDeviceDriverVersion().ToString();
                 response = string.Format("Device Driver Version: {0}.", driverVersion);
                 // Raw data holds only the version text, without the "Device Driver Version:"
                 // prefix or trailing period; non-ASCII characters become '?'.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using LanraTix.Hyperion.Instrument.Communication;
 
 namespace LanraTix.Hyperion.Instrument.Sensing
 {

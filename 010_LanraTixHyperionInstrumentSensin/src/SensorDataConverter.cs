@@ -1,6 +1,5 @@
 using System;
 
-using LanraTix.Hyperion.Instrument.Communication;
 
 namespace LanraTix.Hyperion.Instrument.Sensing
 {

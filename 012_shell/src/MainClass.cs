@@ -7,6 +7,7 @@ using static Mono.Unix.Native.Signum;
 using Mono.Unix;
 using System.Threading.Tasks;
 using CommandResponse = LanraTix.Hyperion.Instrument.Commanding.CommandResponse;
+using Command = LanraTix.Hyperion.Communication.Command;
 
 namespace shell
 {

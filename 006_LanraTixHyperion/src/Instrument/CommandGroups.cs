@@ -45,4 +45,17 @@ namespace LanraTix.Hyperion.Instrument
         public const string Sensor = "Sensors";
         #endregion
     }
+
+    public static class CommandGroupNames
+    {
+        public const string Acquisition = CommandGroups.Acquisition;
+    }
+}
+
+namespace LanraTix.Hyperion.Instrument.Host.Logging
+{
+    public static class Sources
+    {
+        public const string System = CommandGroups.System;
+    }
 }
