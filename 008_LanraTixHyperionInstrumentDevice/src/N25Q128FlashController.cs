@@ -140,7 +140,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             _deviceAccess.WriteRegister(Registers.ExtEnable, 0x00); //BEN_18_ENABLE, extension disabled
             // Byte 0 carries the opcode and bytes 1..3 the 24-bit address, most significant first;
             // e.g. address 0x012345 with opcode 0x02 packs as 0x45230102.
-            _deviceAccess.WriteRegister(Registers.ExtLength, (((byte)flashCommand) + ((address.GetValueOrDefault(0) & 0xff) << 24) + ((address.GetValueOrDefault(0) & 0xff00) << 8) + ((address.GetValueOrDefault(0) & 0xff0000) >> 8)));
+            _deviceAccess.WriteRegister(Registers.ExtLength, (uint)(((byte)flashCommand) + ((address.GetValueOrDefault(0) & 0xff) << 24) + ((address.GetValueOrDefault(0) & 0xff00) << 8) + ((address.GetValueOrDefault(0) & 0xff0000) >> 8)));
             // One opcode byte, plus three address bytes when an address is given, plus the data
             // bytes.
             uint transactionSize = 1;
