@@ -1,7 +1,7 @@
 // Stand-in for Mono's console line editor (Mono.Terminal.LineEditor), which ships in no package.
 // Written from its callers (011 ConsoleCommandServer) only: it reads a line at a prompt, completes
-// the line on Tab through AutoCompleteEvent, and reads plain lines when the input is piped. It
-// catches nothing, so a thread abort passes through it.
+// the line on Tab through AutoCompleteEvent, and reads plain lines when the input or the output
+// is not a terminal. It catches nothing, so a thread abort passes through it.
 using System;
 using System.Linq;
 using System.Text;
@@ -40,7 +40,7 @@ namespace Mono.Terminal
         public string Edit(string prompt, string initial)
         {
             Console.Write(prompt);
-            if (Console.IsInputRedirected)
+            if (Console.IsInputRedirected || Console.IsOutputRedirected)
                 return Console.In.ReadLine();
 
             var text = new StringBuilder(initial);

@@ -350,7 +350,8 @@ namespace LanraTix.Hyperion.Instrument.Device
         }
 
         /// <summary>
-        /// Frame s of the consecutive peak frames, in buffer s &amp; (count - 1), once sweep s has passed.
+        /// Frame s of the consecutive peak frames (0 first, after a restart of the rings), in buffer
+        /// s &amp; (count - 1), once sweep s has passed.
         /// </summary>
         public IntPtr GetNextPeakDataPointer()
         {
@@ -358,7 +359,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 long serial;
                 lock (_lock)
-                    serial = ++_peakSerial;
+                    serial = _peakSerial++;
                 WaitForSweep(serial, _cancelGeneration);
                 var buffer = _peakBuffers[serial & (PeakBufferCount - 1)];
                 lock (_lock)

@@ -23,9 +23,10 @@ namespace LanraTix.Hyperion.Instrument.Device
         }
 
         /// <summary>
-        /// Channels are 1-based on the wire and run from 1 to UserDutChannelCount inclusive.
-        /// Handlers pass channel - 1 to the controller, so with 4 channels the valid inputs 1..4
-        /// become indexes 0..3.
+        /// Channels are 1-based on the wire and run from 1 to UserDutChannelCount inclusive. The
+        /// delay and peak offset handlers pass the DUT index channel - 1 to the controller; the
+        /// detection parameter handlers pass the hardware index, which counts the four reference
+        /// channels first, so DUT channel 1 is hardware channel 4.
         /// </summary>
         private bool IsValidChannel(int channel)
         {
@@ -94,13 +95,13 @@ namespace LanraTix.Hyperion.Instrument.Device
                 if (fields.Length == 1 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel))
                 {
                     int offset = 0;
-                    uint[] counts;
-                    ushort[] delays;
+                    uint[] delays;
+                    ushort[] counts;
                     // The controller takes the zero-based index, fills the two parallel arrays,
                     // and returns how many count/delay pairs it holds.
-                    int count = _detectionController.GetPeakOffsetsInNanoseconds(channel - 1, out counts, out delays);
+                    int count = _detectionController.GetPeakOffsetsInNanoseconds(channel - 1, out delays, out counts);
                     // The binary reply is a UInt16 pair count followed by each pair as a UInt32
-                    // count and then a UInt16 delay, so it is 2 + 6 * count bytes. For example, 3
+                    // delay and then a UInt16 count, so it is 2 + 6 * count bytes. For example, 3
                     // pairs give 2 + 12 + 6 = 20 bytes. BitConverter writes in host byte order.
                     data = new byte[sizeof(ushort) + (count * sizeof(uint)) + (count * sizeof(ushort))];
                     message = String.Format("{0} peak offsets:", count);
@@ -111,9 +112,9 @@ namespace LanraTix.Hyperion.Instrument.Device
                     {
                         // The text reply lists every pair as "(count, delay)" after the total.
                         message += String.Format(" ({0}, {1}) ", counts[i], delays[i]);
-                        Array.Copy(BitConverter.GetBytes(counts[i]), 0, data, offset, sizeof(uint));
+                        Array.Copy(BitConverter.GetBytes(delays[i]), 0, data, offset, sizeof(uint));
                         offset += sizeof(uint);
-                        Array.Copy(BitConverter.GetBytes(delays[i]), 0, data, offset, sizeof(ushort));
+                        Array.Copy(BitConverter.GetBytes(counts[i]), 0, data, offset, sizeof(ushort));
                         offset += sizeof(ushort);
                     }
                     status = CommandExitStatus.Success;
@@ -137,17 +138,17 @@ namespace LanraTix.Hyperion.Instrument.Device
                     && fields.Length == (count * 2 + 2))
                 {
                     int index = channel - 1;
-                    uint[] peakCounts = new uint[count];
-                    ushort[] delays = new ushort[count];
+                    ushort[] peakCounts = new ushort[count];
+                    uint[] delays = new uint[count];
                     for (int i = 0; i < count; i++)
                     {
                         // Pair i sits at fields 2 + 2i (the count in the scan) and 3 + 2i (the
                         // delay in ns). For example, i = 1 reads fields 4 and 5.
-                        peakCounts[i] = Convert.ToUInt32(fields[2 + (i * 2)]);
-                        delays[i] = Convert.ToUInt16(fields[2 + (i * 2 + 1)]);
+                        peakCounts[i] = Convert.ToUInt16(fields[2 + (i * 2)]);
+                        delays[i] = Convert.ToUInt32(fields[2 + (i * 2 + 1)]);
                     }
                     // The whole zone list for the channel is handed over in one call.
-                    _detectionController.SetPeakOffsetsInNanoseconds(index, peakCounts, delays);
+                    _detectionController.SetPeakOffsetsInNanoseconds(index, delays, peakCounts);
                     message = String.Format("The peak offsets for Channel {0} have been updated.", channel);
                     data = null;
                     status = CommandExitStatus.Success;
@@ -293,7 +294,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 if (fields.Length == 1 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel))
                 {
-                    int index = channel - 1;
+                    int index = channel - 1 + DetectionController.ReferenceChannelCount;
                     // This uses the same name test as ConfigureChannelDelay to pick counts over
                     // picometers.
                     if (request.Name.Substring(4).ToUpper().StartsWith("HARDWARE"))
@@ -319,7 +320,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             }
             else if (fields.Length == 2 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel) && fields[1].TryParseInt32(out length))
             {
-                int index = channel - 1;
+                int index = channel - 1 + DetectionController.ReferenceChannelCount;
                 // The length is parsed as an int but passed as a ushort, so only its low 16 bits
                 // reach the controller. For example, 65536 arrives as 0 and -1 arrives as 65535.
                 _detectionController.SetBoxcarFilterLengthInPicometers(index, (ushort)length);
@@ -347,7 +348,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 if (fields.Length == 1 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel))
                 {
-                    int index = channel - 1;
+                    int index = channel - 1 + DetectionController.ReferenceChannelCount;
                     // This uses the same name test as ConfigureChannelDelay to pick counts over
                     // picometers.
                     if (request.Name.Substring(4).ToUpper().StartsWith("HARDWARE"))
@@ -373,7 +374,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             }
             else if (fields.Length == 2 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel) && fields[1].TryParseInt32(out length))
             {
-                int index = channel - 1;
+                int index = channel - 1 + DetectionController.ReferenceChannelCount;
                 // As with the boxcar length, only the low 16 bits of the parsed int reach the
                 // controller.
                 _detectionController.SetDifferenceFilterLengthInPicometers(index, (ushort)length);
@@ -402,7 +403,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 if (fields.Length == 1 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel))
                 {
-                    int index = channel - 1;
+                    int index = channel - 1 + DetectionController.ReferenceChannelCount;
                     // This uses the same name test as ConfigureChannelDelay to pick counts over
                     // picometers.
                     if (request.Name.Substring(4).ToUpper().StartsWith("HARDWARE"))
@@ -429,7 +430,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             }
             else if (fields.Length == 2 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel) && fields[1].TryParseUInt16(out length))
             {
-                int index = channel - 1;
+                int index = channel - 1 + DetectionController.ReferenceChannelCount;
                 _detectionController.SetLockoutPeriodInPicometers(index, length);
                 message = String.Format("The lockout period for Channel {0} has been set to {1}.", channel, length);
                 data = null;
@@ -456,7 +457,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 if (fields.Length == 1 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel))
                 {
-                    int index = channel - 1;
+                    int index = channel - 1 + DetectionController.ReferenceChannelCount;
                     // This uses the same name test as ConfigureChannelDelay to pick counts over
                     // picometers.
                     if (request.Name.Substring(4).ToUpper().StartsWith("HARDWARE"))
@@ -482,7 +483,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             }
             else if (fields.Length == 2 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel) && fields[1].TryParseUInt16(out length))
             {
-                int index = channel - 1;
+                int index = channel - 1 + DetectionController.ReferenceChannelCount;
                 _detectionController.SetNtvPeriodInPicometers(index, length);
                 message = String.Format("The NTV period for Channel {0} has been set to {1}.", channel, length);
                 data = null;
@@ -512,7 +513,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 if (fields.Length == 1 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel))
                 {
-                    int index = channel - 1;
+                    int index = channel - 1 + DetectionController.ReferenceChannelCount;
                     // This uses the same name test as ConfigureChannelDelay to pick counts over
                     // percent.
                     if (request.Name.Substring(4).ToUpper().StartsWith("HARDWARE"))
@@ -538,7 +539,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             }
             else if (fields.Length == 2 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel) && fields[1].TryParseInt32(out level))
             {
-                int index = channel - 1;
+                int index = channel - 1 + DetectionController.ReferenceChannelCount;
                 _detectionController.SetThresholdLevelPercent(index, level);
                 message = String.Format("The threshold level for Channel {0} has been set to {1}.", channel, level);
                 data = null;
@@ -564,7 +565,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 if (fields.Length == 1 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel))
                 {
-                    int index = channel - 1;
+                    int index = channel - 1 + DetectionController.ReferenceChannelCount;
                     DetectionMode detectionMode = _detectionController.GetDetectionMode(index);
                     message = String.Format("The detection mode for Channel {0} is {1}.", channel, detectionMode);
                     // The enum is narrowed to a byte and then widened, so the reply is 4 bytes.
@@ -583,9 +584,9 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 // In C#, casting any int to an enum succeeds, so only the two defined modes are
                 // let through to the controller.
-                if (mode == (int)DetectionMode.Valleys || mode == (int)DetectionMode.Peaks)
+                if (mode == (int)DetectionMode.Valley || mode == (int)DetectionMode.Peak)
                 {
-                    int index = channel - 1;
+                    int index = channel - 1 + DetectionController.ReferenceChannelCount;
                     DetectionMode detectionMode = (DetectionMode)(byte)mode;
                     _detectionController.SetDetectionMode(index, detectionMode);
                     message = String.Format("The mode for Channel {0} has been set to {1}.", channel, detectionMode);
@@ -624,7 +625,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 if (fields.Length == 1 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel))
                 {
-                    int index = channel - 1;
+                    int index = channel - 1 + DetectionController.ReferenceChannelCount;
                     count = _detectionController.GetBaseInternalCountCorrection(index);
                     message = String.Format("The base internal count correction (at 1 Hz) for Channel {0} is {1}.", channel, count);
                     // The correction is a double, so this reply is 8 bytes rather than the 4 used
@@ -641,7 +642,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             }
             else if (fields.Length == 2 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel) && Double.TryParse(fields[1], out count))
             {
-                int index = channel - 1;
+                int index = channel - 1 + DetectionController.ReferenceChannelCount;
                 _detectionController.SetBaseInternalCountCorrection(index, count);
                 message = String.Format("The base internal count correction for Channel {0} has been set to {1}.", channel, count);
                 data = null;
@@ -670,7 +671,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             string[] fields = request.Content.AsCommandFields();
             if (fields.Length == 1 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel))
             {
-                int index = channel - 1;
+                int index = channel - 1 + DetectionController.ReferenceChannelCount;
                 count = _detectionController.GetActiveInternalCountCorrection(index);
                 message = String.Format("The active internal count correction for Channel {0} is {1}.", channel, count);
                 // The reply is an 8-byte double, the same as the base correction.

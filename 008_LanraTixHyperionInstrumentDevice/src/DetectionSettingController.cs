@@ -13,6 +13,10 @@ namespace LanraTix.Hyperion.Instrument.Device
         internal const int DefaultDetectionSettingId = 128;
         internal const int MinimumUserDetectionSettingId = 1;
         internal const int MaximumUserDetectionSettingId = 127;
+        internal const int UserMinimumId = MinimumUserDetectionSettingId;
+        internal const int UserMaximumId = MaximumUserDetectionSettingId;
+        internal const int NameMaximumLength = 32;
+        internal const int DescriptionMaximumLength = 128;
         /// <summary>
         /// Every DUT channel starts on preset 128, which is DefaultDetectionSettingId.
         /// </summary>

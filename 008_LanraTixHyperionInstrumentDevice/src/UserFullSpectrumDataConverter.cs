@@ -414,6 +414,76 @@ namespace LanraTix.Hyperion.Instrument.Device
       return sb.ToString();
     }
 
+    /// <summary>
+    /// Puts one raw spectrum on the wavelength grid and takes it into the average in the user
+    /// spectrum: the AFPI reference peaks of the peak frame with the same serial number map the
+    /// grid to scan positions, each active megablock that the frame carries (its channel count and
+    /// first megablock say which) is interpolated there, moved by the channel delays when they are
+    /// used, and averaged as the average index says. The user header gets the serial number,
+    /// timestamp and active channels.
+    /// </summary>
+    internal unsafe void UpdateUserFullSpectrumResponse(IntPtr rawFullSpectrumDataPointer, IntPtr userFullSpectrumDataPointer, int averageIndex, int numberOfAverages, bool isSequentialMegablocks, int[] activeMegablockIndexes, ushort activeChannelBitField)
+    {
+      _rawFullSpectrumDataHeaderLengthInBytes = *(UInt16*)rawFullSpectrumDataPointer;
+      _rawFullSpectrumSamplesPerChannel = *(Int32*)(rawFullSpectrumDataPointer + RawFullSpectrumDataController.FullSpectrumSamplesPerChannelOffsetInBytes);
+      _rawFullSpectrumPerChannelSizeInBytes = _rawFullSpectrumSamplesPerChannel * RawFullSpectrumDataController.FullSpectrumAmplitudeSizeInBytes;
+      _rawFullSpectrumPerMegablockSizeInBytes = 4 * _rawFullSpectrumPerChannelSizeInBytes;
+      _rawFullSpectrumSerialNumber = *(UInt32*)(rawFullSpectrumDataPointer + DataControllerBase.SerialNumberOffsetInBytes);
+      int firstMegablockIndex = *(Int32*)(rawFullSpectrumDataPointer + RawFullSpectrumDataController.FullSpectrumSelectedDutOffsetInBytes);
+      int megablockCount = *(byte*)(rawFullSpectrumDataPointer + DataControllerBase.ChannelCountOffsetInBytes) / 4;
+
+      _rawPeakDataPointer = _rawPeakDataController.GetDataPointer(_rawFullSpectrumSerialNumber);
+      if (_rawPeakDataPointer == IntPtr.Zero || *(UInt32*)(_rawPeakDataPointer + DataControllerBase.SerialNumberOffsetInBytes) != _rawFullSpectrumSerialNumber)
+      {
+        _rawPeakDataPointer = _rawPeakDataController.GetLastReceivedRawPeakDataPointer();
+      }
+      if (_rawPeakDataPointer == IntPtr.Zero)
+      {
+        return;
+      }
+      _rawPeakDataHeaderPointer = (RawPeakDataHeader*)_rawPeakDataPointer;
+      _rawPeakDataHeaderLength = _rawPeakDataHeaderPointer->HeaderLength;
+      var afpiChannelIndex = _laserController.AfpiReferenceChannelIndex;
+      _afpiPeakCount = _rawPeakDataHeaderPointer->PeakCounts[afpiChannelIndex];
+      _afpiPeakLocationsInCountsPointer = (UInt32*)(_rawPeakDataPointer + _rawPeakDataHeaderLength + afpiChannelIndex * RawPeakDataController.PeaksReferenceTotalPerChannelLocationsInCountSizeInBytes);
+      _afpiPeakLocationsInFrequencyPointer = (UInt32*)(_rawPeakDataPointer + _rawPeakDataHeaderLength + _rawPeakDataController.PeakLocationsInCountTotalSizeInBytes + afpiChannelIndex * RawPeakDataController.PeaksReferenceTotalPerChannelLocationsInFrequencySizeInBytes);
+
+      if (_useChannelDelays)
+      {
+        CalculateInterpolatedCounts(_afpiPeakLocationsInCountsPointer, _afpiPeakLocationsInFrequencyPointer, _afpiPeakCount, _uniformWavelengthsPointer, _userFullSpectrumNumberOfSamples, _uniformWavelengthCountsPointer);
+      }
+      else
+      {
+        CalculateInterpolatedCounts(_afpiPeakLocationsInCountsPointer, _afpiPeakLocationsInFrequencyPointer, _afpiPeakCount, _uniformWavelengthsPointer, _userFullSpectrumNumberOfSamples, _uniformWavelengthIntegerCountsPointer, _uniformWavelengthFractionalCountsPointer);
+      }
+
+      foreach (var megablockIndex in activeMegablockIndexes)
+      {
+        if (megablockIndex < firstMegablockIndex || megablockIndex >= firstMegablockIndex + megablockCount)
+        {
+          continue;
+        }
+        _rawDutFullSpectrumPointer = (ushort*)(rawFullSpectrumDataPointer + _rawFullSpectrumDataHeaderLengthInBytes + (megablockIndex - firstMegablockIndex) * _rawFullSpectrumPerMegablockSizeInBytes);
+        var interpolated = _rawInterpolatedAmplitudePointer + megablockIndex * 4 * _userFullSpectrumNumberOfSamples;
+        if (_useChannelDelays)
+        {
+          CalculateInterpolatedAmplitudes(_rawDutFullSpectrumPointer, _rawFullSpectrumSamplesPerChannel, 1, _delayCorrectionCountsPointer + megablockIndex * 4, _uniformWavelengthCountsPointer, _userFullSpectrumNumberOfSamples, interpolated);
+        }
+        else
+        {
+          CalculateInterpolatedAmplitudes(_rawDutFullSpectrumPointer, _rawFullSpectrumSamplesPerChannel, 1, _uniformWavelengthIntegerCountsPointer, _uniformWavelengthFractionalCountsPointer, _userFullSpectrumNumberOfSamples, interpolated);
+        }
+        AverageInterpolatedAmplitudes(interpolated, _userFullSpectrumNumberOfSamples, 1, numberOfAverages,
+                                      (ushort*)(userFullSpectrumDataPointer + _UserSpectrumResponseHeaderLengthInBytes + megablockIndex * 4 * _userFullSpectrumPerChannelSizeInBytes),
+                                      _accumulatedInterpolatedAmplitudePointer + megablockIndex * 4 * _userFullSpectrumNumberOfSamples,
+                                      GetAverageAction(averageIndex, numberOfAverages));
+      }
+
+      *(UInt64*)(userFullSpectrumDataPointer + _UserSpectrumResponseSerialNumberOffsetInBytes) = *(UInt64*)(rawFullSpectrumDataPointer + DataControllerBase.SerialNumberOffsetInBytes);
+      *(UInt64*)(userFullSpectrumDataPointer + _UserSpectrumResponseTimestampOffsetInBytes) = *(UInt64*)(rawFullSpectrumDataPointer + DataControllerBase.TimestampOffsetInBytes);
+      *(UInt16*)(userFullSpectrumDataPointer + _UserSpectrumResponseActiveChannelBitfieldOffsetInBytes) = activeChannelBitField;
+    }
+
     private void UpdateChannelDelays()
     {
       for (var dutChannelIndex = 0; dutChannelIndex < _detectionController.UserDutChannelCount; dutChannelIndex++)

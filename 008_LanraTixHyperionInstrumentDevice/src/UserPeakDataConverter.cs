@@ -124,6 +124,45 @@ namespace LanraTix.Hyperion.Instrument.Device
       return sb.ToString();
     }
 
+    /// <summary>
+    /// Writes the response for a raw peak frame: the frame's status, serial number and timestamp,
+    /// then for each DUT channel the number of its peaks within the wavelength range, then their
+    /// wavelengths, channel by channel. Returns the length of the response.
+    /// </summary>
+    public unsafe int CreateUserPeakDataResponse(IntPtr rawPeakDataPointer, byte[] userPeakDataBuffer)
+    {
+      _rawPeakDataHeaderPointer = (RawPeakDataHeader*)rawPeakDataPointer;
+      _rawPeakFrequencyOffsetInBytes = _rawPeakDataHeaderPointer->HeaderLength;
+      var frequencies = (uint*)(rawPeakDataPointer + _rawPeakFrequencyOffsetInBytes);
+      _customerTotalPeakCount = 0;
+      for (var dutChannelIndex = 0; dutChannelIndex < _detectionController.UserDutChannelCount; dutChannelIndex++)
+      {
+        var peakCount = Math.Min((int)_rawPeakDataHeaderPointer->PeakCounts[4 + dutChannelIndex], _detectionController.MaximumPeaksPerDutChannel);
+        var channelFrequencies = frequencies + _rawPeakDataController.GetDutChannelFrequencyOffset(dutChannelIndex);
+        ushort inRangePeakCount = 0;
+        for (var i = 0; i < peakCount; i++)
+        {
+          _wavelength = DataControllerBase.CountsToWavelengthSpeedOfLight / channelFrequencies[i];
+          if (_wavelength >= _wavelengthStartInNanometers && _wavelength <= _wavelengthStopInNanometers)
+          {
+            _dutInRangeWavelengths[_customerTotalPeakCount++] = _wavelength;
+            inRangePeakCount++;
+          }
+        }
+        _dutInRangePerChannelPeakCounts[dutChannelIndex] = inRangePeakCount;
+      }
+
+      Array.Copy(BitConverter.GetBytes(UserPeakResponseHeaderLengthInBytes), 0, userPeakDataBuffer, _UserPeakResponseHeaderLengthOffsetInBytes, _UserPeakResponseHeaderLengthSizeInBytes);
+      userPeakDataBuffer[_UserPeakResponseStatusffsetInBytes] = *((byte*)rawPeakDataPointer + DataControllerBase.StatusOffsetInBytes);
+      userPeakDataBuffer[_UserPeakResponseAvailableBufferPercentageOffsetInBytes] = _rawPeakDataHeaderPointer->AvailableBuffer;
+      Array.Clear(userPeakDataBuffer, _UserPeakResponseReserved2OffsetInBytes, _UserPeakResponseReserved2SizeInBytes);
+      Array.Copy(BitConverter.GetBytes(_rawPeakDataHeaderPointer->SerialNumber), 0, userPeakDataBuffer, _UserPeakResponseSerialNumberOffsetInBytes, _UserPeakResponseSerialNumberSizeInBytes);
+      Array.Copy(BitConverter.GetBytes(_rawPeakDataHeaderPointer->Timestamp), 0, userPeakDataBuffer, _UserPeakResponseTimestampOffsetInBytes, _UserPeakResponseTimestampSizeInBytes);
+      Buffer.BlockCopy(_dutInRangePerChannelPeakCounts, 0, userPeakDataBuffer, _UserPeakResponseFirstPerChannelPeakCountOffsetInBytes, _UserPeakResponseChannelPeakCountsSizeInBytes);
+      Buffer.BlockCopy(_dutInRangeWavelengths, 0, userPeakDataBuffer, UserPeakResponseHeaderLengthInBytes, _customerTotalPeakCount * _UserPeakResponseWavelengthSizeInBytes);
+      return UserPeakResponseHeaderLengthInBytes + _customerTotalPeakCount * _UserPeakResponseWavelengthSizeInBytes;
+    }
+
     public int GetUserPeakDataBufferMaximumSizeInBytes(int dutChannelCount)
     {
       // With 4 channels and 20 peaks per channel: 56 + 4 * 20 * 8 = 696 bytes.

@@ -48,8 +48,8 @@ namespace LanraTix.Hyperion.Instrument.Host
         {
             // Arguments after the setter read as a default followed by a lower and upper bound,
             // e.g. a start of 1510 within 1400..1650.
-            ConfigurationManager.UpdateFromConfiguration(configuration, _WavelengthStartKey, value => _systemController.WavelengthStart = value, 1510, 1400, 1650);
-            ConfigurationManager.UpdateFromConfiguration(configuration, _WavelengthStopKey, value => _systemController.WavelengthStop = value, 1590, 1400, 1650);
+            ConfigurationManager.UpdateFromConfiguration(configuration, _WavelengthStartKey, value => _systemController.WavelengthStart = value, 1510.0, 1400.0, 1650.0);
+            ConfigurationManager.UpdateFromConfiguration(configuration, _WavelengthStopKey, value => _systemController.WavelengthStop = value, 1590.0, 1400.0, 1650.0);
             // The delta default is 0.005, bounded by 0.001 and 0.1.
             ConfigurationManager.UpdateFromConfiguration(configuration, _WavelengthDeltaKey, value => _systemController.WavelengthDelta = value, 1.0 / 200, 1.0 / 1000, 1.0 / 10);
 

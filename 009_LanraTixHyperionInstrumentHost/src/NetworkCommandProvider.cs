@@ -135,9 +135,8 @@ namespace LanraTix.Hyperion.Instrument.Host
 					}
 					else
 					{
-						// Invalid input still returns Success; only the message reports the
-						// problem.
 						message = "The specified network settings are invalid. Valid examples are:\r\n \t#SetNetworkConfiguration 192.168.15.1\r\n\t#SetNetworkConfiguration 192.168.15.1 255.255.255.0 192.168.15.1";
+						return new CommandResponse(CommandExitStatus.Failure, message);
 					}
 
 					content = null;

@@ -42,6 +42,7 @@ namespace LanraTix.Hyperion.Instrument.Host
         Unknown,
         SI155,
         SI255,
+        EvcIII,
     }
 
     public enum AmplificationType

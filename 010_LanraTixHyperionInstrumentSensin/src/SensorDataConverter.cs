@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 
 namespace LanraTix.Hyperion.Instrument.Sensing
@@ -67,6 +68,47 @@ namespace LanraTix.Hyperion.Instrument.Sensing
 
          // Compute the maximum size of a sensor response.
          ResponseMaximumSizeInBytes = _detectionController.UserDutChannelCount * _detectionController.MaximumPeaksPerDutChannel * _SensorDataValueSizeInBytes;
+      }
+
+      /// <summary>
+      /// Writes the response for a raw peak frame at offset: the header, then the current value of
+      /// each sensor in list order. Each sensor first takes its peaks from its channel's peaks;
+      /// sensors on one channel take them in turn, in the order of the list. Returns the length.
+      /// </summary>
+      internal int CreateSensorDataResponse(List<SensorBase> sensors, byte[] buffer, int offset, IntPtr rawPeakDataPointer)
+      {
+         _rawPeakDataHeaderPointer = (Device.RawPeakDataHeader*)rawPeakDataPointer;
+         _fixedPointFrequencyPointer = (UInt32*)(rawPeakDataPointer + _rawPeakDataHeaderPointer->HeaderLength);
+         var consumedPeakCounts = new int[_dutChannelFrequencyOffsets.Length];
+         fixed (byte* response = buffer)
+         {
+            _sensorDataValuePointer = (double*)(response + offset + _SensorHeaderLengthInBytes);
+            for (int i = 0; i < sensors.Count; i++)
+            {
+               var sensor = sensors[i];
+               int channel = sensor.DutChannelIndex;
+               if (sensor.IsActive && channel < consumedPeakCounts.Length)
+               {
+                  int peakCount = Math.Min((int)_rawPeakDataHeaderPointer->PeakCounts[4 + channel], _detectionController.MaximumPeaksPerDutChannel) - consumedPeakCounts[channel];
+                  if (peakCount > 0)
+                  {
+                     consumedPeakCounts[channel] += sensor.Update(_fixedPointFrequencyPointer + _dutChannelFrequencyOffsets[channel] + consumedPeakCounts[channel], peakCount);
+                  }
+               }
+               _sensorDataValuePointer[i] = sensor.CurrentValue;
+            }
+            for (int i = 0; i < _SensorHeaderLengthInBytes; i++)
+            {
+               response[offset + i] = 0;
+            }
+            *(ushort*)(response + offset + _SensorHeaderLengthOffsetInBytes) = _SensorHeaderLengthInBytes;
+            response[offset + _SensorStatusOffsetInBytes] = *((byte*)rawPeakDataPointer + Device.DataControllerBase.StatusOffsetInBytes);
+            response[offset + _SensorAvailableBufferPercentageOffsetInBytes] = _rawPeakDataHeaderPointer->AvailableBuffer;
+            *(UInt64*)(response + offset + _SensorSerialNumberOffsetInBytes) = _rawPeakDataHeaderPointer->SerialNumber;
+            *(UInt64*)(response + offset + _SensorTimestampOffsetInBytes) = _rawPeakDataHeaderPointer->Timestamp;
+            *(ushort*)(response + offset + _SensorCountOffsetInBytes) = (ushort)sensors.Count;
+         }
+         return _SensorHeaderLengthInBytes + sensors.Count * _SensorDataValueSizeInBytes;
       }
    }
 }
