@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using LanraTix.Hyperion.Instrument.Commanding;
 using LanraTix.Hyperion.Instrument.Server;
@@ -42,16 +43,24 @@ namespace shell
 		public static CommandResponse ProcessRequest(CommandRequest commandRequest )
 		{
 			// A new connection per request, disposed on return, so no socket outlives a command.
-			using (var tcpClient= new TcpClient())
+			try
 			{
-				tcpClient.Connect(HYPERION_IP_ADDRESS, 51_971);
-				var networkStream = tcpClient.GetStream();
-				var commandResponseV1 =Command.Execute(networkStream, CommandOptions.InstrumentTransaction,
-					commandRequest.Name, commandRequest.Content);
-				// Maps any status other than Success to Failure.
-				return new CommandResponse(commandResponseV1.Status== CommandStatus.Success?
-					CommandExitStatus.Success : CommandExitStatus.Failure,
-					commandResponseV1.Message, commandResponseV1.Content);
+				using (var tcpClient= new TcpClient())
+				{
+					tcpClient.Connect(HYPERION_IP_ADDRESS, 51_971);
+					var networkStream = tcpClient.GetStream();
+					var commandResponseV1 =Command.Execute(networkStream, CommandOptions.InstrumentTransaction,
+						commandRequest.Name, commandRequest.Content);
+					// Maps any status other than Success to Failure.
+					return new CommandResponse(commandResponseV1.Status== CommandStatus.Success?
+						CommandExitStatus.Success : CommandExitStatus.Failure,
+						commandResponseV1.Message, commandResponseV1.Content);
+				}
+			}
+			catch (Exception e) when (e is SocketException || e is System.IO.IOException)
+			{
+				// The instrument cannot be reached: the failure is the answer, and the shell goes on.
+				return new CommandResponse(CommandExitStatus.Failure, "The instrument did not answer: " + e.Message);
 			}
 		}
 	}
