@@ -3,7 +3,9 @@ using System.Net.Sockets;
 using System.Text;
 using LanraTix.Hyperion.Communication;
 using LanraTix.Hyperion.Instrument.Commanding;
+using LanraTix.Hyperion.Instrument.Device;
 using LanraTix.Hyperion.Instrument.Server;
+using LanraTix.Hyperion.Instrument.Test;
 using Xunit;
 using Command = LanraTix.Hyperion.Communication.Command;
 
@@ -46,6 +48,49 @@ namespace LanraTix.Hyperion.Tests
             {
                 server.Stop();
             }
+        }
+
+        [Fact]
+        public void TheUserManagerTakesOnlyCommandsExposedToUsers()
+        {
+            var device = Host.NewDevice();
+            var user = new CommandManager(Features.None, false);
+            user.ConnectCommandProvider(new VersionCommandProvider(new VersionController(device)));
+            user.ConnectCommandProvider(new SimulationCommandProvider(new SimulationController(device)));
+            var development = new CommandManager(Features.None, true);
+            development.ConnectCommandProvider(new SimulationCommandProvider(new SimulationController(device)));
+            var names = user.ProcessRequest(CommandRequest.CreateFromString("#GetCommandNames", CommandOptions.None)).Message;
+            Assert.Contains("#GetFirmwareVersion", names);
+            Assert.DoesNotContain("#GetDriverVersion", names);
+            Assert.DoesNotContain("#ReadRam", names);
+            Assert.Contains("#ReadRam", development.ProcessRequest(CommandRequest.CreateFromString("#GetCommandNames", CommandOptions.None)).Message);
+        }
+    }
+
+    [Collection("Instrument")]
+    public class ConsoleTests
+    {
+        private readonly Program _instrument;
+
+        public ConsoleTests(InstrumentFixture fixture)
+        {
+            _instrument = fixture.Instrument;
+        }
+
+        [Fact]
+        public void TheConsoleCompletesOnTabAndAnswersWhatIsTyped()
+        {
+            var from = _instrument.Output.Length;
+            _instrument.Type("#GetSer\t");
+            from = _instrument.WaitFor("#GetSerialNumber ", 5000, from);
+            _instrument.Type("\r");
+            from = _instrument.WaitFor("The instrument serial number is", 5000, from);
+            _instrument.Type("#help groups\r");
+            from = _instrument.WaitFor("SENSORS (6)", 5000, from);
+            _instrument.Type("#NoSuch\r");
+            from = _instrument.WaitFor("Invalid Command '#NoSuch'", 5000, from);
+            _instrument.Type("hello\r");
+            _instrument.WaitFor("Valid commands start with '#'", 5000, from);
         }
     }
 }

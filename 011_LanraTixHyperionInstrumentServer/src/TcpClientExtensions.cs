@@ -1,3 +1,4 @@
+using System;
 using System.Net.Sockets;
 
 namespace LanraTix.Hyperion.Instrument.Server
@@ -8,16 +9,29 @@ namespace LanraTix.Hyperion.Instrument.Server
         {
             bool disconnected = false;
 
-            //Poll on socket.
-            if (tcpClient.Client.Poll(0, SelectMode.SelectRead))
+            // A client whose connection has already been closed has no socket left to poll.
+            if (tcpClient.Client == null)
             {
-                //Only do a Peek operation if erroneous data is received.
-                byte[] buff = new byte[1];
+                return true;
+            }
 
-                if (tcpClient.Client.Receive(buff, SocketFlags.Peek) == 0)
+            try
+            {
+                //Poll on socket.
+                if (tcpClient.Client.Poll(0, SelectMode.SelectRead))
                 {
-                    disconnected = true;
+                    //Only do a Peek operation if erroneous data is received.
+                    byte[] buff = new byte[1];
+
+                    if (tcpClient.Client.Receive(buff, SocketFlags.Peek) == 0)
+                    {
+                        disconnected = true;
+                    }
                 }
+            }
+            catch (ObjectDisposedException)
+            {
+                disconnected = true;
             }
 
             return disconnected;         
