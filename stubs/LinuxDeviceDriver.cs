@@ -55,7 +55,7 @@ namespace LanraTix.Hyperion.Instrument.Device
         readonly int _dutChannelCount, _peaksPerDutChannel;
 
         readonly Stopwatch _clock = Stopwatch.StartNew();
-        long _sweep, _sweepTicks, _peakSerial, _spectrumSerial;
+        long _sweep, _sweepTicks, _peakSerial, _spectrumSerial, _lastPeakSerial = -1;
         int _version, _ramVersion, _cancelGeneration;
         bool _closed;
         readonly IntPtr[] _peakBuffers = new IntPtr[PeakBufferCount];
@@ -155,6 +155,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                         {
                             value &= ~0x100u;
                             _sweep = _peakSerial = _spectrumSerial = 0;
+                            _lastPeakSerial = -1;
                             _sweepTicks = _clock.ElapsedTicks;
                         }
                         break;
@@ -363,7 +364,10 @@ namespace LanraTix.Hyperion.Instrument.Device
                 WaitForSweep(serial, _cancelGeneration);
                 var buffer = _peakBuffers[serial & (PeakBufferCount - 1)];
                 lock (_lock)
+                {
                     RenderPeakFrame(buffer, (int)(serial & (PeakBufferCount - 1)), serial);
+                    _lastPeakSerial = serial;
+                }
                 return buffer;
             }
         }
@@ -385,6 +389,10 @@ namespace LanraTix.Hyperion.Instrument.Device
                         serial = Math.Max(CurrentSweep() - 1, _spectrumSerial + 1);
                 }
                 _spectrumSerial = serial;
+                // The peak frame of the same sweep goes out first, so that the two match by serial
+                // number; the wait is short, as nothing may be reading the peak frames.
+                for (int wait = 0; wait < 50 && Interlocked.Read(ref _lastPeakSerial) < serial; wait++)
+                    Thread.Sleep(1);
                 var buffer = _spectrumBuffers[serial & (SpectrumBufferCount - 1)];
                 lock (_lock)
                     RenderSpectrumFrame(buffer, (int)(serial & (SpectrumBufferCount - 1)), serial);
