@@ -162,7 +162,7 @@ namespace LanraTix.Hyperion.Tests
 
         private static byte[] Archive(string file, string text)
         {
-            var directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var directory = Host.Path(Guid.NewGuid().ToString());
             Directory.CreateDirectory(directory + "/extlinux");
             File.WriteAllText(Path.Combine(directory, file), text);
             Host.Run("/bin/tar", "-czf " + directory + ".tar.gz -C " + directory + " .");

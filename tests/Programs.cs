@@ -222,11 +222,13 @@ namespace LanraTix.Hyperion.Tests
             Assert.True(Environment.GetEnvironmentVariable("HYPERION_HOST") != null, "The tests must run under stubs/host/run.");
         }
 
+        /// <summary>
+        /// A flash file in the stand-in host's tmpfs, which goes when the host stops.
+        /// </summary>
         public static string NewFlashFile()
         {
-            var file = System.IO.Path.GetTempFileName();
-            File.Delete(file);
-            return file;
+            Require();
+            return Path("flash-" + Guid.NewGuid() + ".bin");
         }
 
         /// <summary>
