@@ -129,8 +129,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                     case RegisterAddress.PeakDmaBufferCount: return PeakBufferCount;
                     case RegisterAddress.PeakDmaBufferSizeInBytes: return PeakBufferSizeInBytes;
                 }
-                uint value;
-                return _registers.TryGetValue(address, out value) ? value : 0;
+                return Register(address);
             }
         }
 

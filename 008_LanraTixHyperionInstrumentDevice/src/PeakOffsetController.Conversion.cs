@@ -11,21 +11,24 @@ namespace LanraTix.Hyperion.Instrument.Device
         /// </summary>
         internal double WavelengthToCount(double wavelengthInNanometers, uint offsetInNanoseconds)
         {
+            double[] counts, frequencies;
+            ReadAfpiPeaks(out counts, out frequencies);
             double frequency = DataControllerBase.CountsToWavelengthSpeedOfLight / wavelengthInNanometers;
-            double count = Interpolate(frequency, (counts, frequencies, i) => frequencies[i], (counts, frequencies, i) => counts[i]);
-            return count + _laserController.NanosecondsToFixedPointCounts(offsetInNanoseconds, 16) / 65536.0;
+            return Interpolate(frequency, frequencies, counts) + _laserController.NanosecondsToFixedPointCounts(offsetInNanoseconds, 16) / 65536.0;
         }
 
         internal double CountToWavelength(double count)
         {
-            return DataControllerBase.CountsToWavelengthSpeedOfLight / Interpolate(count, (counts, frequencies, i) => counts[i], (counts, frequencies, i) => frequencies[i]);
+            double[] counts, frequencies;
+            ReadAfpiPeaks(out counts, out frequencies);
+            return DataControllerBase.CountsToWavelengthSpeedOfLight / Interpolate(count, counts, frequencies);
         }
 
         /// <summary>
         /// Counts are 16.16 fixed point, frequencies 2^22 per THz; the counts rise and the
         /// frequencies fall along the scan.
         /// </summary>
-        private unsafe double Interpolate(double x, Func<double[], double[], int, double> xOf, Func<double[], double[], int, double> yOf)
+        private unsafe void ReadAfpiPeaks(out double[] counts, out double[] frequencies)
         {
             var raw = _rawPeakDataController.GetLastReceivedRawPeakDataPointer();
             if (raw == IntPtr.Zero)
@@ -37,20 +40,26 @@ namespace LanraTix.Hyperion.Instrument.Device
                 throw new InvalidOperationException("The AFPI reference channel holds fewer than two peaks.");
             var countPointer = (uint*)(raw + header->HeaderLength + channel * RawPeakDataController.PeaksReferenceTotalPerChannelLocationsInCountSizeInBytes);
             var frequencyPointer = (uint*)(raw + header->HeaderLength + _rawPeakDataController.PeakLocationsInCountTotalSizeInBytes + channel * RawPeakDataController.PeaksReferenceTotalPerChannelLocationsInFrequencySizeInBytes);
-            var counts = new double[n];
-            var frequencies = new double[n];
+            counts = new double[n];
+            frequencies = new double[n];
             for (int i = 0; i < n; i++)
             {
                 counts[i] = countPointer[i] / (double)RawPeakDataController.PeakFixedPointShift;
                 frequencies[i] = frequencyPointer[i];
             }
-            bool rising = xOf(counts, frequencies, 1) > xOf(counts, frequencies, 0);
+        }
+
+        /// <summary>
+        /// y at x on the line through the two neighbouring points of xs (rising or falling) that
+        /// hold x, or through the nearest two past the ends.
+        /// </summary>
+        private static double Interpolate(double x, double[] xs, double[] ys)
+        {
+            bool rising = xs[1] > xs[0];
             int k = 0;
-            while (k < n - 2 && (rising ? x > xOf(counts, frequencies, k + 1) : x < xOf(counts, frequencies, k + 1)))
+            while (k < xs.Length - 2 && (rising ? x > xs[k + 1] : x < xs[k + 1]))
                 k++;
-            double x0 = xOf(counts, frequencies, k), x1 = xOf(counts, frequencies, k + 1);
-            double y0 = yOf(counts, frequencies, k), y1 = yOf(counts, frequencies, k + 1);
-            return y0 + (x - x0) * (y1 - y0) / (x1 - x0);
+            return ys[k] + (x - xs[k]) * (ys[k + 1] - ys[k]) / (xs[k + 1] - xs[k]);
         }
     }
 }

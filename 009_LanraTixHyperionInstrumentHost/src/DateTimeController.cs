@@ -232,18 +232,7 @@ namespace LanraTix.Hyperion.Instrument.Host
         {
             // Only the first ps line that mentions the ntpd path is used, so one call ends at most
             // one process.
-            var psOutput = CommandShell.ExecuteCommand("/bin/ps");
-            var line = psOutput.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(s => s.Contains("/usr/sbin/ntpd"));
-            if (line != null)
-            {
-                // The first whitespace-separated column of the ps line is taken as the PID passed
-                // to kill.
-                var pid = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
-                if (pid != null)
-                {
-                    CommandShell.ExecuteCommand("/bin/kill", pid);
-                }
-            }
+            CommandShell.KillFirstProcess("/usr/sbin/ntpd");
         }
 
         /// <summary>
@@ -260,16 +249,7 @@ namespace LanraTix.Hyperion.Instrument.Host
         private void DisablePtpServer()
         {
             // This uses the same ps scan as DisableNtpServer, matched on the ptpd2 path.
-            var psOutput = CommandShell.ExecuteCommand("/bin/ps");
-            var line = psOutput.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(s => s.Contains("/usr/sbin/ptpd2"));
-            if (line != null)
-            {
-                var pid = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
-                if (pid != null)
-                {
-                    CommandShell.ExecuteCommand("/bin/kill", pid);
-                }
-            }
+            CommandShell.KillFirstProcess("/usr/sbin/ptpd2");
         }
 
         /// <summary>

@@ -123,9 +123,9 @@ namespace LanraTix.Hyperion.Instrument.Host
                     value = addresses.MoveNext() ? addresses.Current.ToString() : "No Network";
                     break;
                 case DisplayMode.FpgaVersion:
-                    var version = BitConverter.GetBytes(_deviceDriver.ReadRegister(RegisterAddress.FpgaVersion, false));
+                    var version = _deviceDriver.ReadRegister(RegisterAddress.FpgaVersion, false).ToVersion();
                     title = "FPGA Version";
-                    value = string.Format("{0}.{1}.{2}.{3}", version[3] & 0x7F, version[2], version[1], version[0]) + ((version[3] & 0x80) > 0 ? " FACTORY" : string.Empty);
+                    value = version.ToUser() + (version.IsFpgaBackup() ? " FACTORY" : string.Empty);
                     break;
                 case DisplayMode.FirmwareVersion:
                     title = "Firmware Version";

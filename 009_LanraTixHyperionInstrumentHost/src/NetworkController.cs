@@ -27,16 +27,12 @@ namespace LanraTix.Hyperion.Instrument.Host
         public NetworkController(ButtonController buttonController)
         {
             IsUsingDhcp = true;
-            StaticIpAddress = StaticIpAddressDefault;
-            StaticNetmask = StaticNetmaskDefault;
-            StaticGateway = StaticGatewayDefault;
+            RestoreStaticDefaults();
             buttonController.ButtonReleased += (sender, pressedTimeInMilliseconds) =>
             {
                 if (pressedTimeInMilliseconds >= NetworkResetPressTimeInMilliseconds)
                 {
-                    StaticIpAddress = StaticIpAddressDefault;
-                    StaticNetmask = StaticNetmaskDefault;
-                    StaticGateway = StaticGatewayDefault;
+                    RestoreStaticDefaults();
                     EnableDynamicNetworkConfiguration();
                 }
             };
@@ -143,7 +139,8 @@ namespace LanraTix.Hyperion.Instrument.Host
         {
             lock (_lock)
             {
-                StopDhcpClient();
+                // The DHCP client is ended the way the date/time controller ends its daemons.
+                CommandShell.KillFirstProcess(_DhcpClient + " ");
                 if (IsUsingDhcp)
                 {
                     CommandShell.ExecuteCommand(_DhcpClient, "-i", _Interface, "-b");
@@ -164,17 +161,11 @@ namespace LanraTix.Hyperion.Instrument.Host
             }
         }
 
-        /// <summary>
-        /// Ends the DHCP client the way the date/time controller ends its daemons: the first process
-        /// listed with its name.
-        /// </summary>
-        private void StopDhcpClient()
+        private void RestoreStaticDefaults()
         {
-            var line = CommandShell.ExecuteCommand("/bin/ps").Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(s => s.Contains(_DhcpClient + " "));
-            if (line != null)
-            {
-                CommandShell.ExecuteCommand("/bin/kill", line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0]);
-            }
+            StaticIpAddress = StaticIpAddressDefault;
+            StaticNetmask = StaticNetmaskDefault;
+            StaticGateway = StaticGatewayDefault;
         }
 
         private void OnNetworkSettingsChanged()

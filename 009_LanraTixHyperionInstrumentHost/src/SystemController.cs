@@ -53,7 +53,12 @@ namespace LanraTix.Hyperion.Instrument.Host
         /// </summary>
         public string ModelDefault
         {
-            get { return (_versionController.IsHardwareSi155 ? HyperionModel.SI155 : HyperionModel.SI255).ToString(); }
+            get { return CardModel.ToString(); }
+        }
+
+        private HyperionModel CardModel
+        {
+            get { return _versionController.IsHardwareSi155 ? HyperionModel.SI155 : HyperionModel.SI255; }
         }
 
         public string ProductId { get; set; }
@@ -123,7 +128,7 @@ namespace LanraTix.Hyperion.Instrument.Host
         public void FixupHardwareInformation(bool shutdownSoaOnDownScan, int userDutChannelCount)
         {
             HardwareInformation = new HardwareInformation(HardwareInformation.CurrentHardwareInformationVersion,
-                _versionController.IsHardwareSi155 ? HyperionModel.SI155 : HyperionModel.SI255,
+                CardModel,
                 HardwareInformation.UnknownBoardVersion, HardwareInformation.UnknownBoardRevision,
                 userDutChannelCount, userDutChannelCount, AmplificationType.Linear, PolarizationType.Uncontrolled,
                 shutdownSoaOnDownScan ? LanraTix.Hyperion.RedundancyType.None : LanraTix.Hyperion.RedundancyType.Full);

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 
 namespace LanraTix.Hyperion.Instrument.Host
 {
@@ -36,6 +37,25 @@ namespace LanraTix.Hyperion.Instrument.Host
             var s = string.Format("External process '{0}' returned the following std error: {1}", command + " " + String.Join(" ", arguments), error);  
             Console.WriteLine(s);
             throw new Exception(s);
+        }
+
+        /// <summary>
+        /// Ends the process of the first ps line that contains the text, so one call ends at most
+        /// one process. The first whitespace-separated column of that line is taken as the PID
+        /// passed to kill.
+        /// </summary>
+        public static void KillFirstProcess(string text)
+        {
+            var psOutput = ExecuteCommand("/bin/ps");
+            var line = psOutput.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(s => s.Contains(text));
+            if (line != null)
+            {
+                var pid = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+                if (pid != null)
+                {
+                    ExecuteCommand("/bin/kill", pid);
+                }
+            }
         }
 
         /// <summary>
