@@ -122,6 +122,14 @@ namespace LanraTix.Hyperion.Instrument.Device
         internal void BulkErase() => _flashController.BulkErase();
 
         /// <summary>
+        /// Bit 0x80 of the version byte, four bytes from the end of the image, marks a factory image.
+        /// </summary>
+        internal static bool IsFactoryImage(byte[] fpgaBits)
+        {
+            return fpgaBits.Length >= 4 && (fpgaBits[fpgaBits.Length - 4] & 0x80) > 0;
+        }
+
+        /// <summary>
         /// Chooses the flash offset from the version byte four bytes from the end of the image and
         /// the major version of the running FPGA. It may erase a user sector as a side effect.
         /// </summary>
@@ -132,7 +140,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             var fpgaBitsVersionByte = fpgaBits[fpgaBits.Length - 4];
             // Bit 0x80 set marks a factory image. A byte equal to 0x20 is handled separately as
             // the older factory form.
-            var isFactoryFpga = (fpgaBitsVersionByte & 0x80) > 0;
+            var isFactoryFpga = IsFactoryImage(fpgaBits);
             var isOldFactoryFpga = fpgaBitsVersionByte == 0x20;
             if (currentFpgaMajorVersionNumber < FirstFpgaMajorVersionNumberWithFactoryImageSupport)
             {

@@ -16,11 +16,9 @@ namespace LanraTix.Hyperion.Instrument.Device
             var pairs = new int[_RampSlopeCorrectionBinCount];
             for (int frame = 0; frame < Math.Max(1, framesToAccumulate); frame++)
             {
-                var raw = _rawPeakDataController.GetNextReceivedRawPeakDataPointer();
-                var header = (RawPeakDataHeader*)raw;
-                int channel = AfpiReferenceChannelIndex;
-                var counts = (uint*)(raw + header->HeaderLength + channel * RawPeakDataController.PeaksReferenceTotalPerChannelLocationsInCountSizeInBytes);
-                for (int i = 1; i < header->PeakCounts[channel]; i++)
+                uint* counts;
+                int peakCount = _rawPeakDataController.GetReferenceChannelPeaks(_rawPeakDataController.GetNextReceivedRawPeakDataPointer(), AfpiReferenceChannelIndex, out counts, out _);
+                for (int i = 1; i < peakCount; i++)
                 {
                     double previous = counts[i - 1] / (double)RawPeakDataController.PeakFixedPointShift;
                     double current = counts[i] / (double)RawPeakDataController.PeakFixedPointShift;

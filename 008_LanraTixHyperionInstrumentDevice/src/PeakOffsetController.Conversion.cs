@@ -33,13 +33,10 @@ namespace LanraTix.Hyperion.Instrument.Device
             var raw = _rawPeakDataController.GetLastReceivedRawPeakDataPointer();
             if (raw == IntPtr.Zero)
                 throw new InvalidOperationException("No peak data has been received from the hardware.");
-            var header = (RawPeakDataHeader*)raw;
-            int channel = _laserController.AfpiReferenceChannelIndex;
-            int n = header->PeakCounts[channel];
+            uint* countPointer, frequencyPointer;
+            int n = _rawPeakDataController.GetReferenceChannelPeaks(raw, _laserController.AfpiReferenceChannelIndex, out countPointer, out frequencyPointer);
             if (n < 2)
                 throw new InvalidOperationException("The AFPI reference channel holds fewer than two peaks.");
-            var countPointer = (uint*)(raw + header->HeaderLength + channel * RawPeakDataController.PeaksReferenceTotalPerChannelLocationsInCountSizeInBytes);
-            var frequencyPointer = (uint*)(raw + header->HeaderLength + _rawPeakDataController.PeakLocationsInCountTotalSizeInBytes + channel * RawPeakDataController.PeaksReferenceTotalPerChannelLocationsInFrequencySizeInBytes);
             counts = new double[n];
             frequencies = new double[n];
             for (int i = 0; i < n; i++)

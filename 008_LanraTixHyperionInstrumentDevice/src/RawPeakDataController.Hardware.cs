@@ -48,6 +48,18 @@ namespace LanraTix.Hyperion.Instrument.Device
         }
 
         /// <summary>
+        /// The peaks of a reference channel in a frame: their positions in counts (16.16 fixed
+        /// point) and their frequencies. Returns how many there are.
+        /// </summary>
+        public unsafe int GetReferenceChannelPeaks(IntPtr rawPeakDataPointer, int referenceChannelIndex, out uint* counts, out uint* frequencies)
+        {
+            var header = (RawPeakDataHeader*)rawPeakDataPointer;
+            counts = (uint*)(rawPeakDataPointer + header->HeaderLength + referenceChannelIndex * PeaksReferenceTotalPerChannelLocationsInCountSizeInBytes);
+            frequencies = (uint*)(rawPeakDataPointer + header->HeaderLength + PeakLocationsInCountTotalSizeInBytes + referenceChannelIndex * PeaksReferenceTotalPerChannelLocationsInFrequencySizeInBytes);
+            return header->PeakCounts[referenceChannelIndex];
+        }
+
+        /// <summary>
         /// Copies a frame without its empty peak slots: the header, then the counts of every channel
         /// (reference channels first, as many as the header's peak counts give), then their
         /// frequencies in the same order. Returns the number of bytes written.

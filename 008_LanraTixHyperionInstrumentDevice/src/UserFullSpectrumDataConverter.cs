@@ -441,12 +441,7 @@ namespace LanraTix.Hyperion.Instrument.Device
       {
         return;
       }
-      _rawPeakDataHeaderPointer = (RawPeakDataHeader*)_rawPeakDataPointer;
-      _rawPeakDataHeaderLength = _rawPeakDataHeaderPointer->HeaderLength;
-      var afpiChannelIndex = _laserController.AfpiReferenceChannelIndex;
-      _afpiPeakCount = _rawPeakDataHeaderPointer->PeakCounts[afpiChannelIndex];
-      _afpiPeakLocationsInCountsPointer = (UInt32*)(_rawPeakDataPointer + _rawPeakDataHeaderLength + afpiChannelIndex * RawPeakDataController.PeaksReferenceTotalPerChannelLocationsInCountSizeInBytes);
-      _afpiPeakLocationsInFrequencyPointer = (UInt32*)(_rawPeakDataPointer + _rawPeakDataHeaderLength + _rawPeakDataController.PeakLocationsInCountTotalSizeInBytes + afpiChannelIndex * RawPeakDataController.PeaksReferenceTotalPerChannelLocationsInFrequencySizeInBytes);
+      _afpiPeakCount = _rawPeakDataController.GetReferenceChannelPeaks(_rawPeakDataPointer, _laserController.AfpiReferenceChannelIndex, out _afpiPeakLocationsInCountsPointer, out _afpiPeakLocationsInFrequencyPointer);
 
       if (_useChannelDelays)
       {

@@ -126,12 +126,16 @@ namespace LanraTix.Hyperion.Instrument.Host
                 var applied = false;
                 if (!Directory.Exists(FileSystem.BootImagesDirectory))
                     return false;
-                foreach (var file in Directory.GetFiles(FileSystem.BootImagesDirectory, FpgaImageSearchPattern).OrderByDescending(IsFactoryImage))
+                var images = Directory.GetFiles(FileSystem.BootImagesDirectory, FpgaImageSearchPattern)
+                                      .Select(path => Tuple.Create(path, File.ReadAllBytes(path)))
+                                      .OrderByDescending(image => FpgaUpdateController.IsFactoryImage(image.Item2));
+                foreach (var image in images)
                 {
+                    var file = image.Item1;
                     try
                     {
                         Console.WriteLine("Applying the FPGA image " + file + " (the instrument is " + _versionController.FpgaVersion + ").");
-                        _fpgaUpdateController.Update(File.ReadAllBytes(file)).Wait();
+                        _fpgaUpdateController.Update(image.Item2).Wait();
                         if (_fpgaUpdateController.UpdateFailed)
                             throw new Exception(_fpgaUpdateController.UpdateMessages);
                         File.Delete(file);
@@ -144,12 +148,6 @@ namespace LanraTix.Hyperion.Instrument.Host
                 }
                 return applied;
             });
-        }
-
-        private static bool IsFactoryImage(string file)
-        {
-            var bits = File.ReadAllBytes(file);
-            return bits.Length >= 4 && (bits[bits.Length - 4] & 0x80) > 0;
         }
 
         private static string ArchiveFilePath(string fileName)
