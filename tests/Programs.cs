@@ -56,7 +56,7 @@ namespace LanraTix.Hyperion.Tests
             lock (_output) _output.Clear();
             var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", _part, "bin",
                                                     new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", _exe));
-            var start = new ProcessStartInfo("script", "-qfec \"mono " + exe + "\" /dev/null")
+            var start = new ProcessStartInfo("script", "-qfec \"exec mono " + exe + "\" /dev/null")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
