@@ -113,8 +113,7 @@ namespace LanraTix.Hyperion.Tests
                 instrument.Start(0, "Waiting for Unix Signal: SIGTERM");
                 Assert.Contains("Display: FPGA Update | 100%", instrument.Output);
                 Assert.Contains("Display: Rebooting", instrument.Output);
-                SpinWait.SpinUntil(() => File.Exists(Host.Path("power")), 5000);
-                Assert.Equal("reboot", File.ReadAllText(Host.Path("power")).Trim());
+                Assert.Equal("reboot", Host.PowerRecord(5000));
                 Assert.False(File.Exists(boot + "/hyperion.bit"));
                 Assert.Equal(FpgaImage(0x0C), FlashAt(instrument.FlashFile, 0x40, FpgaImage(0x0C).Length));
             }
@@ -217,8 +216,7 @@ namespace LanraTix.Hyperion.Tests
             File.Delete(Host.Path("power"));
             Assert.Contains("Rebooting will begin in 2 seconds.", Ok(Backdoor, "#Reboot"));
             Assert.False(File.Exists(Host.Path("power")));
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(Host.Path("power")), 10000));
-            Assert.Equal("reboot", File.ReadAllText(Host.Path("power")).Trim());
+            Assert.Equal("reboot", Host.PowerRecord(10000));
         }
     }
 }

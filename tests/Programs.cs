@@ -243,6 +243,16 @@ namespace LanraTix.Hyperion.Tests
             }
         }
 
+        /// <summary>
+        /// What the reboot and poweroff stand-ins noted, once written: they create the record before they write to it.
+        /// </summary>
+        public static string PowerRecord(int timeout)
+        {
+            var noted = "";
+            SpinWait.SpinUntil(() => (noted = File.Exists(Path("power")) ? File.ReadAllText(Path("power")).Trim() : "") != "", timeout);
+            return noted;
+        }
+
         public static string Run(string command, string arguments)
         {
             Require();
