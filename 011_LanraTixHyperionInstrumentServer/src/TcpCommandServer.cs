@@ -86,7 +86,8 @@ namespace LanraTix.Hyperion.Instrument.Server
                     if (_tcpClients.Count < _MaximumNumberOfConnections)
                     {
                         Console.WriteLine(String.Format("{0} CONNECT (Command To {1}).", _name, tcpClient.Client.RemoteEndPoint));
-                        _tcpClients.Add(tcpClient);
+                        lock (_tcpClients)
+                            _tcpClients.Add(tcpClient);
                         tcpClient.NoDelay = true;
 
                         // When the client closes the connection the loop will break and this thread will terminate.
@@ -144,6 +145,12 @@ namespace LanraTix.Hyperion.Instrument.Server
                 // fail silent
             }
 
+            lock (_tcpClients)
+            {
+                if (tcpClient != null && _tcpClients.Contains(tcpClient))
+                    _tcpClients.Remove(tcpClient);
+            }
+
             // we have closed the connection and are exiting the thread...
             try
             {
@@ -157,11 +164,6 @@ namespace LanraTix.Hyperion.Instrument.Server
                 Console.WriteLine(String.Format("{0} EXCEPTION (Command Close Connection) - {1}", _name, DortevikException.GetAllMessages(e)));
             }
 
-            lock (_tcpClients)
-            {
-                if (tcpClient != null && _tcpClients.Contains(tcpClient))
-                    _tcpClients.Remove(tcpClient);
-            }
             tcpClient = null;
         }
         #endregion
