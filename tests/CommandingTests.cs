@@ -43,6 +43,10 @@ namespace LanraTix.Hyperion.Tests
                     Assert.Equal(CommandStatus.Failure, empty.Status);
                     Assert.StartsWith("No command was specified.", empty.Message);
                 }
+                // An error with no message is still written, with the error bit set.
+                var written = new System.IO.MemoryStream();
+                new Instrument.Commanding.CommandResponse(CommandExitStatus.Error).WriteResponse(written);
+                Assert.Equal(new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 }, written.ToArray());
             }
             finally
             {

@@ -51,7 +51,7 @@ namespace LanraTix.Hyperion.Instrument.Commanding
                 {
                     if (Status.HasFlag(CommandExitStatus.Error) || !(options.HasFlag(CommandOptions.SuppressMessage) || string.IsNullOrEmpty(Message)))
                     {
-                        _messageAsBytes = System.Text.Encoding.UTF8.GetBytes(Message);
+                        _messageAsBytes = System.Text.Encoding.UTF8.GetBytes(Message ?? string.Empty);
                         if (options.HasFlag(CommandOptions.CompressResponse))
                         {
                             _messageAsBytes = _messageAsBytes.Compress(null);

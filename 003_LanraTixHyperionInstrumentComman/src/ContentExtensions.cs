@@ -32,7 +32,7 @@ namespace LanraTix.Hyperion.Instrument.Commanding
                     {
                         quote = !quote;
                     }
-                    else
+                    else if (quote || input[i] != ' ')
                     {
                         buffer.Append(input[i]);
                     }

@@ -131,7 +131,7 @@ namespace LanraTix.Hyperion.Instrument.Commanding
         {
             try
             {
-                value = Convert.ToDouble(parameter);
+                value = Convert.ToDouble(parameter, System.Globalization.CultureInfo.InvariantCulture);
                 return true;
             }
             catch
