@@ -73,13 +73,13 @@ namespace LanraTix.Hyperion.Instrument.Configuration
                     {
                         // A stored length that is not a multiple of the type size drops the
                         // trailing partial element from the array, but the copy below still uses
-                        // the full length and throws; the catch then leaves configurationValues
-                        // null so every element takes its default.
+                        // the full length and throws; the catch then sets configurationValues
+                        // back to null so every element takes its default.
                         configurationValues = new T[configurationBytes.Length / typeSize];
                         Buffer.BlockCopy(configurationBytes, 0, configurationValues, 0, configurationBytes.Length);
                     }
             }
-            catch {}
+            catch { configurationValues = null; }
             // Values are clamped inclusively: a value equal to a bound is replaced by that same
             // bound, so the result does not change.
             for (int i = 0; i < count; i++)
@@ -112,7 +112,7 @@ namespace LanraTix.Hyperion.Instrument.Configuration
                         Buffer.BlockCopy(configurationBytes, 0, configurationValue, 0, typeSize);
                     }
             }
-            catch { }
+            catch { configurationValue = null; }
             T updateValue = configurationValue != null ? configurationValue[0] : defaultValue;
             if ((minimumValue != null) && (updateValue.CompareTo(minimumValue.Value) <= 0))
                 updateValue = minimumValue.Value;

@@ -109,9 +109,8 @@ namespace LanraTix.Hyperion.Instrument.Configuration
             offset += 2;
             foreach (KeyValuePair<string, byte[]> pair in _configurationByteDictionary)
             {
-                // The name length is stored in one byte, so names longer than 255 characters wrap
-                // around and corrupt the record even though SetInstrumentSetting accepts up to
-                // 256. Non-ASCII characters are written as '?'.
+                // The name length is stored in one byte, which is why SetInstrumentSetting accepts
+                // at most 255 characters. Non-ASCII characters are written as '?'.
                 Array.Copy(BitConverter.GetBytes((byte)pair.Key.Length), 0, buffer, offset, 1);
                 offset++;
                 Array.Copy(Encoding.ASCII.GetBytes(pair.Key), 0, buffer, offset, pair.Key.Length);
@@ -159,8 +158,8 @@ namespace LanraTix.Hyperion.Instrument.Configuration
         /// </summary>
         public void SetInstrumentSetting(string name, byte[] asBytes, Object forString = null)
         {
-            if ((string.IsNullOrEmpty(name)) || (name.Length > 256))
-                throw new ArgumentOutOfRangeException("Name", name, "The setting name is invalid. It cannot be null and must be 1 to 256 characters in length.");
+            if ((string.IsNullOrEmpty(name)) || (name.Length > 255))
+                throw new ArgumentOutOfRangeException("Name", name, "The setting name is invalid. It cannot be null and must be 1 to 255 characters in length.");
             _configurationByteDictionary[name]   = asBytes;
             _configurationStringDictionary[name] = (forString != null
                                                          ? forString.ToString()

@@ -21,12 +21,12 @@ namespace LanraTix.Hyperion.Extensions
         }
 
         /// <summary>
-        /// Reads actualContentLength bytes starting at index, or input.Length bytes when no length
-        /// is given, so a nonzero index with no length runs past the end of the array and throws.
+        /// Reads actualContentLength bytes starting at index, or the rest of the array when no
+        /// length is given.
         /// </summary>
         public static byte[] Decompress(this byte[] input, int index = 0, int? actualContentLength = null)
         {
-            using (var source = new MemoryStream(input, index, actualContentLength.HasValue ? actualContentLength.Value : input.Length))
+            using (var source = new MemoryStream(input, index, actualContentLength.HasValue ? actualContentLength.Value : input.Length - index))
             using (var destination = new MemoryStream())
             using (var zippedStream = new DeflateStream(source, CompressionMode.Decompress))
             {

@@ -6,13 +6,13 @@ namespace LanraTix.Hyperion.Extensions.Configuration
     public static class ConfigurationExtensions
     {
         /// <summary>
-        /// Returns the raw bytes of the array, values.Length times the marshalled size of T; for
+        /// Returns the raw bytes of the array, values.Length times the size of T in memory; for
         /// example three ints give 12 bytes.
         /// </summary>
         public static byte[] AsConfigurationBytes<T>(this T[] values) where T : struct
         {
             //the size of the contained type
-            var singleSize = Marshal.SizeOf(typeof(T));
+            var singleSize = Buffer.ByteLength(new T[1]);
     
             //allocate bytes based on the number of elements needed
             var bytes = new byte[values.Length*singleSize];
@@ -30,7 +30,7 @@ namespace LanraTix.Hyperion.Extensions.Configuration
         public static T[] AsConfigurationArray<T>(this byte[] arrayAsBytes) where T : struct
         {
             //get the appropriate size for this type
-            var singleSize = Marshal.SizeOf(typeof(T));
+            var singleSize = Buffer.ByteLength(new T[1]);
     
             //get the total length of the typed arrarry
             var arrayLength = arrayAsBytes.Length / singleSize;
@@ -39,7 +39,7 @@ namespace LanraTix.Hyperion.Extensions.Configuration
             var newArray = new T[arrayLength];
     
             //copy the bytes
-            Buffer.BlockCopy(arrayAsBytes, 0, newArray, 0, arrayAsBytes.Length);
+            Buffer.BlockCopy(arrayAsBytes, 0, newArray, 0, arrayLength * singleSize);
     
             return newArray;
         }
