@@ -554,6 +554,8 @@ namespace LanraTix.Hyperion.Instrument
                 // notifications, then the driver is closed. The console server stops last.
                 developmentTcpCommandServer.Stop();
                 userTcpCommandServer.Stop ();
+                if (oemTcpCommandServer != null)
+                    oemTcpCommandServer.Stop ();
 
                 developmentTcpPeakDataStreamServer.Stop();
                 userTcpPeakDataStreamServer.Stop();

@@ -162,10 +162,9 @@ namespace LanraTix.Hyperion.Instrument
             }
             else
             {
-                // Any Int32 that parses is stored here without checking it against 4, 8, 12 or 16,
-                // including zero and negatives. Only the load path clamps it to 1 to 16, so what
-                // is held in memory can differ from what is applied after reboot.
-                if (fields.Length == 1 && fields[0].TryParseInt32(out dutChannelCount))
+                // Only 4, 8, 12 or 16 is stored; any other value takes the InvalidArgument path.
+                if (fields.Length == 1 && fields[0].TryParseInt32(out dutChannelCount) &&
+                    ((dutChannelCount == 4) || (dutChannelCount == 8) || (dutChannelCount == 12) || (dutChannelCount == 16)))
                 {
                     _startupController.DutChannelCount = dutChannelCount;
                     description = String.Format("The number of DUT channels has been set to {0}. Reboot immediately for the new value to be applied.", _startupController.DutChannelCount);
