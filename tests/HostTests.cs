@@ -1,11 +1,32 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Linq;
+using System.Text;
+using System.Threading;
+using LanraTix.Hyperion.Instrument;
+using LanraTix.Hyperion.Instrument.Commanding;
+using LanraTix.Hyperion.Instrument.Configuration;
+using LanraTix.Hyperion.Instrument.Device;
+using LanraTix.Hyperion.Instrument.Host;
+using System.Threading.Tasks;
 using Xunit;
 using static LanraTix.Hyperion.Tests.Program;
 
 namespace LanraTix.Hyperion.Tests
 {
+    public class CommandShellTests
+    {
+        [Fact]
+        public void ACommandGivenInputReadsItToTheEnd()
+        {
+            Host.Require();
+            var run = Task.Run(() => Instrument.Host.CommandShell.ExecuteCommandWithInput("/bin/cat", "o\nw"));
+            Assert.True(run.Wait(10000));
+            Assert.Equal("o\nw\n", run.Result);
+        }
+    }
+
     [Collection("Instrument")]
     public class SystemTests
     {
@@ -49,6 +70,23 @@ namespace LanraTix.Hyperion.Tests
             Ok(Development, "#SetUserWavelengthStart", "1510");
             Ok(Development, "#SetUserWavelengthDelta", "0.005");
             Assert.Contains("1590.000", Ok(User, "#GetUserWavelengthStop"));
+
+            // A wavelength is read with a decimal point whatever the host's locale.
+            var device = Host.NewDevice();
+            var system = new SystemController(device, new VersionController(device));
+            var manager = new CommandManager(Features.None, true);
+            manager.ConnectCommandProvider(new SystemCommandProvider(system, new OemController()));
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                manager.ProcessRequest(CommandRequest.CreateFromString("#SetUserWavelengthStart 1520.5", CommandOptions.None));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Equal(1520.5, system.WavelengthStart);
         }
     }
 
@@ -100,6 +138,13 @@ namespace LanraTix.Hyperion.Tests
             Assert.Equal("command=\"/dortevik/mono/shell\" ssh-ed25519 AAAAC3NzaC1lZDI1NTE5AAAAIExampleKey user@laptop",
                          File.ReadAllText("/usr/hyperion/.ssh/authorized_keys"));
             Refused(Development, "#AddSshPublicKey", "onlyaname");
+
+            // A key saved with empty key data keeps the keys after it in their pairs.
+            var configuration = new InstrumentConfiguration(ConfigurationType.User);
+            configuration.SetInstrumentSetting("SshPublicKeys", Encoding.ASCII.GetBytes("empty\n\nlaptop\nssh-rsa AAAAB3Nza user@laptop"));
+            var ssh = new SshController();
+            new SshConfigurationProvider(ssh).SetConfiguration(configuration, false);
+            Assert.Equal("ssh-rsa AAAAB3Nza user@laptop", ssh.SshPublicKeyDictionary["laptop"]);
         }
     }
 }

@@ -142,7 +142,7 @@ namespace LanraTix.Hyperion.Instrument.Host
 					message = "There are not firmware upgrade files present on the instrument.";
 				}
 
-				content = System.Text.Encoding.ASCII.GetBytes(string.Join("/r/n", files));
+				content = System.Text.Encoding.ASCII.GetBytes(string.Join("\r\n", files));
 				exitStatus = CommandExitStatus.Success;
 			}
 			catch (Exception ex)

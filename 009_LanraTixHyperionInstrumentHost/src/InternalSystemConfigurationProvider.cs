@@ -38,7 +38,7 @@ namespace LanraTix.Hyperion.Instrument.Host
 
             if (includeUnitSpecificSettings)
             {
-                configuration.SetInstrumentSetting(_SerialNumberKey, System.Text.Encoding.ASCII.GetBytes(_systemController.SerialNumber), _systemController.SerialNumber);
+                configuration.SetInstrumentSetting(_SerialNumberKey, System.Text.Encoding.ASCII.GetBytes(_systemController.SerialNumber ?? string.Empty), _systemController.SerialNumber);
                 configuration.SetInstrumentSetting(_ProductIdKey, System.Text.Encoding.ASCII.GetBytes(_systemController.ProductId), _systemController.ProductId);
                 configuration.SetInstrumentSetting(_HardwareInformationKey, System.Text.Encoding.ASCII.GetBytes(_systemController.HardwareInformation.Key), _systemController.HardwareInformation.Key);
             }

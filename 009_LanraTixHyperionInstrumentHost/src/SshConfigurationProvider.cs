@@ -55,8 +55,8 @@ namespace LanraTix.Hyperion.Instrument.Host
                 return;
             }
 
-            // RemoveEmptyEntries means an empty name or key line would break the name/key pairing.
-            string[] lines = System.Text.Encoding.ASCII.GetString(buffer).Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            // Empty lines are kept, so an empty name or key line keeps the name/key pairing.
+            string[] lines = System.Text.Encoding.ASCII.GetString(buffer).Split(new char[] { '\n' }, StringSplitOptions.None);
             for(int i = 0; i < lines.Length; i += 2)
             {
                 // Passing false stops the saved configuration from being saved again while it is

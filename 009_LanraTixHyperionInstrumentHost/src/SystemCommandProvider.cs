@@ -348,10 +348,10 @@ namespace LanraTix.Hyperion.Instrument.Host
             else
             {
                 var fields = request.Content.AsCommandFields();
-                // TryParse uses the current culture, so the decimal separator depends on the
-                // host's locale. There is no set case for the number of points, and a set name
+                // TryParse uses the invariant culture, so the decimal separator is a point whatever
+                // the host's locale. There is no set case for the number of points, and a set name
                 // without a matching case throws.
-                if (fields.Length == 1 && double.TryParse(fields[0], out value))
+                if (fields.Length == 1 && double.TryParse(fields[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value))
                 {
                     switch (request.Name.Substring(18).ToUpper())
                     {

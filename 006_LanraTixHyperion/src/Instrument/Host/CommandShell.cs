@@ -28,9 +28,11 @@ namespace LanraTix.Hyperion.Instrument.Host
             // Result is read only after WaitForExit, and the output task has finished once the
             // process exits and its pipe closes.
             var output = outputReader.Result;
+            var exitCode = p.ExitCode;
+            p.Dispose();
             // A nonzero exit code is turned into an exception carrying the command line and its
             // standard error text; the standard output is discarded in that case.
-            if(p.ExitCode == 0)
+            if(exitCode == 0)
             {
                 return output;
             }
@@ -59,8 +61,8 @@ namespace LanraTix.Hyperion.Instrument.Host
         }
 
         /// <summary>
-        /// Each line of inputs is written to the child's standard input; standard input is not
-        /// closed, so a process that reads until end of input waits for it.
+        /// Each line of inputs is written to the child's standard input, which is then closed, so
+        /// a process that reads until end of input ends.
         /// </summary>
         public static string ExecuteCommandWithInput(string command, string inputs, params string[] arguments)
         {
@@ -81,13 +83,16 @@ namespace LanraTix.Hyperion.Instrument.Host
                     p.StandardInput.WriteLine(inputLine);
                 }
             }
+            p.StandardInput.Close();
 
             // Read the output stream first and then wait.
             var outputReader = p.StandardOutput.ReadToEndAsync();
             var error = p.StandardError.ReadToEnd();
             p.WaitForExit();
             var output = outputReader.Result;
-            if(p.ExitCode == 0)
+            var exitCode = p.ExitCode;
+            p.Dispose();
+            if(exitCode == 0)
             {
                 return output;
             }
