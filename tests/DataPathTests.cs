@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using LanraTix.Hyperion.Communication;
 using LanraTix.Hyperion.Instrument.Commanding;
 using Xunit;
@@ -82,6 +83,16 @@ namespace LanraTix.Hyperion.Tests
             Assert.Equal(31000, BitConverter.ToUInt16(spectrum, 128 + (12000 * 4) * 2));
             var data = Send(Development, "#GetRawData");
             Assert.Equal(BitConverter.ToUInt64(data.Content, 4), BitConverter.ToUInt64(data.Content, data.Content.Length - spectrum.Length + 4));
+            // Clients served at the same time each get the frames that their reply names.
+            Task.WaitAll(Enumerable.Range(0, 4).Select(client => Task.Run(() =>
+            {
+                for (int i = 0; i < 10; i++)
+                {
+                    var response = Send(Development, "#GetRawData");
+                    var serialNumbers = BitConverter.ToUInt64(response.Content, 4) + " / " + BitConverter.ToUInt64(response.Content, response.Content.Length - spectrum.Length + 4);
+                    Assert.Contains("SN " + serialNumbers + " acquired", response.Message);
+                }
+            })).ToArray());
         }
 
         [Fact]
@@ -131,7 +142,7 @@ namespace LanraTix.Hyperion.Tests
             Assert.All(raw, frame => Assert.Equal(2, BitConverter.ToUInt16(frame, 64 + 2 * 4)));
             Ok(User, "#SetPeakDataStreamingDivider", "2");
             Assert.Contains("2", Ok(User, "#GetPeakDataStreamingDivider"));
-            Refused(User, "#SetPeakDataStreamingDivider", "0");
+            Assert.StartsWith("Please specify", Refused(User, "#SetPeakDataStreamingDivider", "0"));
             Ok(User, "#SetPeakDataStreamingDivider", "1");
             Ok(Development, "#EnablePeakDataStreamingCompression");
             Assert.Contains("enabled", Ok(Development, "#GetPeakDataStreamingCompressionStatus"));
@@ -148,7 +159,7 @@ namespace LanraTix.Hyperion.Tests
             Assert.Equal(16000, BitConverter.ToInt32(frame, 40));
             Assert.Equal(48 + 16 * 16000 * 2, frame.Length);
             Assert.Contains("enabled", Ok(User, "#GetFullSpectrumDataStreamingStatus"));
-            Refused(User, "#SetFullSpectrumDataStreamingDivider", "0");
+            Assert.StartsWith("Please specify", Refused(User, "#SetFullSpectrumDataStreamingDivider", "0"));
         }
 
         [Fact]

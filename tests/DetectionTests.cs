@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using LanraTix.Hyperion.Instrument.Device;
 using Xunit;
 using static LanraTix.Hyperion.Tests.Program;
 
@@ -81,6 +82,10 @@ namespace LanraTix.Hyperion.Tests
             Ok(Development, "#RemoveDetectionSetting", "7");
             Refused(Development, "#AddDetectionSetting", "200 'x' 'y' 300 300 0 9000 500 1");
             Assert.Contains("ID: 204", Ok(Development, "#GetAvailableDetectionSettings"));
+            // Setting a channel's preset leaves the defaults that a reset applies as they are.
+            var device = Host.NewDevice();
+            new DetectionSettingController(Host.NewDetectionController(device, new RawPeakDataController(device, 16, 256))).SetDutChannelDetectionSettingId(2, 129, false);
+            Assert.Equal(128, DetectionSettingController.DutChannelDetectionSettingsDefault[2]);
         }
     }
 }

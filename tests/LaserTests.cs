@@ -1,5 +1,12 @@
 using System;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using LanraTix.Hyperion.Communication;
+using LanraTix.Hyperion.Instrument.Commanding;
+using Command = LanraTix.Hyperion.Communication.Command;
 using Xunit;
 using static LanraTix.Hyperion.Tests.Program;
 
@@ -24,6 +31,12 @@ namespace LanraTix.Hyperion.Tests
             Assert.InRange((long)(BitConverter.ToUInt64(Send(Development, "#GetRawPeaks").Content, 4) - first), 80, 120);
             SetLaserScanSpeed(User, 1000);
             Assert.Equal(1, Send(User, "#IsReady").Content[0]);
+            // Of two changes asked for at once, one is refused while the other runs.
+            var clients = new[] { new TcpClient("127.0.0.1", User), new TcpClient("127.0.0.1", User) };
+            var changes = new[] { "500", "250" }.Select((speed, i) => Task.Run(() => Command.Execute(clients[i].GetStream(), CommandOptions.None, "#SetLaserScanSpeed", Encoding.ASCII.GetBytes(speed)))).ToArray();
+            Assert.Single(changes, change => change.Result.Status == CommandStatus.Success);
+            Array.ForEach(clients, client => client.Close());
+            SetLaserScanSpeed(User, 1000);
         }
 
         [Fact]
@@ -39,10 +52,18 @@ namespace LanraTix.Hyperion.Tests
             Assert.Contains("99", Ok(Development, "#GetPeaksLeft"));
             Assert.Contains("IsReady", Ok(Development, "#GetLaserControlStatus"));
             Assert.True(BitConverter.ToUInt64(Send(Development, "#GetReadyCount").Content, 0) > 0);
+            Assert.Equal(8, Send(Development, "#GetBiasReadyAttemptCount").Content.Length);
+            Assert.Equal(8, Send(Development, "#GetScanReadyAttemptCount").Content.Length);
             Ok(Development, "#SetLinearizeScanFrequencyEnabled", "1 1");
             Assert.Contains("enabled", Ok(Development, "#GetLinearizeScanFrequencyEnabled"));
             Ok(Development, "#SetLinearizeScanFrequencyEnabled", "0 0");
             Refused(Development, "#SetLinearizeScanFrequencyEnabled", "1");
+            // With no AFPI peaks there is nothing to linearize, and linearization ends.
+            var afpiPeaks = BitConverter.ToUInt32(Send(Development, "#ReadRegister", "0x188").Content, 0);
+            Ok(Development, "#WriteRegister", "0x188 0");
+            Ok(Development, "#SetLinearizeScanFrequencyEnabled", "1 0");
+            Assert.True(SpinWait.SpinUntil(() => Send(Development, "#GetLinearizeScanFrequencyEnabled").Content[0] == 0, 5000));
+            Ok(Development, "#WriteRegister", "0x188 " + afpiPeaks);
         }
 
         [Fact]

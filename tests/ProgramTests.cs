@@ -32,7 +32,7 @@ namespace LanraTix.Hyperion.Tests
             return image.ToArray();
         }
 
-        private static byte[] FlashAt(string flashFile, int sector, int length)
+        internal static byte[] FlashAt(string flashFile, int sector, int length)
         {
             return File.ReadAllBytes(flashFile).Skip(sector * 65536).Take(length).ToArray();
         }
@@ -208,6 +208,12 @@ namespace LanraTix.Hyperion.Tests
             Assert.Contains("100% Complete", Ok(Backdoor, "#GetSystemUpdateProgress"));
             Assert.Equal(image, File.ReadAllBytes(_backdoor.FlashFile).Skip(0x40 * 65536).Take(image.Length));
             Assert.Equal(CommandStatus.Failure, Send(Backdoor, "#UpdateFpga", new byte[1000]).Status);
+            // Without validation a bit file with no sync pattern is written as it is.
+            Ok(Backdoor, "#ConfigureFpgaUpdate", "0x40 0");
+            var asItIs = Enumerable.Range(0, 70000).Select(i => (byte)(i * 7)).ToArray();
+            Assert.Equal(CommandStatus.Success, Send(Backdoor, "#UpdateFpga", asItIs).Status);
+            for (var deadline = DateTime.Now.AddSeconds(30); !ProgramTests.FlashAt(_backdoor.FlashFile, 0x40, asItIs.Length).SequenceEqual(asItIs); Thread.Sleep(200))
+                Assert.True(DateTime.Now < deadline);
         }
 
         [Fact]

@@ -244,6 +244,14 @@ namespace LanraTix.Hyperion.Tests
         }
 
         /// <summary>
+        /// A detection controller of 16 DUT channels of 256 peaks, as the instrument makes it.
+        /// </summary>
+        public static DetectionController NewDetectionController(LinuxDeviceDriver device, RawPeakDataController raw)
+        {
+            return new DetectionController(device, new LaserController(device, new CalibrationController(device), raw, new VersionController(device)), 16, 256, true);
+        }
+
+        /// <summary>
         /// What the reboot and poweroff stand-ins noted, once written: they create the record before they write to it.
         /// </summary>
         public static string PowerRecord(int timeout)

@@ -277,7 +277,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                 else
                 {
 
-                    resultMessage = string.Format("'{0}' is not a valid gas cell correction mode. Please specify 'Internal' or 'External", commandFields[0]);
+                    resultMessage = string.Format("'{0}' is not a valid gas cell correction mode. Please specify 'Internal' or 'External", commandFields.Length > 0 ? commandFields[0] : string.Empty);
                     content = null;
                     exitStatus = CommandExitStatus.ArgumentOutOfRange;
                 }
@@ -321,7 +321,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                 else
                 {
 
-                    resultMessage = string.Format("'{0}' is not a valid value. Please specify a value between {1} and {2}", commandFields[0], 0, 255);
+                    resultMessage = string.Format("'{0}' is not a valid value. Please specify a value between {1} and {2}", commandFields.Length > 0 ? commandFields[0] : string.Empty, 0, 255);
                     content = null;
                     exitStatus = CommandExitStatus.ArgumentOutOfRange;
                 }
@@ -365,7 +365,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                 else
                 {
 
-                    resultMessage = string.Format("'{0}' is not a valid value. Please specify a value between {1} and {2}", commandFields[0], 0, 1024);
+                    resultMessage = string.Format("'{0}' is not a valid value. Please specify a value between {1} and {2}", commandFields.Length > 0 ? commandFields[0] : string.Empty, 0, 1024);
                     content = null;
                     exitStatus = CommandExitStatus.ArgumentOutOfRange;
                 }
@@ -612,7 +612,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                 else
                 {
 
-                    resultMessage = string.Format("'{0}' is not a valid value. Please specify a value between {1:X8} and {2:X8}", commandFields[0], 0, 0x000FFFFF);
+                    resultMessage = string.Format("'{0}' is not a valid value. Please specify a value between {1:X8} and {2:X8}", commandFields.Length > 0 ? commandFields[0] : string.Empty, 0, 0x000FFFFF);
                     content = null;
                     exitStatus = CommandExitStatus.ArgumentOutOfRange;
                 }

@@ -318,11 +318,11 @@ namespace LanraTix.Hyperion.Instrument.Device
                     status = CommandExitStatus.Failure;
                 }
             }
-            else if (fields.Length == 2 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel) && fields[1].TryParseInt32(out length))
+            else if (fields.Length == 2 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel) && fields[1].TryParseInt32(out length) && length >= 0 && length <= UInt16.MaxValue)
             {
                 int index = channel - 1 + DetectionController.ReferenceChannelCount;
-                // The length is parsed as an int but passed as a ushort, so only its low 16 bits
-                // reach the controller. For example, 65536 arrives as 0 and -1 arrives as 65535.
+                // The length is parsed as an int and passed as a ushort once it is known to fit in
+                // 16 bits.
                 _detectionController.SetBoxcarFilterLengthInPicometers(index, (ushort)length);
                 message = String.Format("The boxcar filter length for Channel {0} has been set to {1}.", channel, length);
                 data = null;
@@ -372,10 +372,10 @@ namespace LanraTix.Hyperion.Instrument.Device
                     status = CommandExitStatus.Failure;
                 }
             }
-            else if (fields.Length == 2 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel) && fields[1].TryParseInt32(out length))
+            else if (fields.Length == 2 && fields[0].TryParseInt32(out channel) && IsValidChannel(channel) && fields[1].TryParseInt32(out length) && length >= 0 && length <= UInt16.MaxValue)
             {
                 int index = channel - 1 + DetectionController.ReferenceChannelCount;
-                // As with the boxcar length, only the low 16 bits of the parsed int reach the
+                // As with the boxcar length, only a length that fits in 16 bits reaches the
                 // controller.
                 _detectionController.SetDifferenceFilterLengthInPicometers(index, (ushort)length);
                 message = String.Format("The differentiation filter length for Channel {0} has been set to {1}.", channel, length);

@@ -24,10 +24,10 @@ namespace LanraTix.Hyperion.Instrument.Device
             {128, 128, 128, 128, 128, 128, 128, 128, 128, 128, 128, 128, 128, 128, 128, 128};
 
         /// <summary>
-        /// The field starts out referencing the shared default array, so later writes to it also
-        /// change DutChannelDetectionSettingsDefault.
+        /// The field starts out as a copy of the shared default array, so later writes to it leave
+        /// DutChannelDetectionSettingsDefault unchanged.
         /// </summary>
-        private byte[] _dutChannelDetectionSettingsIds = DutChannelDetectionSettingsDefault;
+        private byte[] _dutChannelDetectionSettingsIds = (byte[])DutChannelDetectionSettingsDefault.Clone();
         private DetectionController _detectionController;
         internal List<ChannelDetectionSettings> AvailableDetectionSettings;
 
@@ -50,8 +50,8 @@ namespace LanraTix.Hyperion.Instrument.Device
         }
 
         /// <summary>
-        /// Re-applies the profile stored for the channel. An id with no matching settings would
-        /// pass null to UpdateDutChannelDetectionSettings.
+        /// Re-applies the profile stored for the channel. An id with no matching settings, such as
+        /// 0 (unspecified), leaves the channel's hardware settings as they are.
         /// </summary>
         internal void RefreshDutChannelDetectionSettings(int channelIndex)
         {
@@ -62,7 +62,8 @@ namespace LanraTix.Hyperion.Instrument.Device
 
             var settings = GetDetectionSettings(_dutChannelDetectionSettingsIds[channelIndex]);
 
-            UpdateDutChannelDetectionSettings(channelIndex, settings);
+            if (settings != null)
+                UpdateDutChannelDetectionSettings(channelIndex, settings);
         }
 
         /// <summary>

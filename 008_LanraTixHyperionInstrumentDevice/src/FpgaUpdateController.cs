@@ -50,14 +50,16 @@ namespace LanraTix.Hyperion.Instrument.Device
             while ((imageOffset > 0) && fpgaBits[imageOffset - 1] == 0xFF) imageOffset--;
             if (ApplyValidation)
             {
-                // Without validation a missing sync pattern leaves imageOffset at -1, and the
-                // caller-set SectorOffset is used as it stands.
                 if (imageOffset < 0)
                 {
                     throw new ArgumentException("The bit file does not contain the proper sync pattern and may be corrupt.");
                 }
                 SectorOffset = GetSectorOffset(fpgaBits);
             }
+            // Without validation a bit file with no sync pattern is written as it is, from its
+            // first byte, at the caller-set SectorOffset.
+            if (imageOffset < 0)
+                imageOffset = 0;
             // Set before the task starts so that a second call made straight after this one is
             // rejected by the guard above.
             IsUpdating = true;

@@ -370,8 +370,8 @@ namespace LanraTix.Hyperion.Instrument.Device
             if (request.IsGetRequest)
             {
 
-                // Most parameters are cut to a four-byte UInt32 for the payload. Only ReadyCount,
-                // CalibrationReadyCount and ReadyAttempts are sent as full eight-byte values.
+                // Most parameters are cut to a four-byte UInt32 for the payload. The ready counts
+                // and the ready attempt counts are sent as full eight-byte values.
                 UInt64 value = 0;
                 switch (request.Name.Substring(4).ToUpper())
                 {
@@ -532,14 +532,13 @@ namespace LanraTix.Hyperion.Instrument.Device
                     case "BIASREADYATTEMPTCOUNT":
                         value = _laserController.BiasAttempts;
                         property = "Bias Attempts";
-                        // The value is cut to four bytes, although the command description states
-                        // a 64-bit number. Only the low 32 bits reach the client.
-                        bytes = BitConverter.GetBytes((UInt32)(value));
+                        // Eight bytes, the unsigned 64-bit width stated in the command description.
+                        bytes = BitConverter.GetBytes(value);
                         break;
                     case "SCANREADYATTEMPTCOUNT":
                         value = _laserController.ScanAttempts;
                         property = "Scan Attempts";
-                        bytes = BitConverter.GetBytes((UInt32)(value));
+                        bytes = BitConverter.GetBytes(value);
                         break;
 
                     default:

@@ -126,6 +126,11 @@ namespace LanraTix.Hyperion.Instrument.Device
         /// </summary>
         private int _laserScanSpeedInHz = -1;
         private bool _linearizeScanFreqencyEnabled;
+        /// <summary>
+        /// Counts the linearization loops started. A loop runs only while it is the latest, so one
+        /// still waiting after a stop ends when linearization is started again.
+        /// </summary>
+        private int _linearizeScanLoop;
         private int _rampStep;
         private bool _laserScanSpeedChangeInProgress;
         private double[] _rampSlopeCorrections = new double[_RampSlopeCorrectionBinCount];
@@ -212,7 +217,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                 // At least one entry must be a valid speed. The whole array is kept as given.
                 var intersect = Enumerable.Intersect(value, ValidLaserScanSpeeds).ToArray();
                 if (intersect.Length == 0)
-                    throw new ArgumentOutOfRangeException("Avaliable Laser Scan Speed", "None of the specified available laser scan speeds are contained in the valid laser scan speed list.", String.Join(" ", value));
+                    throw new ArgumentOutOfRangeException("Avaliable Laser Scan Speed", String.Join(" ", value), "None of the specified available laser scan speeds are contained in the valid laser scan speed list.");
                 _availableLaserScanSpeeds = value;
             }
         }
@@ -614,7 +619,8 @@ namespace LanraTix.Hyperion.Instrument.Device
             if (!_linearizeScanFreqencyEnabled)
             {
                 _linearizeScanFreqencyEnabled = true;
-                Task.Factory.StartNew(UpdateSlopeCorrecitonBins, reset, TaskCreationOptions.LongRunning);
+                var loop = ++_linearizeScanLoop;
+                Task.Factory.StartNew(() => UpdateSlopeCorrecitonBins(reset, loop), TaskCreationOptions.LongRunning);
             }
         }
 
@@ -657,330 +663,341 @@ namespace LanraTix.Hyperion.Instrument.Device
                     return;
             }
 
-            // The field is updated before the task runs, so the sleeps and event arguments below
-            // use the new speed.
+            // The field is updated before the task runs, so the event arguments and the waits after
+            // the new timing is written use the new speed.
+            var previousLaserScanSpeedInHz = _laserScanSpeedInHz;
+            uint currentGasCellCorrectionAlpha = _calibrationController.GasCellCorrectionAlpha;
             _laserScanSpeedInHz = laserScanSpeedInHz;
+            // Set before the task starts, so that a second call made straight after this one is
+            // refused by the check above.
+            _laserScanSpeedChangeInProgress = true;
 
             var command = Task.Factory.StartNew(() =>
             {
-                _laserScanSpeedChangeInProgress = true;
-
-                uint peakTimeoutInMicroseconds, readyTimeoutInMicroseconds, readCountMax, readCountMin, scanTargetWidth, interSweepTimeUsed, gasCellCorrectionAccumulator;
-                uint currentSoaMode = _deviceDriver.ReadRegister(0x80, true);
-                uint currentGasCellCorrectionAlpha = _calibrationController.GasCellCorrectionAlpha;
-                // The gas-cell correction alpha is forced to 0x0FF during the change. It is
-                // restored only after the laser is ready again and alpha has been held at 0 for 2
-                // s.
-                _calibrationController.GasCellCorrectionAlpha = 0x0FF;
-                LaserControlModes currentLaserMode = LaserControlMode;
-                // The laser is turned off and bit 0 of 0x80 is cleared before any timing register
-                // changes.
-                LaserControlMode = LaserControlModes.Off;
-                _deviceDriver.WriteRegister(0x80, currentSoaMode & ~((uint) 0x1));
-
-                // Allow at least one scan to pass to properly disable the laser.
-                Thread.Sleep(1000/LaserScanSpeedInHz);
-
-                uint gratingOversample = 0;
-                // Bits 23 and 19 are cleared here. Only the 2000, 4000 and 5000 Hz cases set them
-                // again.
-                currentSoaMode = (currentSoaMode & 0xFF7FFFFF);
-                currentSoaMode = (currentSoaMode & 0xFFF7FFFF);
-
-                switch (laserScanSpeedInHz)
+                try
                 {
-                    case 1: // 500 KHz / 1  Hz : 500,000
-                        peakTimeoutInMicroseconds = 500000;
-                        readyTimeoutInMicroseconds = 500000;
-                        scanTargetWidth = 32768;
-                        readCountMin = 0x2;
-                        readCountMax = 0x200;
-                        interSweepTimeUsed = 548576;
-                        gasCellCorrectionAccumulator = 0;
-                        _preLinearizeBinCount = 2;
-                        _postLinearizeBinCount = 1;
-                        break;
+                    uint peakTimeoutInMicroseconds, readyTimeoutInMicroseconds, readCountMax, readCountMin, scanTargetWidth, interSweepTimeUsed, gasCellCorrectionAccumulator;
+                    uint currentSoaMode = _deviceDriver.ReadRegister(0x80, true);
+                    // The gas-cell correction alpha is forced to 0x0FF during the change. It is
+                    // restored only after the laser is ready again and alpha has been held at 0 for 2
+                    // s.
+                    _calibrationController.GasCellCorrectionAlpha = 0x0FF;
+                    LaserControlModes currentLaserMode = LaserControlMode;
+                    // The laser is turned off and bit 0 of 0x80 is cleared before any timing register
+                    // changes.
+                    LaserControlMode = LaserControlModes.Off;
+                    _deviceDriver.WriteRegister(0x80, currentSoaMode & ~((uint) 0x1));
 
-                    case 2:  // 500 KHz / 2  Hz : 250,000
-                        peakTimeoutInMicroseconds = 500000;
-                        readyTimeoutInMicroseconds = 250000;
-                        scanTargetWidth = 39062;
-                        readCountMin = 0x4;
-                        readCountMax = 0x100;
-                        interSweepTimeUsed = 548576;
-                        gasCellCorrectionAccumulator = 1;
-                        _preLinearizeBinCount = 2;
-                        _postLinearizeBinCount = 1;
-                        break;
+                    // Allow at least one scan to pass to properly disable the laser. That scan runs at
+                    // the previous speed, or at the new one on the first change.
+                    Thread.Sleep(1000/(previousLaserScanSpeedInHz > 0 ? previousLaserScanSpeedInHz : LaserScanSpeedInHz));
 
-                    case 4:  // 500 KHz / 4  Hz : 125,000
-                        peakTimeoutInMicroseconds = 500000;
-                        readyTimeoutInMicroseconds = 125000;
-                        scanTargetWidth = 39062;
-                        readCountMin = 0x8;
-                        readCountMax = 0x80;
-                        interSweepTimeUsed = 548576;
-                        gasCellCorrectionAccumulator = 2;
-                        _preLinearizeBinCount = 2;
-                        _postLinearizeBinCount = 1;
-                        break;
+                    uint gratingOversample = 0;
+                    // Bits 23 and 19 are cleared here. Only the 2000, 4000 and 5000 Hz cases set them
+                    // again.
+                    currentSoaMode = (currentSoaMode & 0xFF7FFFFF);
+                    currentSoaMode = (currentSoaMode & 0xFFF7FFFF);
 
-                    case 8:  // 500 KHz / 8  Hz : 62,500
-                        peakTimeoutInMicroseconds = 500000;
-                        readyTimeoutInMicroseconds = 62500;
-                        scanTargetWidth = 19531;
-                        readCountMin = 0x10;
-                        readCountMax = 0x80;
-                        interSweepTimeUsed = 548576;
-                        gasCellCorrectionAccumulator = 3;
-                        _preLinearizeBinCount = 2;
-                        _postLinearizeBinCount = 1;
-                        break;
+                    switch (laserScanSpeedInHz)
+                    {
+                        case 1: // 500 KHz / 1  Hz : 500,000
+                            peakTimeoutInMicroseconds = 500000;
+                            readyTimeoutInMicroseconds = 500000;
+                            scanTargetWidth = 32768;
+                            readCountMin = 0x2;
+                            readCountMax = 0x200;
+                            interSweepTimeUsed = 548576;
+                            gasCellCorrectionAccumulator = 0;
+                            _preLinearizeBinCount = 2;
+                            _postLinearizeBinCount = 1;
+                            break;
 
-                    case 10:  // 500 KHz / 10 Hz : 50,000
-                        peakTimeoutInMicroseconds = 500000;
-                        readyTimeoutInMicroseconds = 50000;
-                        scanTargetWidth = 31250;
-                        readCountMin = 19;
-                        readCountMax = 0x40;
-                        interSweepTimeUsed = 548576;
-                        gasCellCorrectionAccumulator = 4;
-                        _preLinearizeBinCount = 4;
-                        _postLinearizeBinCount = 2;
-                        break;
+                        case 2:  // 500 KHz / 2  Hz : 250,000
+                            peakTimeoutInMicroseconds = 500000;
+                            readyTimeoutInMicroseconds = 250000;
+                            scanTargetWidth = 39062;
+                            readCountMin = 0x4;
+                            readCountMax = 0x100;
+                            interSweepTimeUsed = 548576;
+                            gasCellCorrectionAccumulator = 1;
+                            _preLinearizeBinCount = 2;
+                            _postLinearizeBinCount = 1;
+                            break;
 
-                    case 16:  // 500 KHz / 16 Hz : 31,250
-                        peakTimeoutInMicroseconds = 500000;
-                        readyTimeoutInMicroseconds = 31250;
-                        scanTargetWidth = 39062;
-                        readCountMin = 0x20;
-                        readCountMax = 0x20;
-                        interSweepTimeUsed = 548576;
-                        gasCellCorrectionAccumulator = 4;
-                        _preLinearizeBinCount = 2;
-                        _postLinearizeBinCount = 1;
-                        break;
+                        case 4:  // 500 KHz / 4  Hz : 125,000
+                            peakTimeoutInMicroseconds = 500000;
+                            readyTimeoutInMicroseconds = 125000;
+                            scanTargetWidth = 39062;
+                            readCountMin = 0x8;
+                            readCountMax = 0x80;
+                            interSweepTimeUsed = 548576;
+                            gasCellCorrectionAccumulator = 2;
+                            _preLinearizeBinCount = 2;
+                            _postLinearizeBinCount = 1;
+                            break;
 
-                    case 32:  // 500 KHz / 32 Hz : 15,625
-                        peakTimeoutInMicroseconds = 500000;
-                        readyTimeoutInMicroseconds = 15625;
-                        scanTargetWidth = 39062;
-                        readCountMin = 0x40;
-                        readCountMax = 0x10;
-                        interSweepTimeUsed = 548576;
-                        gasCellCorrectionAccumulator = 5;
-                        _preLinearizeBinCount = 2;
-                        _postLinearizeBinCount = 1;
-                        break;
+                        case 8:  // 500 KHz / 8  Hz : 62,500
+                            peakTimeoutInMicroseconds = 500000;
+                            readyTimeoutInMicroseconds = 62500;
+                            scanTargetWidth = 19531;
+                            readCountMin = 0x10;
+                            readCountMax = 0x80;
+                            interSweepTimeUsed = 548576;
+                            gasCellCorrectionAccumulator = 3;
+                            _preLinearizeBinCount = 2;
+                            _postLinearizeBinCount = 1;
+                            break;
 
-                    case 64:  // 500 KHz / 64 Hz : 7,813
-                        peakTimeoutInMicroseconds = 500000;
-                        readyTimeoutInMicroseconds = 7813;
-                        scanTargetWidth = 19531;
-                        readCountMin = 0x80;
-                        readCountMax = 0x10;
-                        interSweepTimeUsed = 548576;
-                        gasCellCorrectionAccumulator = 6;
-                        _preLinearizeBinCount = 2;
-                        _postLinearizeBinCount = 1;
-                        break;
+                        case 10:  // 500 KHz / 10 Hz : 50,000
+                            peakTimeoutInMicroseconds = 500000;
+                            readyTimeoutInMicroseconds = 50000;
+                            scanTargetWidth = 31250;
+                            readCountMin = 19;
+                            readCountMax = 0x40;
+                            interSweepTimeUsed = 548576;
+                            gasCellCorrectionAccumulator = 4;
+                            _preLinearizeBinCount = 4;
+                            _postLinearizeBinCount = 2;
+                            break;
 
-                    // 101 Hz uses the same timing as 100 Hz.
-                    case 100:  // 524 KHz / 100Hz : 5,000
-                    case 101:
-                        peakTimeoutInMicroseconds = 522500;
-                        readyTimeoutInMicroseconds = 5000;
-                        scanTargetWidth = 25000;
-                        readCountMin = 0xb4;
-                        readCountMax = 0x08;
-                        interSweepTimeUsed = 526076;
-                        gasCellCorrectionAccumulator = 4;
-                        _preLinearizeBinCount = 4;
-                        _postLinearizeBinCount = 2;
-                        break;
+                        case 16:  // 500 KHz / 16 Hz : 31,250
+                            peakTimeoutInMicroseconds = 500000;
+                            readyTimeoutInMicroseconds = 31250;
+                            scanTargetWidth = 39062;
+                            readCountMin = 0x20;
+                            readCountMax = 0x20;
+                            interSweepTimeUsed = 548576;
+                            gasCellCorrectionAccumulator = 4;
+                            _preLinearizeBinCount = 2;
+                            _postLinearizeBinCount = 1;
+                            break;
 
-                    case 250:  // 524 KHz / 250Hz :   2,000
-                        peakTimeoutInMicroseconds = 522500;
-                        readyTimeoutInMicroseconds = 2000;
-                        scanTargetWidth = 20000;
-                        readCountMin = 450;
-                        readCountMax = 0x04;
-                        interSweepTimeUsed = 526076;
-                        gasCellCorrectionAccumulator = 8;
-                        _preLinearizeBinCount = 4;
-                        _postLinearizeBinCount = 0;
-                        break;
+                        case 32:  // 500 KHz / 32 Hz : 15,625
+                            peakTimeoutInMicroseconds = 500000;
+                            readyTimeoutInMicroseconds = 15625;
+                            scanTargetWidth = 39062;
+                            readCountMin = 0x40;
+                            readCountMax = 0x10;
+                            interSweepTimeUsed = 548576;
+                            gasCellCorrectionAccumulator = 5;
+                            _preLinearizeBinCount = 2;
+                            _postLinearizeBinCount = 1;
+                            break;
 
-                    case 500:  // 524 KHz / 500Hz :   1,000
-                        peakTimeoutInMicroseconds = 524000;
-                        readyTimeoutInMicroseconds = 1000;
-                        scanTargetWidth = 20000;
-                        readCountMin = 900;
-                        readCountMax = 0x2;
-                        interSweepTimeUsed = 524576;
-                        gasCellCorrectionAccumulator = 9;
-                        _preLinearizeBinCount = 3;
-                        _postLinearizeBinCount = 1;
-                        break;
+                        case 64:  // 500 KHz / 64 Hz : 7,813
+                            peakTimeoutInMicroseconds = 500000;
+                            readyTimeoutInMicroseconds = 7813;
+                            scanTargetWidth = 19531;
+                            readCountMin = 0x80;
+                            readCountMax = 0x10;
+                            interSweepTimeUsed = 548576;
+                            gasCellCorrectionAccumulator = 6;
+                            _preLinearizeBinCount = 2;
+                            _postLinearizeBinCount = 1;
+                            break;
 
-                    case 2000:
-                        peakTimeoutInMicroseconds = 524250;
-                        readyTimeoutInMicroseconds = 250;
-                        scanTargetWidth = 10000;
-                        readCountMin = 0xed8;
-                        readCountMax = 0x1;
-                        interSweepTimeUsed = 524326;
-                        gasCellCorrectionAccumulator = 11;
-                        gratingOversample = 2;
-                        _preLinearizeBinCount = 0;
-                        _postLinearizeBinCount = 0;
-                        currentSoaMode |= (1 << 0x13);
-                        break;
+                        // 101 Hz uses the same timing as 100 Hz.
+                        case 100:  // 524 KHz / 100Hz : 5,000
+                        case 101:
+                            peakTimeoutInMicroseconds = 522500;
+                            readyTimeoutInMicroseconds = 5000;
+                            scanTargetWidth = 25000;
+                            readCountMin = 0xb4;
+                            readCountMax = 0x08;
+                            interSweepTimeUsed = 526076;
+                            gasCellCorrectionAccumulator = 4;
+                            _preLinearizeBinCount = 4;
+                            _postLinearizeBinCount = 2;
+                            break;
 
-                    case 4000:
-                        peakTimeoutInMicroseconds = 524250;
-                        readyTimeoutInMicroseconds = 0x7d;
-                        scanTargetWidth = 5000;
-                        readCountMin = 0x1DB0;  // 7600
-                        readCountMax = 1;
-                        interSweepTimeUsed = 524326;
-                        gasCellCorrectionAccumulator = 12;
-                        gratingOversample = 2;
-                        _preLinearizeBinCount = 0;
-                        _postLinearizeBinCount = 0;
-                        currentSoaMode |= (1 << 0x17);
-                        currentSoaMode |= (1 << 0x13);
-                        break;
+                        case 250:  // 524 KHz / 250Hz :   2,000
+                            peakTimeoutInMicroseconds = 522500;
+                            readyTimeoutInMicroseconds = 2000;
+                            scanTargetWidth = 20000;
+                            readCountMin = 450;
+                            readCountMax = 0x04;
+                            interSweepTimeUsed = 526076;
+                            gasCellCorrectionAccumulator = 8;
+                            _preLinearizeBinCount = 4;
+                            _postLinearizeBinCount = 0;
+                            break;
 
-                    case 5000:
-                        peakTimeoutInMicroseconds = 524250;
-                        readyTimeoutInMicroseconds = 0x64;
-                        scanTargetWidth = 4000;
-                        readCountMin = 0x251C; // 9500
-                        readCountMax = 1;
-                        interSweepTimeUsed = 524326;
-                        gasCellCorrectionAccumulator = 12;
-                        gratingOversample = 1;
-                        _preLinearizeBinCount = 0;
-                        _postLinearizeBinCount = 0;
-                        currentSoaMode |= (1 << 0x17);
-                        currentSoaMode |= (1 << 0x13);
-                        break;
+                        case 500:  // 524 KHz / 500Hz :   1,000
+                            peakTimeoutInMicroseconds = 524000;
+                            readyTimeoutInMicroseconds = 1000;
+                            scanTargetWidth = 20000;
+                            readCountMin = 900;
+                            readCountMax = 0x2;
+                            interSweepTimeUsed = 524576;
+                            gasCellCorrectionAccumulator = 9;
+                            _preLinearizeBinCount = 3;
+                            _postLinearizeBinCount = 1;
+                            break;
 
-                    // Reached by 1000 Hz, and by any other speed accepted through
-                    // AvailableLaserScanSpeeds.
-                    default:
-                        peakTimeoutInMicroseconds = 524250;
-                        readyTimeoutInMicroseconds = 0x1f4;
-                        scanTargetWidth = 20000;
-                        readCountMin = 0x76c;
-                        readCountMax = 0x01;
-                        interSweepTimeUsed = 524326;
-                        gasCellCorrectionAccumulator = 10;
-                        _preLinearizeBinCount = 0;
-                        _postLinearizeBinCount = 0;
-                        break;
-                }
+                        case 2000:
+                            peakTimeoutInMicroseconds = 524250;
+                            readyTimeoutInMicroseconds = 250;
+                            scanTargetWidth = 10000;
+                            readCountMin = 0xed8;
+                            readCountMax = 0x1;
+                            interSweepTimeUsed = 524326;
+                            gasCellCorrectionAccumulator = 11;
+                            gratingOversample = 2;
+                            _preLinearizeBinCount = 0;
+                            _postLinearizeBinCount = 0;
+                            currentSoaMode |= (1 << 0x13);
+                            break;
 
-                // Register layout depends on FPGA version. Before 9.11, 0x41 takes the peak
-                // timeout. From 9.11, 0x45 takes the ready timeout. From 9.12, counts are scaled
-                // by 16 and oversampling is written to 0x39. From 10.1, the two ready counts have
-                // separate registers.
-                if (_versionController.FpgaVersion < Version.Parse("9.11.0.0"))
-                {
-                    _deviceDriver.WriteRegister(0x40, interSweepTimeUsed);  // time in microseconds to set after the sweep ends to allow the laser to change modes
-                    _deviceDriver.WriteRegister(0x41, peakTimeoutInMicroseconds);  // time in microseconds to wait for a peak after the sweep ends
-                    // The count is clamped to 16 bits before packing, so that a large readCountMin
-                    // cannot carry into the readCountMax half of the same register.
-                    readCountMin = Math.Min(readCountMin, UInt16.MaxValue);
-                    // readCountMax goes in the high 16 bits and readCountMin in the low 16 bits of
-                    // register 0x42.
-                    _deviceDriver.WriteRegister(0x42, (readCountMax << 16) + readCountMin);
-                    _deviceDriver.WriteRegister(0x43, scanTargetWidth); // number of samples per scan
-                }
-                else if (_versionController.FpgaVersion < Version.Parse("9.12.0.0"))
-                {
-                    _deviceDriver.WriteRegister(0x40, interSweepTimeUsed);  // time in microseconds to set after the sweep ends to allow the laser to change modes
-                    _deviceDriver.WriteRegister(0x45, readyTimeoutInMicroseconds); // time in microseconds to wait until the status is ready after a peak is detected
-                    readCountMin = Math.Min(readCountMin, UInt16.MaxValue);
-                    _deviceDriver.WriteRegister(0x42, (readCountMax << 16) + readCountMin);
-                    _deviceDriver.WriteRegister(0x43, scanTargetWidth); // number of samples per scan
-                }
-                else if (_versionController.FpgaVersion < Version.Parse("10.1.0.0"))
-                {
-                    // From 9.12 on, the inter-sweep time and the minimum ready count are written
-                    // shifted left by 4 (times 16).
-                    interSweepTimeUsed <<= 4;
-                    // Shifting before clamping means large values saturate. For example, 7600 << 4
-                    // = 121600, which is clamped to 65535 in this branch.
-                    readCountMin <<= 4;
-                    _deviceDriver.WriteRegister(0x40, interSweepTimeUsed);  // time in microseconds to set after the sweep ends to allow the laser to change modes
-                    _deviceDriver.WriteRegister(0x45, readyTimeoutInMicroseconds); // time in microseconds to wait until the status is ready after a peak is detected
-                    readCountMin = Math.Min(readCountMin, UInt16.MaxValue);
-                    _deviceDriver.WriteRegister(0x42, (readCountMax << 16) + readCountMin);
-                    _deviceDriver.WriteRegister(0x43, scanTargetWidth); // number of samples per scan
-                    _deviceDriver.WriteRegister(0x39, gratingOversample);
-                }
-                else
-                {
-                    // The same times-16 scaling applies here, but the two counts have their own
-                    // registers, so readCountMin is not clamped and 4000 Hz writes 121600.
-                    interSweepTimeUsed <<= 4;
-                    readCountMin <<= 4;
+                        case 4000:
+                            peakTimeoutInMicroseconds = 524250;
+                            readyTimeoutInMicroseconds = 0x7d;
+                            scanTargetWidth = 5000;
+                            readCountMin = 0x1DB0;  // 7600
+                            readCountMax = 1;
+                            interSweepTimeUsed = 524326;
+                            gasCellCorrectionAccumulator = 12;
+                            gratingOversample = 2;
+                            _preLinearizeBinCount = 0;
+                            _postLinearizeBinCount = 0;
+                            currentSoaMode |= (1 << 0x17);
+                            currentSoaMode |= (1 << 0x13);
+                            break;
 
-                    _deviceDriver.WriteRegister(0x40, interSweepTimeUsed);  // time in microseconds to set after the sweep ends to allow the laser to change modes
-                    _deviceDriver.WriteRegister(0x45, readyTimeoutInMicroseconds); // time in microseconds to wait until the status is ready after a peak is detected
-                    _deviceDriver.WriteRegister(0x41, readCountMax);
-                    _deviceDriver.WriteRegister(0x42, readCountMin);
-                    _deviceDriver.WriteRegister(0x43, scanTargetWidth); // number of samples per scan
-                    _deviceDriver.WriteRegister(0x39, gratingOversample);
-                }
+                        case 5000:
+                            peakTimeoutInMicroseconds = 524250;
+                            readyTimeoutInMicroseconds = 0x64;
+                            scanTargetWidth = 4000;
+                            readCountMin = 0x251C; // 9500
+                            readCountMax = 1;
+                            interSweepTimeUsed = 524326;
+                            gasCellCorrectionAccumulator = 12;
+                            gratingOversample = 1;
+                            _preLinearizeBinCount = 0;
+                            _postLinearizeBinCount = 0;
+                            currentSoaMode |= (1 << 0x17);
+                            currentSoaMode |= (1 << 0x13);
+                            break;
 
-                // The ramp step takes the final minimum ready count, after any shift or clamp for
-                // the running firmware. SetLeadingSlopeCorrectionBins starts its ramp from minus
-                // this value.
-                _rampStep = (int) readCountMin;
+                        // Reached by 1000 Hz, and by any other speed accepted through
+                        // AvailableLaserScanSpeeds.
+                        default:
+                            peakTimeoutInMicroseconds = 524250;
+                            readyTimeoutInMicroseconds = 0x1f4;
+                            scanTargetWidth = 20000;
+                            readCountMin = 0x76c;
+                            readCountMax = 0x01;
+                            interSweepTimeUsed = 524326;
+                            gasCellCorrectionAccumulator = 10;
+                            _preLinearizeBinCount = 0;
+                            _postLinearizeBinCount = 0;
+                            break;
+                    }
 
-                _calibrationController.GasCellCorrectionAccumulator = gasCellCorrectionAccumulator;
+                    // Register layout depends on FPGA version. Before 9.11, 0x41 takes the peak
+                    // timeout. From 9.11, 0x45 takes the ready timeout. From 9.12, counts are scaled
+                    // by 16 and oversampling is written to 0x39. From 10.1, the two ready counts have
+                    // separate registers.
+                    if (_versionController.FpgaVersion < Version.Parse("9.11.0.0"))
+                    {
+                        _deviceDriver.WriteRegister(0x40, interSweepTimeUsed);  // time in microseconds to set after the sweep ends to allow the laser to change modes
+                        _deviceDriver.WriteRegister(0x41, peakTimeoutInMicroseconds);  // time in microseconds to wait for a peak after the sweep ends
+                        // The count is clamped to 16 bits before packing, so that a large readCountMin
+                        // cannot carry into the readCountMax half of the same register.
+                        readCountMin = Math.Min(readCountMin, UInt16.MaxValue);
+                        // readCountMax goes in the high 16 bits and readCountMin in the low 16 bits of
+                        // register 0x42.
+                        _deviceDriver.WriteRegister(0x42, (readCountMax << 16) + readCountMin);
+                        _deviceDriver.WriteRegister(0x43, scanTargetWidth); // number of samples per scan
+                    }
+                    else if (_versionController.FpgaVersion < Version.Parse("9.12.0.0"))
+                    {
+                        _deviceDriver.WriteRegister(0x40, interSweepTimeUsed);  // time in microseconds to set after the sweep ends to allow the laser to change modes
+                        _deviceDriver.WriteRegister(0x45, readyTimeoutInMicroseconds); // time in microseconds to wait until the status is ready after a peak is detected
+                        readCountMin = Math.Min(readCountMin, UInt16.MaxValue);
+                        _deviceDriver.WriteRegister(0x42, (readCountMax << 16) + readCountMin);
+                        _deviceDriver.WriteRegister(0x43, scanTargetWidth); // number of samples per scan
+                    }
+                    else if (_versionController.FpgaVersion < Version.Parse("10.1.0.0"))
+                    {
+                        // From 9.12 on, the inter-sweep time and the minimum ready count are written
+                        // shifted left by 4 (times 16).
+                        interSweepTimeUsed <<= 4;
+                        // Shifting before clamping means large values saturate. For example, 7600 << 4
+                        // = 121600, which is clamped to 65535 in this branch.
+                        readCountMin <<= 4;
+                        _deviceDriver.WriteRegister(0x40, interSweepTimeUsed);  // time in microseconds to set after the sweep ends to allow the laser to change modes
+                        _deviceDriver.WriteRegister(0x45, readyTimeoutInMicroseconds); // time in microseconds to wait until the status is ready after a peak is detected
+                        readCountMin = Math.Min(readCountMin, UInt16.MaxValue);
+                        _deviceDriver.WriteRegister(0x42, (readCountMax << 16) + readCountMin);
+                        _deviceDriver.WriteRegister(0x43, scanTargetWidth); // number of samples per scan
+                        _deviceDriver.WriteRegister(0x39, gratingOversample);
+                    }
+                    else
+                    {
+                        // The same times-16 scaling applies here, but the two counts have their own
+                        // registers, so readCountMin is not clamped and 4000 Hz writes 121600.
+                        interSweepTimeUsed <<= 4;
+                        readCountMin <<= 4;
 
-                // These are recomputed because NumberOfSamplesPerScan was just rewritten through
-                // 0x43.
-                WriteTargetScanAmpSpanToHardware();
-                WriteTargetGratingLocationToHardware();
-                WriteGratingThresholdToHardware();
+                        _deviceDriver.WriteRegister(0x40, interSweepTimeUsed);  // time in microseconds to set after the sweep ends to allow the laser to change modes
+                        _deviceDriver.WriteRegister(0x45, readyTimeoutInMicroseconds); // time in microseconds to wait until the status is ready after a peak is detected
+                        _deviceDriver.WriteRegister(0x41, readCountMax);
+                        _deviceDriver.WriteRegister(0x42, readCountMin);
+                        _deviceDriver.WriteRegister(0x43, scanTargetWidth); // number of samples per scan
+                        _deviceDriver.WriteRegister(0x39, gratingOversample);
+                    }
 
-                // Start of the slope-correction window: the grating target minus the left share of
-                // the span, minus the pre-linearize bins. The arithmetic is integer, so the
-                // multiply runs before the divide. For example, 20000 samples, 80% span and 60%
-                // grating give 16000 and 12000 counts. With 99 left and 55 right peaks,
-                // 16000*99/154 = 10285, so with 0 pre-bins the first location is 12000 - 10285 =
-                // 1715.
-                FirstRampSlopePeakLocationInCounts = _targetGratingLocationInCounts - (_targetScanAmpSpanInCounts * PeaksLeft/(PeaksLeft+PeaksRight)) - (_preLinearizeBinCount * _RampSlopeCorrectionBinSizeInAdcSamples);
-                // End of the window, built the same way: 12000 + 16000*55/154 (= 5714), plus
-                // post-bins times 256, gives 17714 in the example above.
-                LastRampSlopePeakLocationInCounts = _targetGratingLocationInCounts + (_targetScanAmpSpanInCounts * PeaksRight/(PeaksLeft+PeaksRight)) + (_postLinearizeBinCount * _RampSlopeCorrectionBinSizeInAdcSamples);
-                // The correction table is cleared and loaded before the SOA mode is restored, so
-                // the new sweep starts uncorrected.
-                ResetAllSlopeCorrectionBinsToZero();
-                UpdateSlopeCorrectionBin();
-                // Subscribers see Changing after the new timing is written, but before the SOA
-                // mode and laser are re-enabled.
-                OnLaserScanSpeedChanging(_laserScanSpeedInHz, saveToConfiguration);
+                    // The ramp step takes the final minimum ready count, after any shift or clamp for
+                    // the running firmware. SetLeadingSlopeCorrectionBins starts its ramp from minus
+                    // this value.
+                    _rampStep = (int) readCountMin;
+
+                    _calibrationController.GasCellCorrectionAccumulator = gasCellCorrectionAccumulator;
+
+                    // These are recomputed because NumberOfSamplesPerScan was just rewritten through
+                    // 0x43.
+                    WriteTargetScanAmpSpanToHardware();
+                    WriteTargetGratingLocationToHardware();
+                    WriteGratingThresholdToHardware();
+
+                    // Start of the slope-correction window: the grating target minus the left share of
+                    // the span, minus the pre-linearize bins. The arithmetic is integer, so the
+                    // multiply runs before the divide. For example, 20000 samples, 80% span and 60%
+                    // grating give 16000 and 12000 counts. With 99 left and 55 right peaks,
+                    // 16000*99/154 = 10285, so with 0 pre-bins the first location is 12000 - 10285 =
+                    // 1715.
+                    FirstRampSlopePeakLocationInCounts = _targetGratingLocationInCounts - (_targetScanAmpSpanInCounts * PeaksLeft/(PeaksLeft+PeaksRight)) - (_preLinearizeBinCount * _RampSlopeCorrectionBinSizeInAdcSamples);
+                    // End of the window, built the same way: 12000 + 16000*55/154 (= 5714), plus
+                    // post-bins times 256, gives 17714 in the example above.
+                    LastRampSlopePeakLocationInCounts = _targetGratingLocationInCounts + (_targetScanAmpSpanInCounts * PeaksRight/(PeaksLeft+PeaksRight)) + (_postLinearizeBinCount * _RampSlopeCorrectionBinSizeInAdcSamples);
+                    // The correction table is cleared and loaded before the SOA mode is restored, so
+                    // the new sweep starts uncorrected.
+                    ResetAllSlopeCorrectionBinsToZero();
+                    UpdateSlopeCorrectionBin();
+                    // Subscribers see Changing after the new timing is written, but before the SOA
+                    // mode and laser are re-enabled.
+                    OnLaserScanSpeedChanging(_laserScanSpeedInHz, saveToConfiguration);
                 
-                _deviceDriver.WriteRegister(0x80, currentSoaMode);
-                // Two sweep periods at the new speed.
-                Thread.Sleep(2000/LaserScanSpeedInHz);
+                    _deviceDriver.WriteRegister(0x80, currentSoaMode);
+                    // Two sweep periods at the new speed.
+                    Thread.Sleep(2000/LaserScanSpeedInHz);
 
-                OnLaserScanSpeedChanged(_laserScanSpeedInHz, saveToConfiguration);
-                LaserControlMode = currentLaserMode;
+                    OnLaserScanSpeedChanged(_laserScanSpeedInHz, saveToConfiguration);
+                    LaserControlMode = currentLaserMode;
 
-                // Waits up to 10 s for ready status. Alpha is restored whether or not that wait
-                // succeeded.
-                WaitForLaserStatus(10000);
-                _calibrationController.GasCellCorrectionAlpha = 0;
-                Thread.Sleep(2000);
-                _calibrationController.GasCellCorrectionAlpha = currentGasCellCorrectionAlpha;
-                _laserScanSpeedChangeInProgress = false;
+                    // Waits up to 10 s for ready status. Alpha is restored whether or not that wait
+                    // succeeded.
+                    WaitForLaserStatus(10000);
+                    _calibrationController.GasCellCorrectionAlpha = 0;
+                    Thread.Sleep(2000);
+                }
+                finally
+                {
+                    // Also reached when a register access or an event handler throws, so a later
+                    // change is not refused and alpha is not left forced.
+                    _calibrationController.GasCellCorrectionAlpha = currentGasCellCorrectionAlpha;
+                    _laserScanSpeedChangeInProgress = false;
+                }
             });
             // When not waiting, the caller returns while the change continues in the background.
             if (waitForReadyStatus)
@@ -1086,9 +1103,8 @@ namespace LanraTix.Hyperion.Instrument.Device
             }
         }
 
-        internal void UpdateSlopeCorrecitonBins(object state)
+        internal void UpdateSlopeCorrecitonBins(bool reset, int loop)
         {
-            var reset = (bool) state;
             int timesWithErrorOverThreshold = 0;
             // Passed to the error measurement. It is speed/2 in integer division, so it is 0 at 1
             // Hz and 500 at 1000 Hz.
@@ -1138,7 +1154,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             // is zero.
             var firstBin = errors.TakeWhile(err => err == 0).Count();
             // lastBin is the index of the last nonzero error. With all-zero errors it is 128 - 128
-            // - 1 = -1, and the averages below need at least one bin between firstBin and lastBin.
+            // - 1 = -1.
             var lastBin = errors.Length - errors.Reverse().TakeWhile(err => err == 0).Count() - 1;
 
             // Error statistics skip the pre-linearize bins, which are padding before the first
@@ -1147,6 +1163,15 @@ namespace LanraTix.Hyperion.Instrument.Device
             var peakCount = lastBin - firstPeakBin + 1;
 
             Console.WriteLine("First {0}, Last {1}, Max Error First {2}, Max Error count {3}, Target {4}", firstBin, lastBin, firstPeakBin, peakCount, _afpiTargetDeltaInCounts);
+
+            // The averages below need at least one peak bin. Without one, as when no AFPI peaks
+            // are detected, there is nothing to correct and linearization ends.
+            if (peakCount < 1)
+            {
+                if (loop == _linearizeScanLoop)
+                    _linearizeScanFreqencyEnabled = false;
+                return;
+            }
 
             // A reset zeroes the table, seeds the leading ramp and loads it, then waits a second
             // before the first measurement.
@@ -1212,11 +1237,11 @@ namespace LanraTix.Hyperion.Instrument.Device
                         errors = CalculateSlopeCorrectionBinErrors(uncorrectableErrorAccumulatorMax, firstBin, lastBin, 0);
                         maxError = errors.Skip(firstPeakBin).Take(peakCount).Select(Math.Abs).Max();
                         err = _rampSlopeCorrections.Skip(firstBin).Take((lastBin - firstBin + 1)).Sum();
-                    } while (_linearizeScanFreqencyEnabled && maxError < startingErrorThreshold+.025);
+                    } while (_linearizeScanFreqencyEnabled && loop == _linearizeScanLoop && maxError < startingErrorThreshold+.025);
 
                     loopCount = 0;
                 }
-            } while (_linearizeScanFreqencyEnabled);
+            } while (_linearizeScanFreqencyEnabled && loop == _linearizeScanLoop);
         }
 
         private void WriteTargetScanAmpSpanToHardware()

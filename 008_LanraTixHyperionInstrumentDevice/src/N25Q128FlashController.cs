@@ -90,7 +90,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                     {
                         if (writeBuffer[x] != readBuffer[x])
                         {
-                            for (int i = 0; i < 100; i++)
+                            for (int i = 0; i < Math.Min(100, writeCount); i++)
                                 Console.WriteLine(writeBuffer[i] + " " + readBuffer[i]);
                             throw new Exception("The current flash memory data page failed readback verification. Sector index = " + sectorIndex);
                         }

@@ -12,18 +12,15 @@ namespace LanraTix.Hyperion.Instrument.Device
         RawPeakDataController _rawPeakDataController;
         RawFullSpectrumDataController _rawFullSpectrumDataController;
         [ThreadStatic]
-        private IntPtr _rawPeakDataPointer;
+        private static IntPtr _rawPeakDataPointer;
         [ThreadStatic]
-        private IntPtr _rawFullSpectrumDataPointer;
+        private static IntPtr _rawFullSpectrumDataPointer;
         [ThreadStatic]
-        private byte[] _rawPeaksAndSpectraDataBuffer;
+        private static byte[] _rawPeaksAndSpectraDataBuffer;
         public RawDataCommandProvider(RawPeakDataController rawPeakDataController, RawFullSpectrumDataController rawFullSpectrumDataController, LaserController laserController)
         {
             _rawPeakDataController = rawPeakDataController;
             _rawFullSpectrumDataController = rawFullSpectrumDataController;
-            // Sized for the largest compacted peak frame plus the largest full spectrum, so both
-            // parts always fit back to back in one buffer.
-            _rawPeaksAndSpectraDataBuffer = new byte[_rawPeakDataController.CachedDataBufferMaximumSizeInBytes + _rawFullSpectrumDataController.FullSpectrumDataBufferMaxSizeInBytes];
         }
         public Command[] Commands
         {
@@ -53,6 +50,11 @@ namespace LanraTix.Hyperion.Instrument.Device
             string message;
 
             string returnValueMessage = null;
+
+            // Each thread that serves clients has its own buffer, sized for the largest compacted
+            // peak frame plus the largest full spectrum, so both parts always fit back to back.
+            if (_rawPeaksAndSpectraDataBuffer == null)
+                _rawPeaksAndSpectraDataBuffer = new byte[_rawPeakDataController.CachedDataBufferMaximumSizeInBytes + _rawFullSpectrumDataController.FullSpectrumDataBufferMaxSizeInBytes];
 
             // The serial number of a raw frame is found at data offset 4.
             _rawFullSpectrumDataPointer = _rawFullSpectrumDataController.GetNextReceivedRawDataPointer();

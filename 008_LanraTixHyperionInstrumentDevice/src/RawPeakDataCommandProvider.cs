@@ -12,15 +12,13 @@ namespace LanraTix.Hyperion.Instrument.Device
     {
         RawPeakDataController _rawPeakDataController;
         [ThreadStatic]
-        private IntPtr _rawPeakDataPointer;
+        private static IntPtr _rawPeakDataPointer;
         [ThreadStatic]
-        byte[] _compactedPeakDataBuffer;
+        static byte[] _compactedPeakDataBuffer;
 
         public RawPeakDataCommandProvider(RawPeakDataController rawPeakDataController)
         {
             _rawPeakDataController = rawPeakDataController;
-            // Sized to the controller's largest compacted frame, so every compacted frame fits.
-            _compactedPeakDataBuffer = new byte[_rawPeakDataController.CachedDataBufferMaximumSizeInBytes];
         }
         public Command[] Commands
         {
@@ -48,6 +46,11 @@ namespace LanraTix.Hyperion.Instrument.Device
             CommandExitStatus commandExitStatus;
             string message = null;
             string returnValueMessage = null;
+
+            // Each thread that serves clients has its own buffer, sized to the controller's
+            // largest compacted frame, so every compacted frame fits.
+            if (_compactedPeakDataBuffer == null)
+                _compactedPeakDataBuffer = new byte[_rawPeakDataController.CachedDataBufferMaximumSizeInBytes];
 
             _rawPeakDataPointer = _rawPeakDataController.GetNextReceivedRawPeakDataPointer();
 

@@ -103,7 +103,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 if (value < 1)
                 {
-                    throw new ArgumentOutOfRangeException("#Averages", _numberOfAverages, "Must be greater than 0.");
+                    throw new ArgumentOutOfRangeException("#Averages", value, "Must be greater than 0.");
                 }
                 _numberOfAverages = value;
             }
@@ -120,7 +120,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 if (value < 0)
                 {
-                    throw new ArgumentOutOfRangeException("#Skips", _numberOfSkips, "Must be greater than or equal to 0.");
+                    throw new ArgumentOutOfRangeException("#Skips", value, "Must be greater than or equal to 0.");
                 }
                 _numberOfSkips = value;
             }
@@ -179,10 +179,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                     // With full redundancy and simultaneous spectra, each average uses two raw
                     // spectra, so the count doubles (e.g. 10 averages read 20 raw spectra).
                     useMegablockCheckerboard = _redundancy == RedundancyType.Full && _laserController.IsAcquiringSimultaneousFullSpectra;
-                    if (useMegablockCheckerboard)
-                    {
-                                localNumAvg = _numberOfAverages * 2;
-                    }
+                    localNumAvg = useMegablockCheckerboard ? _numberOfAverages * 2 : _numberOfAverages;
                     // Skips NumberOfSkips whole averaging groups, e.g. 2 skips * 10 averages = 20
                     // raw spectra dropped.
                     for(; skipIteration < _numberOfSkips*localNumAvg; skipIteration++) //Skipping the first X full spectra
@@ -216,10 +213,10 @@ namespace LanraTix.Hyperion.Instrument.Device
                         }
                         _rawFullSpectrumDataPointer = _rawFullSpectrumDataController.GetRawDataPointer(_rawCacheIndex);
                         _serialNumber = (UInt64)(*(Int64*)(_rawFullSpectrumDataPointer + 4));
-                        // A spectrum is only used when its serial is higher than the last one;
-                        // otherwise the position does not advance and the same slot is checked
-                        // again.
-                        if (_serialNumber > previousSerialNumber)
+                        // A spectrum is only used when its serial differs from the last one, which
+                        // also takes serials that restart lower after a device reset; otherwise the
+                        // position does not advance and the same slot is checked again.
+                        if (_serialNumber != previousSerialNumber)
                         {
                             if (useMegablockCheckerboard)
                             {

@@ -367,11 +367,9 @@ namespace LanraTix.Hyperion.Instrument.Device
       // When there are fewer than 120 points, region is 0 and every column prints blank.
       int region = (stopIndex - startIndex) / xAxesChars ;
 
-      double[] amplitudeData = new double[numberOfPoints];
-
-      // Reads the payload as 8-byte values starting right after the 48-byte header, so the array
-      // must hold at least 48 + 8 * numberOfPoints bytes.
-      Buffer.BlockCopy(customerSpectrumDataResponse, 48, amplitudeData, 0, numberOfPoints * sizeof(double));
+      // Reads the payload as 16-bit amplitudes starting right after the 48-byte header, so the array
+      // must hold at least 48 + 2 * numberOfPoints bytes.
+      double[] amplitudeData = Enumerable.Range(0, numberOfPoints).Select(i => (double)BitConverter.ToUInt16(customerSpectrumDataResponse, 48 + i * _UserSpectrumResponseAmplitudeSizeInBytes)).ToArray();
 
       var maxAmplitude = amplitudeData.Max();
       var minAmplitude = amplitudeData.Min();

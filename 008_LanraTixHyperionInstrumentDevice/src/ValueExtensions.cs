@@ -4,12 +4,13 @@ namespace LanraTix.Hyperion.Instrument.Device
 {
     public static class ValueExtensions
     {
+        private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+
         public static int IndexOf(this byte[] buffer, byte[] pattern) {
-            // Matching compares ASCII-decoded text, so bytes above 127 all decode to the same
-            // character and can match each other.
-            var subString = Encoding.ASCII.GetString(pattern);
+            // Matching compares Latin-1 text, which maps each byte to its own character.
+            var subString = Latin1.GetString(pattern);
             for (int i = 0; i < buffer.Length - pattern.Length + 1; i++) {
-                if (Encoding.ASCII.GetString(buffer, i, pattern.Length) == subString) {
+                if (Latin1.GetString(buffer, i, pattern.Length) == subString) {
                     return i;
                 }
             }

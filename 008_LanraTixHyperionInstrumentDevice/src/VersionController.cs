@@ -112,11 +112,12 @@ namespace LanraTix.Hyperion.Instrument.Device
       // the command is run again on every call.
       if (_cpuModelName == null)
       {
-        // Keeps the whole matching line, label included, e.g. "model name : ..." rather than just
-        // the model.
+        // Keeps what follows the label and its separator on the matching line, e.g. the model from
+        // "model name : ...".
         _cpuModelName = CommandShell.ExecuteCommand("/bin/cat", "/proc/cpuinfo")
           .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
           .Where(s => s.StartsWith("model name", StringComparison.InvariantCultureIgnoreCase))
+          .Select(s => s.Substring(s.IndexOf(':') + 1).Trim())
           .FirstOrDefault();
       }
       return _cpuModelName;
