@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using LanraTix.Hyperion.Instrument.Device;
+using LanraTix.Hyperion.Instrument.Sensing;
 using Xunit;
 using static LanraTix.Hyperion.Tests.Program;
 
@@ -39,6 +42,17 @@ namespace LanraTix.Hyperion.Tests
             Ok(User, "#RemoveSensor", "accB");
             Ok(User, "#RemoveSensor", "accA");
             Assert.Equal("", Ok(User, "#GetSensorNames"));
+        }
+
+        [Fact]
+        public void TheSensorValuesStopWhileNoRawPeaksArrive()
+        {
+            var device = Host.NewDevice();
+            var raw = new RawPeakDataController(device, 16, 256);
+            var sensorData = new SensorDataController(new SensorController(), new SensorDataConverter(Host.NewDetectionController(device, raw), raw), raw);
+            sensorData.Start();
+            Thread.Sleep(300);
+            Assert.True(Task.Run(() => sensorData.Stop()).Wait(5000));
         }
 
         [Fact]

@@ -394,9 +394,9 @@ namespace LanraTix.Hyperion.Instrument.Sensing
 
             int remainingPeaksToAdvance = 0;
 
-            // Peaks above the high bound are skipped and counted. Peaks arrive in descending
-            // order.
-            while (_fixedPointFrequency > _FixedPointFrequencyHigh)
+            // Peaks above the high bound are skipped and counted, up to the end of the buffer.
+            // Peaks arrive in descending order.
+            while (_fixedPointFrequency > _FixedPointFrequencyHigh && remainingPeaksToAdvance < peakCount)
             {
                 remainingPeaksToAdvance++;
                 checkAdvance++;
@@ -408,7 +408,7 @@ namespace LanraTix.Hyperion.Instrument.Sensing
             int processPeakOffset = remainingPeaksToAdvance;
             // The peaks from here down to the low bound are the ones this sensor processes,
             // stopping at the end of the buffer.
-            while (_fixedPointFrequency > _FixedPointFrequencyLow)
+            while (_fixedPointFrequency > _FixedPointFrequencyLow && processPeakOffset + processedPeakCount < peakCount)
             {
                 processedPeakCount++;
                 checkAdvance++;

@@ -50,12 +50,12 @@ namespace LanraTix.Hyperion.Instrument.Sensing
 
         internal void AddSensor(SensorBase sensor)
         {
-            if (FindSensorByName(sensor.Name) != null) {
-                throw new Exception(String.Format("Sensor name '{0}' already exists.", sensor.Name));
-            }
-
             lock (_sensorListLock)
             {
+                if (FindSensorByName(sensor.Name) != null) {
+                    throw new Exception(String.Format("Sensor name '{0}' already exists.", sensor.Name));
+                }
+
                 _sensorList.Add(sensor);
                 SensorListUpdated = true;
             }

@@ -92,10 +92,12 @@ namespace LanraTix.Hyperion.Instrument.Sensing
             }
 
             // Looped rather than a single wait, because an auto-reset event can be left signalled
-            // by an earlier write. The test makes sure a new raw buffer has really arrived.
-            while (_rawCacheIndex == _rawPeakDataController.IncomingCacheIndex)
+            // by an earlier write. The test makes sure a new raw buffer has really arrived, and the
+            // wait is bounded so that a stop is noticed when no raw data arrives.
+            if (_rawCacheIndex == _rawPeakDataController.IncomingCacheIndex)
             {
-               _rawPeakDataAutoResetEvent.WaitOne();
+               _rawPeakDataAutoResetEvent.WaitOne(100);
+               continue;
             }
 
             _rawPeakDataPointer = _rawPeakDataController.GetDataPointer((ushort)_rawCacheIndex);
