@@ -91,9 +91,8 @@ namespace LanraTix.Hyperion.Instrument.Customer
 
             var fields = request.Content.AsCommandFields();
 
-            // Only one channel argument is meant to be accepted, but with exactly two fields the
-            // second one is ignored.
-            if (fields.Length > 2)
+            // Only one channel argument is accepted.
+            if (fields.Length > 1)
             {
                 textResult = $"Please specify a channel number between {FullSpectrumDutChannelNumberMinimum} and {FullSpectrumDutChannelNumberMaximum}. " +
                              $"If no channel is specified, allavailable channels will be returned.";

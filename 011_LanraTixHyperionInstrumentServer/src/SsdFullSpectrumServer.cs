@@ -118,7 +118,7 @@ namespace LanraTix.Hyperion.Instrument.Server
                 
                 if (value < 1)
                 {
-                    throw new ArgumentOutOfRangeException("Divider", _divider, "Must be greater than 0.");
+                    throw new ArgumentOutOfRangeException("Divider", value, "Must be greater than 0.");
                 }
                 _divider = value; 
             }
@@ -135,7 +135,7 @@ namespace LanraTix.Hyperion.Instrument.Server
 
                 if (value < 1)
                 {
-                    throw new ArgumentOutOfRangeException("#Averages", _numberOfAverages, "Must be greater than 0.");
+                    throw new ArgumentOutOfRangeException("#Averages", value, "Must be greater than 0.");
                 }
                 _numberOfAverages = value;
             }

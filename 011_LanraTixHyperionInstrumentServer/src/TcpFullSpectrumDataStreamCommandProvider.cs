@@ -89,7 +89,7 @@ namespace LanraTix.Hyperion.Instrument.Server
                 int divider;
                 var fields = request.Content.AsCommandFields();
 
-                if (fields.Length == 1 && fields[0].TryParseInt32(out divider))
+                if (fields.Length == 1 && fields[0].TryParseInt32(out divider) && divider >= 1)
                 {
                     _tcpFullSpectrumDataStreamServer.Divider = divider;
                     message = string.Format("The data streaming divider has been set to {0}.", 

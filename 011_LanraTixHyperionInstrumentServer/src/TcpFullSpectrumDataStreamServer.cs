@@ -166,7 +166,7 @@ namespace LanraTix.Hyperion.Instrument.Server
             {
                 if (value < 1)
                 {
-                    throw new ArgumentOutOfRangeException("Divider", _divider, "Must be greater than 0.");
+                    throw new ArgumentOutOfRangeException("Divider", value, "Must be greater than 0.");
                 }
 
                 _divider = value;
@@ -199,7 +199,8 @@ namespace LanraTix.Hyperion.Instrument.Server
                         // The send buffer is fixed at 1 MiB (1024 × 1024 bytes) for the larger
                         // full-spectrum packets.
                         newTcpClient.SendBufferSize = 1048576; // 1024 (KiB) * 1024 (MiB ) = 1048576, 1 Mebibyte send buffer
-                        _tcpClients.Add(newTcpClient);
+                        lock (_tcpClients)
+                            _tcpClients.Add(newTcpClient);
                         Thread streamFullSpectrumDataThread = new Thread(StreamFullSpectrumData);
                         streamFullSpectrumDataThread.Name = String.Format("Full Spectrum data stream to {0} ", newTcpClient.Client.RemoteEndPoint);
                         streamFullSpectrumDataThread.IsBackground = true;

@@ -197,9 +197,9 @@ namespace LanraTix.Hyperion.Instrument.Server
                 String[] fields;
                 fields = request.Content.AsCommandFields();
 
-                // Exactly one field is required, and it must parse as Int32. The Divider setter
-                // throws for values below 1.
-                if (fields.Length == 1 && fields[0].TryParseInt32(out value))
+                // Exactly one field is required, and it must parse as an Int32 of 1 or more, the
+                // values that the Divider setter accepts.
+                if (fields.Length == 1 && fields[0].TryParseInt32(out value) && value >= 1)
                 {
                     _tcpPeakDataStreamServer.Divider = value;
 

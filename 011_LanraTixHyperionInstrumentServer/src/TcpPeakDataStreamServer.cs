@@ -195,7 +195,7 @@ namespace LanraTix.Hyperion.Instrument.Server
                 {
                     // The divider is used as a modulus in the streaming loop, so 0 or negative
                     // values are rejected here.
-                    throw new ArgumentOutOfRangeException("Divider", _divider, "Must be greater than 0.");
+                    throw new ArgumentOutOfRangeException("Divider", value, "Must be greater than 0.");
                 }
 
                 _divider = value;

@@ -154,7 +154,7 @@ namespace LanraTix.Hyperion.Instrument.Server
                 if (value < 1)
                 {
                     throw new ArgumentOutOfRangeException(
-                        "Divider", _divider, "Must be greater than 0."
+                        "Divider", value, "Must be greater than 0."
                     );
                 }
 
