@@ -348,10 +348,10 @@ namespace LanraTix.Hyperion.Instrument.Host
             else
             {
                 var fields = request.Content.AsCommandFields();
-                // TryParse uses the invariant culture, so the decimal separator is a point whatever
-                // the host's locale. There is no set case for the number of points, and a set name
-                // without a matching case throws.
-                if (fields.Length == 1 && double.TryParse(fields[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value))
+                // TryParseDouble uses the invariant culture, so the decimal separator is a point
+                // whatever the host's locale. There is no set case for the number of points, and a
+                // set name without a matching case throws.
+                if (fields.Length == 1 && fields[0].TryParseDouble(out value))
                 {
                     switch (request.Name.Substring(18).ToUpper())
                     {
