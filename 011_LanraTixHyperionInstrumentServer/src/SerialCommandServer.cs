@@ -48,10 +48,15 @@ namespace LanraTix.Hyperion.Instrument.Server
                     serialStream.Flush();
                 }
             }
-            catch
+            catch (Exception e)
             {
-                // SerialPort will throw an exception if the port is removed from the computer
-                // We should log this, but not throw another exception
+                // SerialPort will throw an exception if the port is removed from the computer.
+                // The error is logged and the server stops, as nothing reads the port any more.
+                if (Enabled)
+                {
+                    Console.WriteLine(String.Format("EXCEPTION (Receive Commands on {0}) - {1}", _serialPort.PortName, DortevikException.GetAllMessages(e)));
+                    Stop();
+                }
             }
         }
         #endregion

@@ -53,13 +53,14 @@ namespace LanraTix.Hyperion.Instrument.Server
         {
             while (Enabled)
             {
+                TcpClient tcpClient = null;
                 try
                 {
                     if (_tcpListener.Server == null || !_tcpListener.Server.Connected)
                     {
                         _tcpListener.Start();
                     }
-                    TcpClient tcpClient = _tcpListener.AcceptTcpClient();
+                    tcpClient = _tcpListener.AcceptTcpClient();
                     if (_connectionCount++ % 100 == 0)
                         GC.Collect();
 
@@ -105,6 +106,10 @@ namespace LanraTix.Hyperion.Instrument.Server
                 }
                 catch (Exception e)
                 {
+                    // A client accepted but not yet added is closed here, as no thread will close it.
+                    lock (_tcpClients)
+                        if (tcpClient != null && !_tcpClients.Contains(tcpClient))
+                            tcpClient.Close();
                     if (Enabled)
                     {
                         Console.WriteLine(String.Format("{0} EXCEPTION (Command Receive Connections) - {1}", _name, DortevikException.GetAllMessages(e)));

@@ -313,7 +313,10 @@ namespace LanraTix.Hyperion.Instrument.Server
 
                         while (_cacheIndex == _sensorDataController.IncomingCacheIndex)
                         {
-                            _autoResetEvent.WaitOne();
+                            // The wait is bounded so that a client that leaves while no data
+                            // arrives ends the stream and frees its slot.
+                            if (!_autoResetEvent.WaitOne(100) && tcpClient.HasBeenDisconnected())
+                                throw new IOException("The client has disconnected.");
                         }
 
                         // With Divider 4, only buffers at outputCount 0, 4, 8 and so on are sent.
