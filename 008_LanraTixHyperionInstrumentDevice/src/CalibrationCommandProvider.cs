@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using LanraTix.Hyperion.Instrument.Commanding;
 
@@ -425,7 +426,8 @@ namespace LanraTix.Hyperion.Instrument.Device
                     commandFields[1].TryParseInt32(out offset) &&
                     commandFields[2].TryParseUInt32(out scale) &&
                     commandFields[3].TryParseUInt32(out pairs) &&
-                    pairs <= (commandFields.Length - 4) / 2)
+                    pairs <= (commandFields.Length - 4) / 2 &&
+                    commandFields.Skip(4).Take(2 * (int)pairs).All(field => Single.TryParse(field, out _)))
                 {
                     // GUI uses channels 1-n.
                     var channelIndex = channelNumber - 1;

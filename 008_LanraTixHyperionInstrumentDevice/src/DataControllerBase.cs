@@ -73,7 +73,9 @@ namespace LanraTix.Hyperion.Instrument.Device
         public void RegisterDataReceiver(object tag, AutoResetEvent signal, Action<int> onReceivedDataError = null)
         {
             // Tags are compared by reference, and a duplicate tag is ignored. The signal is reset
-            // only for a new registration.
+            // only for a new registration. The lock keeps the capture thread's notify loops from
+            // reading the list while it grows.
+            lock (_dataReceivers)
             if (_dataReceivers.FirstOrDefault(dr => dr.Tag == tag) == null)
             {
                 _dataReceivers.Add(new DataReceiver(tag, signal, onReceivedDataError));
@@ -106,6 +108,7 @@ namespace LanraTix.Hyperion.Instrument.Device
         protected void OnDataReceived(int newIncomingCacheIndex)
         {
             IncomingCacheIndex = newIncomingCacheIndex;
+            lock (_dataReceivers)
             for (int index = 0; index < _dataReceivers.Count; index++)
             {
                 if (_dataReceivers[index].IsActivated)
@@ -123,6 +126,7 @@ namespace LanraTix.Hyperion.Instrument.Device
         protected void OnDataReceiveError(int newIncomingCacheIndex)
         {
             IncomingCacheIndex = newIncomingCacheIndex;
+            lock (_dataReceivers)
             for (int index = 0; index < _dataReceivers.Count; index++)
             {
                 if (_dataReceivers[index].NotifyDataReceiveError != null) // tell them what their handle is even if they are no longer interested.

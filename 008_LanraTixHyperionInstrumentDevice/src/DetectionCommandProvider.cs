@@ -1,6 +1,7 @@
 namespace LanraTix.Hyperion.Instrument.Device
 {
     using System;
+    using System.Linq;
     using System.Text;
     using LanraTix.Hyperion.Instrument.Commanding;
 
@@ -129,13 +130,15 @@ namespace LanraTix.Hyperion.Instrument.Device
             else if (request.IsSetRequest)
             {
                 uint count = 0;
+                // Each pair must read as the loop below reads it: a UInt16 count, then a UInt32 delay.
+                bool pairsAreValid = fields.Skip(2).Select((field, i) => i % 2 == 0 ? UInt16.TryParse(field, out _) : UInt32.TryParse(field, out _)).All(valid => valid);
                 // A valid set request is: channel, pair count, then that many count/delay pairs,
                 // so the field count must equal 2 * count + 2. For example, "2 2 100 5 200 7" sets
                 // two pairs on channel 2 with 6 fields. Because the length must also be at least 4
                 // and even, at least one pair is always required. The pair count is capped at
                 // MaximumPeaksPerDutChannel.
                 if (fields.Length >= 4 && (fields.Length % 2) == 0 && fields[0].TryParseInt32(out channel) && (channel >= 1) && (channel <= _detectionController.UserDutChannelCount) && fields[1].TryParseUInt32(out count) && (count <= _detectionController.MaximumPeaksPerDutChannel)
-                    && fields.Length == (count * 2 + 2))
+                    && fields.Length == (count * 2 + 2) && pairsAreValid)
                 {
                     int index = channel - 1;
                     ushort[] peakCounts = new ushort[count];
@@ -168,6 +171,10 @@ namespace LanraTix.Hyperion.Instrument.Device
                     else if (fields.Length != (count * 2 + 2))
                     {
                         message = "Total number of fields (" + fields.Length + ") does not match number of specified offsets " + count + ".";
+                    }
+                    else if (!pairsAreValid)
+                    {
+                        message = "Each count must be 0 to 65535 and each delay 0 to 4294967295 ns.";
                     }
                     else if (fields[0].TryParseInt32(out channel) && (channel > 0))
                     {

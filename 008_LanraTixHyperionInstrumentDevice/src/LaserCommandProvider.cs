@@ -874,7 +874,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             else
             {
                 var arguments = request.Content.AsCommandFields();
-                if (arguments.Length > 0)
+                if (arguments.Length > 0 && (arguments.Length == 1 && arguments[0].ToUpper() == "VALID" || arguments.All(argument => Int32.TryParse(argument, out _))))
                 {
 
                     // set the value to valid speeds
@@ -898,7 +898,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                 }
                 else
                 {
-                    // No arguments at all is the only case that gives this reply.
+                    // No arguments, or an argument that is not an integer, gives this reply.
                     message = $"The available laser scan speeds should be specified as a space separated list (ie 1 10 1000).";
                     exitStatus = CommandExitStatus.Failed_IncorrectArguments;
                 }
