@@ -183,13 +183,13 @@ namespace LanraTix.Hyperion.Instrument.Host
             if (_isEnabled)
             {
 
-                // This follows the same precedence as Start, so Stop ends the daemon that Start
-                // launched.
+                // Each enabled daemon is ended, as the setters may have launched both while the
+                // service ran.
                 if (NtpEnabled)
                 {
                     DisableNtpServer();
                 }
-                else if (PtpEnabled)
+                if (PtpEnabled)
                 {
                     DisablePtpServer();
                 }
