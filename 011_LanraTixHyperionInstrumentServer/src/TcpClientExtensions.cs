@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace LanraTix.Hyperion.Instrument.Server
 {
@@ -35,6 +37,16 @@ namespace LanraTix.Hyperion.Instrument.Server
             }
 
             return disconnected;         
+        }
+
+        /// <summary>
+        /// Waits up to 100 ms for the signal of new data. A client that has left meanwhile makes it
+        /// throw, which ends the client's stream and frees its slot even while no data arrives.
+        /// </summary>
+        public static void WaitForData(this TcpClient tcpClient, WaitHandle signal)
+        {
+            if (!signal.WaitOne(100) && tcpClient.HasBeenDisconnected())
+                throw new IOException("The client has disconnected.");
         }
     }
 }

@@ -265,10 +265,8 @@ namespace LanraTix.Hyperion.Instrument.Server
                         // construction of the auto reset event and waiting if the server is connected and not under-buffered.
                         while (_readIndex == _userFullSpectrumDataController.IncomingCacheIndex)
                         {
-                            // Wait for new data. The wait is bounded so that a client that leaves
-                            // while no data arrives ends the stream and frees its slot.
-                            if (!_averagedDataAutoResetEvent.WaitOne(100) && tcpClient.HasBeenDisconnected())
-                                throw new IOException("The client has disconnected.");
+                            // Wait for new data.
+                            tcpClient.WaitForData(_averagedDataAutoResetEvent);
                         }
 
                         if (OutputEnabled)

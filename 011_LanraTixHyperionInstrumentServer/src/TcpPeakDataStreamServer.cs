@@ -329,10 +329,8 @@ namespace LanraTix.Hyperion.Instrument.Server
                         // construction of the auto reset event and waiting if the server is connected and not under-buffered.
                         while (_cacheIndex == _peakDataController.IncomingCacheIndex)
                         {
-                            // Wait for new peak data. The wait is bounded so that a client that
-                            // leaves while no data arrives ends the stream and frees its slot.
-                            if (!_autoResetEvent.WaitOne(100) && tcpClient.HasBeenDisconnected())
-                                throw new IOException("The client has disconnected.");
+                            // Wait for new peak data.
+                            tcpClient.WaitForData(_autoResetEvent);
                         }
 
                         // Only every Nth cache entry is sent, counting from the first. With a

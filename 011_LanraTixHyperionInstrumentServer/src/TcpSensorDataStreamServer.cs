@@ -313,10 +313,7 @@ namespace LanraTix.Hyperion.Instrument.Server
 
                         while (_cacheIndex == _sensorDataController.IncomingCacheIndex)
                         {
-                            // The wait is bounded so that a client that leaves while no data
-                            // arrives ends the stream and frees its slot.
-                            if (!_autoResetEvent.WaitOne(100) && tcpClient.HasBeenDisconnected())
-                                throw new IOException("The client has disconnected.");
+                            tcpClient.WaitForData(_autoResetEvent);
                         }
 
                         // With Divider 4, only buffers at outputCount 0, 4, 8 and so on are sent.
