@@ -53,7 +53,7 @@ namespace LanraTix.Hyperion.Instrument
             UnixSignal[] signals = new UnixSignal [] { new UnixSignal(Signum.SIGTERM), };
 
             // Wait for a signal to be delivered
-            int index = UnixSignal.WaitAny (signals, -1);
+            UnixSignal.WaitAny (signals, Timeout.Infinite);
             Console.WriteLine ("Backdoor Signal Received");
 
             commandServer.Stop();
