@@ -94,8 +94,8 @@ namespace LanraTix.Hyperion.Instrument.Commanding
             return new CommandResponse(status: CommandExitStatus.Success, message: concatenatedString, alternateLogMessage:logMessage);
         }
         
-        private static readonly string NoCommandSpecifedMessaage = "No command was specified. Use #HELP (or #HELP GROUPS) to see a list of available commands (groups).";
-        private static readonly string CommandNotFoundMessaage = "Invalid Command '{0}'. Use #HELP (or #HELP GROUPS) to see a list of available commands (groups).";
+        private static readonly string NoCommandSpecifiedMessage = "No command was specified. Use #HELP (or #HELP GROUPS) to see a list of available commands (groups).";
+        private static readonly string CommandNotFoundMessage = "Invalid Command '{0}'. Use #HELP (or #HELP GROUPS) to see a list of available commands (groups).";
 
         public static readonly string InvalidNumberOfArgumentsMessage = "Invalid number of arguments.";
         public static readonly string InvalidArgumentMessage = "Argument is invalid.";
@@ -117,7 +117,7 @@ namespace LanraTix.Hyperion.Instrument.Commanding
                     }
                     else
                     {
-                        response = new CommandResponse(status: CommandExitStatus.Error, message: string.Format(CommandNotFoundMessaage, request.Name));
+                        response = new CommandResponse(status: CommandExitStatus.Error, message: string.Format(CommandNotFoundMessage, request.Name));
                     }
 
                 }
@@ -134,7 +134,7 @@ namespace LanraTix.Hyperion.Instrument.Commanding
             }
             else
             {
-                response = new CommandResponse(status: CommandExitStatus.Error, message: NoCommandSpecifedMessaage);
+                response = new CommandResponse(status: CommandExitStatus.Error, message: NoCommandSpecifiedMessage);
             }
 
             return response;

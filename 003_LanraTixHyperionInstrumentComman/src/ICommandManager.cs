@@ -4,7 +4,7 @@ namespace LanraTix.Hyperion.Instrument.Commanding
     {
         void ConnectCommandProvider(ICommandProvider commandProvider);
         void DisconnectCommandProvider(ICommandProvider commandProvider);
-        void ConnectServer(ICommandServer commandProvider);
-        void DisconnectServer(ICommandServer commandProvider);
+        void ConnectServer(ICommandServer commandServer);
+        void DisconnectServer(ICommandServer commandServer);
     }
 }
