@@ -13,12 +13,12 @@ namespace LanraTix.Hyperion.Instrument.Configuration
     {
 
         public ConfigurationCommandProvider(ConfigurationManager internalConfigurationManager, ConfigurationManager startupConfigurationManager, 
-                                            ConfigurationManager oemConfingurationManager, ConfigurationManager userConfigurationManager, 
+                                            ConfigurationManager oemConfigurationManager, ConfigurationManager userConfigurationManager, 
                                             ConfigurationManager sensorConfigurationManager)
         {
             _internalConfigurationManager   = internalConfigurationManager;
             _startupConfigurationManager    = startupConfigurationManager;
-            _oemConfigurationManager        = oemConfingurationManager;
+            _oemConfigurationManager        = oemConfigurationManager;
             _userConfigurationManager       = userConfigurationManager;
             _sensorConfigurationManager     = sensorConfigurationManager;
         }
@@ -90,11 +90,11 @@ namespace LanraTix.Hyperion.Instrument.Configuration
         /// </summary>
         private CommandResponse ExportInstrumentSettings(CommandRequest request)
         {
-            byte[] data = _internalConfigurationManager.GetConfigruation().FlattenToBytes();
-            byte[] startupData = _startupConfigurationManager.GetConfigruation().FlattenToBytes();
-            byte[] userData    = _userConfigurationManager.GetConfigruation().FlattenToBytes();
-            byte[] oemData    = _oemConfigurationManager==null?new byte[0]:_oemConfigurationManager.GetConfigruation().FlattenToBytes();
-            byte[] sensorData  = _sensorConfigurationManager.GetConfigruation().FlattenToBytes();
+            byte[] data = _internalConfigurationManager.GetConfiguration().FlattenToBytes();
+            byte[] startupData = _startupConfigurationManager.GetConfiguration().FlattenToBytes();
+            byte[] userData    = _userConfigurationManager.GetConfiguration().FlattenToBytes();
+            byte[] oemData    = _oemConfigurationManager==null?new byte[0]:_oemConfigurationManager.GetConfiguration().FlattenToBytes();
+            byte[] sensorData  = _sensorConfigurationManager.GetConfiguration().FlattenToBytes();
 
             // The buffer is sized exactly to the total of the records, so the fixed-size
             // MemoryStream never needs to grow.
@@ -114,11 +114,11 @@ namespace LanraTix.Hyperion.Instrument.Configuration
 
             // Text dump returned alongside the binary data. It comes from fresh snapshots, so it
             // can differ from the bytes if settings change in between.
-            string debug = _internalConfigurationManager.GetConfigruation().FlattenToString()
-                            + _startupConfigurationManager.GetConfigruation().FlattenToString()
-                            + _userConfigurationManager.GetConfigruation().FlattenToString()
-                            + (_oemConfigurationManager==null?string.Empty:_oemConfigurationManager.GetConfigruation().FlattenToString())
-                            + _sensorConfigurationManager.GetConfigruation().FlattenToString();
+            string debug = _internalConfigurationManager.GetConfiguration().FlattenToString()
+                            + _startupConfigurationManager.GetConfiguration().FlattenToString()
+                            + _userConfigurationManager.GetConfiguration().FlattenToString()
+                            + (_oemConfigurationManager==null?string.Empty:_oemConfigurationManager.GetConfiguration().FlattenToString())
+                            + _sensorConfigurationManager.GetConfiguration().FlattenToString();
 
             return new CommandResponse(CommandExitStatus.Success, debug, buffer);
         }

@@ -178,7 +178,7 @@ namespace LanraTix.Hyperion.Instrument.Configuration
         /// Each call builds a new snapshot, so callers see provider state as of that moment.
         /// includeUnitSpecificSettings is forwarded to every provider unchanged.
         /// </summary>
-        internal InstrumentConfiguration GetConfigruation(bool includeUnitSpecificSettings = true)
+        internal InstrumentConfiguration GetConfiguration(bool includeUnitSpecificSettings = true)
         {
             InstrumentConfiguration configuration = new InstrumentConfiguration(this.ConfigurationType);
 
@@ -202,7 +202,7 @@ namespace LanraTix.Hyperion.Instrument.Configuration
             // Serialises concurrent saves so that two snapshots cannot interleave their writes to
             // the same repository.
             lock (_saveLock)
-                _repository.Write(GetConfigruation());
+                _repository.Write(GetConfiguration());
         }
 
         public void Load()
