@@ -412,8 +412,8 @@ namespace LanraTix.Hyperion.Instrument
 			var rawPeakDataSubscriptionProvider = new RawPeakDataCommandProvider (rawPeakDataController);
 			var rawFullSpectrumDataSubscriptionProvider = new RawFullSpectrumDataCommandProvider (rawFullSpectrumDataController);
 			var rawDataSubscriptionProvider = new RawDataCommandProvider (rawPeakDataController, rawFullSpectrumDataController, laserController);
-			var tcpPeakDataStreamCommandProvider = new LanraTix.Hyperion.Instrument.Server.TcpPeakDataStreamCommandProvider (developmentTcpPeakDataStreamServer);
-			var tcpPeakDataStreamCommandProvider1 = new LanraTix.Hyperion.Instrument.Server.TcpPeakDataStreamCommandProvider (userTcpPeakDataStreamServer);
+			var developmentTcpPeakDataStreamCommandProvider = new LanraTix.Hyperion.Instrument.Server.TcpPeakDataStreamCommandProvider (developmentTcpPeakDataStreamServer);
+			var userTcpPeakDataStreamCommandProvider = new LanraTix.Hyperion.Instrument.Server.TcpPeakDataStreamCommandProvider (userTcpPeakDataStreamServer);
 			var tcpFullSpectrumDataStreamCommandProvider = new LanraTix.Hyperion.Instrument.Server.TcpFullSpectrumDataStreamCommandProvider (userTcpFullSpectrumDataStreamServer);
             var ssdFullSpectrumCommandProvider = new LanraTix.Hyperion.Instrument.Server.SsdFullSpectrumCommandProvider (new LanraTix.Hyperion.Instrument.Server.SsdFullSpectrumServer (userFullSpectrumDataController));
 
@@ -454,7 +454,7 @@ namespace LanraTix.Hyperion.Instrument
 			developmentCommandManager.ConnectCommandProvider (rawPeakDataSubscriptionProvider);
 			developmentCommandManager.ConnectCommandProvider (rawFullSpectrumDataSubscriptionProvider);
 			developmentCommandManager.ConnectCommandProvider (rawDataSubscriptionProvider);
-			developmentCommandManager.ConnectCommandProvider (tcpPeakDataStreamCommandProvider);
+			developmentCommandManager.ConnectCommandProvider (developmentTcpPeakDataStreamCommandProvider);
 			developmentCommandManager.ConnectCommandProvider (ssdFullSpectrumCommandProvider);
 			developmentCommandManager.ConnectCommandProvider (oemCommandProvider);
 			developmentCommandManager.ConnectCommandProvider (sensorCommandProvider);
@@ -481,7 +481,7 @@ namespace LanraTix.Hyperion.Instrument
 			userCommandManager.ConnectCommandProvider (dateTimeCommandProvider);
 			userCommandManager.ConnectCommandProvider (peakOffsetCommandProvider);
 			userCommandManager.ConnectCommandProvider (userDataCommandProvider);
-			userCommandManager.ConnectCommandProvider (tcpPeakDataStreamCommandProvider1);
+			userCommandManager.ConnectCommandProvider (userTcpPeakDataStreamCommandProvider);
 			userCommandManager.ConnectCommandProvider (tcpFullSpectrumDataStreamCommandProvider);
 			userCommandManager.ConnectCommandProvider (ssdFullSpectrumCommandProvider);
 			userCommandManager.ConnectCommandProvider (firmwareUpdateCommandProvider);

@@ -127,14 +127,14 @@ namespace LanraTix.Hyperion.Instrument
                     // number.
                     _startupController.EnabledFeatures = (Features)featuresAsInt;
                     description = String.Format("The following features have been enabled: {0}.", (Features)featuresAsInt);
-                    content = null; ;
+                    content = null;
                     commandExitStatus = CommandExitStatus.Success;
                 }
                 else
                 {
                     description = "Please specify a valid UInt64 that represents an OR'ed combination of the following" +
                         "feature values: 1 - ChannelDelay.";
-                    content = null; ;
+                    content = null;
                     commandExitStatus = CommandExitStatus.InvalidArgument;
                 }
             }
@@ -192,11 +192,10 @@ namespace LanraTix.Hyperion.Instrument
 
             if (request.IsGetRequest)
             {
-                bool enableFullSpectum = _startupController.EnableFullSpectrumReferenceChannels;
                 description = String.Format("The full spectrum reference channels are {0}.", _startupController.EnableFullSpectrumReferenceChannels ? "enabled" : "disabled");
                 // The state is returned as the single byte from BitConverter for a bool: 1 for
                 // enabled, 0 for disabled.
-                content = BitConverter.GetBytes(enableFullSpectum);
+                content = BitConverter.GetBytes(_startupController.EnableFullSpectrumReferenceChannels);
                 commandExitStatus = CommandExitStatus.Success;
             }
             else
