@@ -7,11 +7,7 @@ namespace LanraTix.Hyperion
     { 
         None = 0,
         ChannelDelay = (1UL << 0),
-        /// <summary>
-        /// This value is built from a 32-bit literal, unlike the others; 1 shifted by 1 is still 2,
-        /// so the flag value is the same.
-        /// </summary>
-        OemInformation = (1u << 1),
+        OemInformation = (1UL << 1),
         /// <summary>
         /// Bits 2 to 30 are unused here; new flags take a free bit of the 64-bit value.
         /// </summary>
