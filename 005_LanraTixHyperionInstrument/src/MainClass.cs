@@ -111,7 +111,7 @@ namespace LanraTix.Hyperion.Instrument
 			// --- Initialize the Startup Configuration ---
 
 			// Create the Configuration and Configuration Manager
-			var startupConfigurationRepository = new FlashConfigurationRepository (flashController, 130);
+			var startupConfigurationRepository = new FlashConfigurationRepository (flashController, FlashSectorMap.StartupConfiguration);
 			// The startup configuration must load before anything reads startupController.
 			// EnabledFeatures, DutChannelCount, MaximumPeaksPerDutChannel and
 			// EnableFullSpectrumReferenceChannels all come from it further down.
@@ -148,7 +148,7 @@ namespace LanraTix.Hyperion.Instrument
 				// this set.
 				oemConfigurationManager = new LanraTix.Hyperion.Instrument.Configuration.ConfigurationManager (
 						Configuration.ConfigurationType.Workstation,
-						new FlashConfigurationRepository (flashController, 131)
+						new FlashConfigurationRepository (flashController, FlashSectorMap.OemConfiguration)
 					);
 
 				oemConfigurationManager.ConnectProvider (oemConfigurationProvider);
@@ -262,7 +262,7 @@ namespace LanraTix.Hyperion.Instrument
 			// Create the Configuration and Configuration Manager
             var evaluationConfigurationManager = new LanraTix.Hyperion.Instrument.Configuration.ConfigurationManager (
 				Configuration.ConfigurationType.Evaluation,
-				new FlashConfigurationRepository (flashController, 128)
+				new FlashConfigurationRepository (flashController, FlashSectorMap.InternalConfiguration)
             );
 
             // Create the Configuration Providers (e.g. Low Level Controller) & Connect to the Manager
@@ -285,7 +285,7 @@ namespace LanraTix.Hyperion.Instrument
             // Create the Configuration and Configuration Manager
             userConfigurationManager = new LanraTix.Hyperion.Instrument.Configuration.ConfigurationManager (
 				Configuration.ConfigurationType.User,
-				new FlashConfigurationRepository (flashController, 129)
+				new FlashConfigurationRepository (flashController, FlashSectorMap.UserConfiguration)
 			);
 
 			// Create the Configuration Provider (e.g. Low Level Controller) & Connect to the Manager
@@ -312,7 +312,7 @@ namespace LanraTix.Hyperion.Instrument
             System.Console.WriteLine("-------------------------------- Before Configuration Manager -------------------------------------");
             var sensorConfigurationManager = new LanraTix.Hyperion.Instrument.Configuration.ConfigurationManager (
 				Configuration.ConfigurationType.Sensor,
-				new FlashConfigurationRepository (flashController, 144)
+				new FlashConfigurationRepository (flashController, FlashSectorMap.Sensor)
 			);
 
 			// Create the Configuration Provider (e.g. Low Level Controller) & Connect to the Manager
