@@ -67,14 +67,14 @@ namespace LanraTix.Hyperion.Instrument.Customer
         {
             string textResult = null;
 
-            var _lastUserDataBuffer = _userPeakDataController.GetNextReceivedDataBuffer(out byte[] binaryResult);
+            var lastUserDataBuffer = _userPeakDataController.GetNextReceivedDataBuffer(out byte[] binaryResult);
 
             if (!request.Options.HasFlag(CommandOptions.SuppressOutput))
             {
                 textResult = UserPeakDataConverter.CreateUserPeakDataMessage(binaryResult, _detectionController.UserDutChannelCount);
             }
 
-            return new CommandResponse(CommandExitStatus.Success, textResult, binaryResult, actualContentLength: _lastUserDataBuffer);
+            return new CommandResponse(CommandExitStatus.Success, textResult, binaryResult, actualContentLength: lastUserDataBuffer);
         }
 
         private CommandResponse GetSpectrum(CommandRequest request)
@@ -87,7 +87,7 @@ namespace LanraTix.Hyperion.Instrument.Customer
 
             int? lastUserDataBuffer;
 
-            var paramCount = 0;
+            var channelNumber = 0;
 
             var fields = request.Content.AsCommandFields();
 
@@ -102,9 +102,9 @@ namespace LanraTix.Hyperion.Instrument.Customer
 
             if (fields.Length >= 1)
             {
-                // A rejected or missing channel leaves paramCount at 0, which later means "all
+                // A rejected or missing channel leaves channelNumber at 0, which later means "all
                 // active channels".
-                if (!(fields[0].TryParseInt32(out paramCount) && paramCount >= FullSpectrumDutChannelNumberMinimum && paramCount <= FullSpectrumDutChannelNumberMaximum))
+                if (!(fields[0].TryParseInt32(out channelNumber) && channelNumber >= FullSpectrumDutChannelNumberMinimum && channelNumber <= FullSpectrumDutChannelNumberMaximum))
                 {
                     textResult = $"Invalid channel number. Please specify a valid channel number ({FullSpectrumDutChannelNumberMinimum} to {FullSpectrumDutChannelNumberMaximum}).";
 
@@ -112,7 +112,7 @@ namespace LanraTix.Hyperion.Instrument.Customer
                 }
                 // Channel numbers are 1-based and the active list holds 0-based indexes, so
                 // channel 3 is found as index 2.
-                if (!_userFullSpectrumDataController.ActiveFullSpectrumChannelIndexes.Contains(paramCount - 1))
+                if (!_userFullSpectrumDataController.ActiveFullSpectrumChannelIndexes.Contains(channelNumber - 1))
                 {
                     textResult = $"Requested channel is not currently active.";
 
@@ -122,7 +122,7 @@ namespace LanraTix.Hyperion.Instrument.Customer
 
             // A null channel index asks the controller for every active channel, and a number asks
             // for that single channel.
-            lastUserDataBuffer = _userFullSpectrumDataController.GetNextReceivedDataBuffer(out binaryPayload, paramCount > 0 ? (paramCount - 1) : default(int?));
+            lastUserDataBuffer = _userFullSpectrumDataController.GetNextReceivedDataBuffer(out binaryPayload, channelNumber > 0 ? (channelNumber - 1) : default(int?));
 
             // The text goes in the fourth argument and textPayload stays null here, so the text
             // and binary payload slots differ from the other handlers.

@@ -11,7 +11,7 @@ namespace LanraTix.Hyperion.Instrument.Customer
     {
         private const int _MinimumIndex = 0;
         private const int _MaximumIndex = 7;
-        private const int _UserDataSectorIndex = 240;
+        private const int _UserDataSectorIndex = FlashSectorMap.UserData;
         private readonly int _MaximumContentSizeInBytes;
         private const int _ContentLengthOffsetInBytes = 0;
         private const int _ContentLengthSizeInBytes = 2;
