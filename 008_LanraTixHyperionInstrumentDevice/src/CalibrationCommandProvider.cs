@@ -397,11 +397,11 @@ namespace LanraTix.Hyperion.Instrument.Device
                     // indices are based on 0.
                     var channelIndex = channelNumber - 1;
 
-                    var pc = _calibrationController.GetPowerCalibration(channelIndex);
+                    var powerCalibration = _calibrationController.GetPowerCalibration(channelIndex);
 
-                    resultMessage = pc.AsString();
+                    resultMessage = powerCalibration.AsString();
 
-                    content = pc.AsBytes();
+                    content = powerCalibration.AsBytes();
 
                     // Success
                     exitStatus =  CommandExitStatus.Success;
@@ -518,12 +518,12 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 // power (dB) = (counts / scale) + offset
 
-                var pc = _calibrationController.GetPowerCalibration(i);
+                var powerCalibration = _calibrationController.GetPowerCalibration(i);
 
-                resultMessage = resultMessage + pc.Offset + " " +  pc.Scale + " ";
+                resultMessage = resultMessage + powerCalibration.Offset + " " +  powerCalibration.Scale + " ";
 
-                outputFields[(i - 4) * 2] = pc.Offset;
-                outputFields[(i - 4) * 2 + 1] = (int) pc.Scale;
+                outputFields[(i - 4) * 2] = powerCalibration.Offset;
+                outputFields[(i - 4) * 2 + 1] = (int) powerCalibration.Scale;
             }
 
             var outputFieldsLength = outputFields.Length * 4;

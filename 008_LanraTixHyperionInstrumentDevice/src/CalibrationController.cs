@@ -58,7 +58,7 @@ namespace LanraTix.Hyperion.Instrument.Device
         {
             // The register is fixed point with 4194304 (2^22) counts per THz. For example, 100 GHz
             // is stored as 419430 counts.
-            get { return 1000.0 * _deviceDriver.ReadRegister(0x1B1) / 4194304.0; }
+            get { return 1000.0 * _deviceDriver.ReadRegister(RegisterAddress.AfpiReferenceFsr) / 4194304.0; }
             set
             {
                 if (value > AfpiFsrMaximum || value < AfpiFsrMinimum)
@@ -67,20 +67,20 @@ namespace LanraTix.Hyperion.Instrument.Device
                 }
                 // The cast truncates toward zero, so reading the value back can come out slightly
                 // lower than what was written.
-                _deviceDriver.WriteRegister(0x1B1, (uint)(value / 1000.0 * 4194304.0));
+                _deviceDriver.WriteRegister(RegisterAddress.AfpiReferenceFsr, (uint)(value / 1000.0 * 4194304.0));
             }
         }
 
         internal double AfpiPrimePeakInTHz
         {
-            get { return _deviceDriver.ReadRegister(0x1B2) / 4194304.0; }
+            get { return _deviceDriver.ReadRegister(RegisterAddress.AfpiReferencePrimePeak) / 4194304.0; }
             set
             {
                 if (value > AfpiPrimePeakFrequencyMaximum || value < AfpiPrimePeakFrequencyMinimum)
                 {
                     throw new ArgumentOutOfRangeException("AFPI Reference Prime Peak Frequency", value, $"The AFPI Reference Prime Peak Frequency must be between {AfpiPrimePeakFrequencyMinimum} and {AfpiPrimePeakFrequencyMaximum} Thz.");
                 }
-                _deviceDriver.WriteRegister(0x1B2, (uint)(value * 4194304.0));
+                _deviceDriver.WriteRegister(RegisterAddress.AfpiReferencePrimePeak, (uint)(value * 4194304.0));
             }
         }
 
@@ -88,27 +88,27 @@ namespace LanraTix.Hyperion.Instrument.Device
         {
             // This register uses 256 counts per THz, unlike the 2^22 scale of its neighbours. For
             // example, 194 THz is stored as 49664.
-            get { return _deviceDriver.ReadRegister(0x1B0) / 256.0; }
+            get { return _deviceDriver.ReadRegister(RegisterAddress.FbgReferenceAtZeroDegrees) / 256.0; }
             set
             {
                 if (value > FbgCalibrationFrequencyMaximum || value < FbgCalibrationFrequencyMinimum)
                 {
                     throw new ArgumentOutOfRangeException("FBG Reference Frequency At Zero Degrees", value, $"The FBG Reference Frequency (0 C) must be between {FbgCalibrationFrequencyMinimum} and {FbgCalibrationFrequencyMaximum} Thz.");
                 }
-                _deviceDriver.WriteRegister(0x1B0, (uint)(value * 256.0));
+                _deviceDriver.WriteRegister(RegisterAddress.FbgReferenceAtZeroDegrees, (uint)(value * 256.0));
             }
         }
 
         internal double FbgTemperatureCoefficientInTHzPerC
         {
-            get { return _deviceDriver.ReadRegister(0x1B3) / 4194304.0; }
+            get { return _deviceDriver.ReadRegister(RegisterAddress.FbgReferenceTemperatureCoefficient) / 4194304.0; }
             set
             {
                 if (value > FbgTemperatureCoefficientMaximum || value < FbgTemperatureCoefficientMinimum)
                 {
                     throw new ArgumentOutOfRangeException("FBG Temperature Coefficient", value, $"The FBG Temperature Coefficient must be between {FbgTemperatureCoefficientMinimum} and {FbgTemperatureCoefficientMaximum} THz / C.");
                 }
-                _deviceDriver.WriteRegister(0x1B3, (uint)(value * 4194304.0));
+                _deviceDriver.WriteRegister(RegisterAddress.FbgReferenceTemperatureCoefficient, (uint)(value * 4194304.0));
             }
         }
 
@@ -121,7 +121,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             set
             {
                 _gasCellCorrectionMode = value;
-                _deviceDriver.WriteRegister(0x1C1, (uint)value);
+                _deviceDriver.WriteRegister(RegisterAddress.GasCellCorrectionMode, (uint)value);
             }
         }
 
@@ -137,7 +137,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                     throw new ArgumentOutOfRangeException("Gas Cell Correction Average Alpha", value, $"The Gas Cell Correction Average Alpha must be between {0} and {GasCellCorrectionAlphaMaximum}.");
                 }
                 _gasCellCorrectionAlpha = value;
-                _deviceDriver.WriteRegister(0x1C2, value);
+                _deviceDriver.WriteRegister(RegisterAddress.GasCellCorrectionAlpha, value);
             }
         }
 
@@ -151,20 +151,20 @@ namespace LanraTix.Hyperion.Instrument.Device
                     throw new ArgumentOutOfRangeException("Gas Cell Correction Accumulator", value, $"The Gas Cell Correction Accumulator must be between {0} and {GasCellCorrectionAccumulatorMaximum}.");
                 }
                 _gasCellCorrectionAccumulator = value;
-                _deviceDriver.WriteRegister(0x1BF, value);
+                _deviceDriver.WriteRegister(RegisterAddress.GasCellCorrectionAccumulator, value);
             }
         }
 
         internal double GasCellCorrectionMatchMaximumErrorInTHz
         {
-            get { return _deviceDriver.ReadRegister(0x1C3) / 4194304.0; }
+            get { return _deviceDriver.ReadRegister(RegisterAddress.GasCellCorrectionMatchMaximumError) / 4194304.0; }
             set
             {
                 if (value > GasCellCorrectionMatchMaximumErrorMaximum || value < 0)
                 {
                     throw new ArgumentOutOfRangeException("Gas Cell Correction Match Maximum Error", value, $"The Gas Cell Correction Match Maximum Error must be between {0} and {GasCellCorrectionMatchMaximumErrorMaximum} Thz.");
                 }
-                _deviceDriver.WriteRegister(0x1C3, (uint)(value * 4194304.0));
+                _deviceDriver.WriteRegister(RegisterAddress.GasCellCorrectionMatchMaximumError, (uint)(value * 4194304.0));
             }
         }
 
@@ -178,7 +178,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                     throw new ArgumentOutOfRangeException("Correlated Noise Compensated Channels", value, $"The Correlated Noise Compensated Channels must be between {0} and {CorrelatedNoiseCompensatedChannelsMaximum}.");
                 }
                 _correlatedNoiseCompensatedChannels = value;
-                _deviceDriver.WriteRegister(0x84, value);
+                _deviceDriver.WriteRegister(RegisterAddress.CorrelatedNoiseCompensatedChannels, value);
             }
         }
 
@@ -213,7 +213,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             // Writing 0 to register 0x8 comes first, before the stream of table values sent to
             // register 0x9. The order of the writes matters: channel by channel, 17 points for
             // each channel.
-            _deviceDriver.WriteRegister(0x8, 0x0);
+            _deviceDriver.WriteRegister(RegisterAddress.ResetPowerCalibrationOffset, 0x0);
             for (var channelIndex = 0; channelIndex < PowerCalibrationNumberOfChannels; channelIndex++)
             {
                 var calibration = GetPowerCalibration(channelIndex);
@@ -223,7 +223,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                     // 65536/1024/16 = 4 counts.
                     var amplitudeInCounts = calibration.Offset + (index * (_PowerCalibrationFixedPointMaximum / calibration.Scale) / _HardwareFixedPointNumberOfBins);
                     var amplitudeInPower = calibration.PowerToCount(amplitudeInCounts);
-                    _deviceDriver.WriteRegister(0x9, (uint)(amplitudeInPower * _HardwareFixedPointNumberOfBins));
+                    _deviceDriver.WriteRegister(RegisterAddress.WritePowerCalibration, (uint)(amplitudeInPower * _HardwareFixedPointNumberOfBins));
                 }
             }
         }
@@ -231,14 +231,14 @@ namespace LanraTix.Hyperion.Instrument.Device
         internal void ConfigurePowerCalibration(bool useInternalPowerCalibration)
         {
             // Read-modify-write, so only bit 0x1000 of register 0x80 changes.
-            var config = _deviceDriver.ReadRegister(0x80, true);
+            var config = _deviceDriver.ReadRegister(RegisterAddress.SystemConfiguration, true);
             if (useInternalPowerCalibration)
             {
-                _deviceDriver.WriteRegister(0x80, config | 0x1000);
+                _deviceDriver.WriteRegister(RegisterAddress.SystemConfiguration, config | 0x1000);
             }
             else
             {
-                _deviceDriver.WriteRegister(0x80, config & unchecked((uint)~0x1000));
+                _deviceDriver.WriteRegister(RegisterAddress.SystemConfiguration, config & unchecked((uint)~0x1000));
             }
         }
     }

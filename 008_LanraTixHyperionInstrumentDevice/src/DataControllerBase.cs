@@ -24,7 +24,7 @@ namespace LanraTix.Hyperion.Instrument.Device
         /// Counts are 2^22 per THz, so dividing this constant by a frequency count gives a
         /// wavelength.
         /// </summary>
-        public const double CountsToWavelengthSpeedOfLight = 299792458.0d * FrequencyFixedPointCountShift / GigahertzPerTerahertz;    // Hz * counts per THz / (GHz/THz)
+        public const double CountsToWavelengthSpeedOfLight = (double)PhysicalConstant.SpeedOfLight * FrequencyFixedPointCountShift / GigahertzPerTerahertz;    // Hz * counts per THz / (GHz/THz)
 
         private Collection<DataReceiver> _dataReceivers = new Collection<DataReceiver>();
 

@@ -116,7 +116,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                 UInt16 boxcarFilterLengthInPicometers;
                 UInt16 differenceFilterLengthInPicometers;
                 UInt16 lockoutPeriodInPicometers;
-                UInt16 ntvPeroidInPicometers;
+                UInt16 ntvPeriodInPicometers;
                 int thresholdLevelPercent;
                 byte detectionModeValue;
 
@@ -124,7 +124,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                     fields[3].TryParseUInt16(out boxcarFilterLengthInPicometers) &&
                     fields[4].TryParseUInt16(out differenceFilterLengthInPicometers) &&
                     fields[5].TryParseUInt16(out lockoutPeriodInPicometers) &&
-                    fields[6].TryParseUInt16(out ntvPeroidInPicometers) &&
+                    fields[6].TryParseUInt16(out ntvPeriodInPicometers) &&
                     fields[7].TryParseInt32(out thresholdLevelPercent) &&
                     fields[8].TryParseByte(out detectionModeValue))
                 {
@@ -152,7 +152,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                             // that is taken reports the name already using it.
                             if (fields[0].TryParseByte(out id) && !_detectionSettingController.ExistsOrIsUnspecified(id))
                             {
-                                var detectionSettings = new ChannelDetectionSettings(id, name, description, boxcarFilterLengthInPicometers, differenceFilterLengthInPicometers, lockoutPeriodInPicometers, ntvPeroidInPicometers, thresholdLevelPercent, (DetectionMode)detectionModeValue);
+                                var detectionSettings = new ChannelDetectionSettings(id, name, description, boxcarFilterLengthInPicometers, differenceFilterLengthInPicometers, lockoutPeriodInPicometers, ntvPeriodInPicometers, thresholdLevelPercent, (DetectionMode)detectionModeValue);
                                 _detectionSettingController.AvailableDetectionSettings.Add(detectionSettings);
                                 _detectionSettingController.SaveDetectionSettings();
                                 return new CommandResponse(CommandExitStatus.Success, string.Format("Detection Setting with ID = {0} has been added: \r\n\r\n", id) + detectionSettings.ToConfigurationString());
@@ -172,7 +172,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                                 // take the new values.
                                 var oldDetectionSetting = _detectionSettingController.GetDetectionSettings(id);
                                 _detectionSettingController.AvailableDetectionSettings.Remove(oldDetectionSetting);
-                                var newDetectionSetting = new ChannelDetectionSettings(id, name, description, boxcarFilterLengthInPicometers, differenceFilterLengthInPicometers, lockoutPeriodInPicometers, ntvPeroidInPicometers, thresholdLevelPercent, (DetectionMode)detectionModeValue);
+                                var newDetectionSetting = new ChannelDetectionSettings(id, name, description, boxcarFilterLengthInPicometers, differenceFilterLengthInPicometers, lockoutPeriodInPicometers, ntvPeriodInPicometers, thresholdLevelPercent, (DetectionMode)detectionModeValue);
                                 _detectionSettingController.AvailableDetectionSettings.Add(newDetectionSetting);
 
                                 // Unlike the remove path, this keeps 0-based indices, because

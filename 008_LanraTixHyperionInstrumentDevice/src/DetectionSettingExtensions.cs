@@ -73,7 +73,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             var lockoutPeriodInPicometers = BitConverter.ToUInt16(buffer, offset);
             offset += sizeof(UInt16) / sizeof(byte);
 
-            var ntvPeroidInPicometers = BitConverter.ToUInt16(buffer, offset);
+            var ntvPeriodInPicometers = BitConverter.ToUInt16(buffer, offset);
             offset += sizeof(UInt16) / sizeof(byte);
 
             var thresholdLevelPercent = BitConverter.ToInt32(buffer, offset);
@@ -83,7 +83,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             // as an undefined DetectionMode.
             var detectionMode = (DetectionMode)buffer[offset++];
 
-            return new ChannelDetectionSettings(id, name, description, boxcarFilterLengthInPicometers, differenceFilterLengthInPicometers, lockoutPeriodInPicometers, ntvPeroidInPicometers, thresholdLevelPercent, detectionMode);
+            return new ChannelDetectionSettings(id, name, description, boxcarFilterLengthInPicometers, differenceFilterLengthInPicometers, lockoutPeriodInPicometers, ntvPeriodInPicometers, thresholdLevelPercent, detectionMode);
         }
     }
 }

@@ -19,11 +19,7 @@ namespace LanraTix.Hyperion.Instrument.Device
 
             lsb >>= 2;
 
-            int value = lsb;
-
-            double temp = (double)value * 0.03125;
-
-            return (double)temp;
+            return lsb * 0.03125;
         }
 
         internal double GetBoardTemperature()
@@ -34,10 +30,8 @@ namespace LanraTix.Hyperion.Instrument.Device
             // shift right sign-extends a 14-bit value like the sensor reading.
             int msb = (short)((msblsb & 0xFFFF0000) >> 14);
             msb >>= 2;
-            int value = msb;
-            double temp = (double)value * 0.03125;
 
-            return (double)temp;
+            return msb * 0.03125;
         }
     }
 }

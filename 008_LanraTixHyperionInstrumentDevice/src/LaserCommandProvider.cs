@@ -965,7 +965,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                     }
                     else
                     {
-                        _laserController.StopAdjustLaserLinerScan();
+                        _laserController.StopAdjustLaserLinearScan();
                     }
                     // The reply text reports the reset flag as it was given, whichever of the two
                     // branches ran.

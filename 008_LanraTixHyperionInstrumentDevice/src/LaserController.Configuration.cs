@@ -71,7 +71,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             // Each call passes the key, the setter, a default, then the lowest and highest allowed
             // values, e.g. TargetScanAmpSpanPercent defaults to 80 within 10 to 90.
             configuration.UpdateFromConfiguration<ushort>(_SoaAmplitudeKey, (value) => _laserController.SoaAmplitude = value, 0x9999, 0x0000, 0xFFFF);
-            configuration.UpdateFromConfiguration(_SoaShutdownOnDownScan, (ssods) => _laserController.ShutdownSoaOnDownScan=ssods, true);
+            configuration.UpdateFromConfiguration(_SoaShutdownOnDownScan, (shutdownSoaOnDownScan) => _laserController.ShutdownSoaOnDownScan=shutdownSoaOnDownScan, true);
             configuration.UpdateFromConfiguration<ushort>(_VoaAmplitudeKey, (value) => _laserController.VoaAmplitude = value, 18000, 0x0000, 0xFFFF);
             configuration.UpdateFromConfiguration<ushort>(_PeaksLeftKey, (value) => _laserController.PeaksLeft = value, 99, 0, 1000);
             configuration.UpdateFromConfiguration<ushort>(_PeaksRightKey, (value) => _laserController.PeaksRight = value, 55, 0, 1000);

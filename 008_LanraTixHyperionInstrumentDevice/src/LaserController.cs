@@ -125,7 +125,7 @@ namespace LanraTix.Hyperion.Instrument.Device
         /// -1 until the first SetLaserScanSpeed call.
         /// </summary>
         private int _laserScanSpeedInHz = -1;
-        private bool _linearizeScanFreqencyEnabled;
+        private bool _linearizeScanFrequencyEnabled;
         /// <summary>
         /// Counts the linearization loops started. A loop runs only while it is the latest, so one
         /// still waiting after a stop ends when linearization is started again.
@@ -188,7 +188,7 @@ namespace LanraTix.Hyperion.Instrument.Device
 
         internal bool LinearizeScanFrequencyEnabled
         {
-            get { return _linearizeScanFreqencyEnabled; }
+            get { return _linearizeScanFrequencyEnabled; }
         }
 
 
@@ -206,7 +206,7 @@ namespace LanraTix.Hyperion.Instrument.Device
 
         internal int NumberOfSamplesPerScan
         {
-            get { return (int) _deviceDriver.ReadRegister(0x043, false); }
+            get { return (int) _deviceDriver.ReadRegister(RegisterAddress.AdcMaxSampleCount, false); }
         }
 
         internal int[] AvailableLaserScanSpeeds
@@ -224,85 +224,85 @@ namespace LanraTix.Hyperion.Instrument.Device
 
         internal ushort ScanBias
         {
-            get { return (ushort) _deviceDriver.ReadRegister(0x01B, true); }
-            set { _deviceDriver.WriteRegister(0x01B, (uint) value); }
+            get { return (ushort) _deviceDriver.ReadRegister(RegisterAddress.LaserScanBias, true); }
+            set { _deviceDriver.WriteRegister(RegisterAddress.LaserScanBias, (uint) value); }
         }
 
         internal ushort ScanAmplitude
         {
-            get { return (ushort) _deviceDriver.ReadRegister(0x01D, true); }
-            set { _deviceDriver.WriteRegister(0x01D, (uint) value); }
+            get { return (ushort) _deviceDriver.ReadRegister(RegisterAddress.LaserScanAmplitude, true); }
+            set { _deviceDriver.WriteRegister(RegisterAddress.LaserScanAmplitude, (uint) value); }
         }
 
         internal ushort SoaAmplitude
         {
-            get { return (ushort) _deviceDriver.ReadRegister(0x01E, false); }
-            set { _deviceDriver.WriteRegister(0x01E, (uint) value); }
+            get { return (ushort) _deviceDriver.ReadRegister(RegisterAddress.SoaAmplitude, false); }
+            set { _deviceDriver.WriteRegister(RegisterAddress.SoaAmplitude, (uint) value); }
         }
 
         internal bool AllowShutdownSoaOnUpScan
         {
-            get { return (_deviceDriver.ReadRegister(0x080, true) & 0x00000010u) != 0; }
+            get { return (_deviceDriver.ReadRegister(RegisterAddress.SystemConfiguration, true) & 0x00000010u) != 0; }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x080, true);
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.SystemConfiguration, true);
                 // Read-modify-write of bit 4 of 0x080, so the other bits are preserved.
-                _deviceDriver.WriteRegister(0x080, (currentValue & 0xFFFFFFEFu) + (uint) ((value ? 1 : 0) << 4));
+                _deviceDriver.WriteRegister(RegisterAddress.SystemConfiguration, (currentValue & 0xFFFFFFEFu) + (uint) ((value ? 1 : 0) << 4));
             }
         }
 
         internal ushort SoaUpScanOff
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x048, false) >> 16); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.SoaOnOffUp, false) >> 16); }
             set
             {
                 // The up-scan off value is in the high 16 bits of 0x048 and the on value in the
                 // low 16 bits.
-                uint newValue = (_deviceDriver.ReadRegister(0x048, false) & 0x0000FFFF) + ((uint) value << 16);
-                _deviceDriver.WriteRegister(0x048, newValue);
+                uint newValue = (_deviceDriver.ReadRegister(RegisterAddress.SoaOnOffUp, false) & 0x0000FFFF) + ((uint) value << 16);
+                _deviceDriver.WriteRegister(RegisterAddress.SoaOnOffUp, newValue);
             }
         }
 
         internal ushort SoaUpScanOn
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x048, false) & 0x0000FFFF); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.SoaOnOffUp, false) & 0x0000FFFF); }
             set
             {
-                uint newValue = (_deviceDriver.ReadRegister(0x048, false) & 0xFFFF0000) + value;
-                _deviceDriver.WriteRegister(0x048, newValue);
+                uint newValue = (_deviceDriver.ReadRegister(RegisterAddress.SoaOnOffUp, false) & 0xFFFF0000) + value;
+                _deviceDriver.WriteRegister(RegisterAddress.SoaOnOffUp, newValue);
             }
         }
 
         public bool ShutdownSoaOnDownScan
         {
-            get { return (_deviceDriver.ReadRegister(0x080, true) & 0x00000020u) != 0; }
+            get { return (_deviceDriver.ReadRegister(RegisterAddress.SystemConfiguration, true) & 0x00000020u) != 0; }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x080, true);
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.SystemConfiguration, true);
                 // Read-modify-write of bit 5 of 0x080.
-                _deviceDriver.WriteRegister(0x080, (currentValue & 0xFFFFFFDFu) + (uint) ((value ? 1 : 0) << 5));
+                _deviceDriver.WriteRegister(RegisterAddress.SystemConfiguration, (currentValue & 0xFFFFFFDFu) + (uint) ((value ? 1 : 0) << 5));
             }
         }
 
         internal ushort VoaAmplitude
         {
-            get { return (ushort) _deviceDriver.ReadRegister(0x01F, false); }
-            set { _deviceDriver.WriteRegister(0x01F, (uint) value); }
+            get { return (ushort) _deviceDriver.ReadRegister(RegisterAddress.VoaAmplitude, false); }
+            set { _deviceDriver.WriteRegister(RegisterAddress.VoaAmplitude, (uint) value); }
         }
 
         internal LaserControlModes LaserControlMode
         {
             get
             {
-                uint value = _deviceDriver.ReadRegister(0x180, false);
+                uint value = _deviceDriver.ReadRegister(RegisterAddress.LaserControlChannelSelect, false);
                 // The mode is bits 4-5 of 0x180. The AFPI channel shares it in bits 2-3 and the
                 // FBG channel in bits 0-1.
                 return (LaserControlModes) ((byte) ((value & 0x00000030) >> 4));
             }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x180, false);
-                _deviceDriver.WriteRegister(0x180, (uint) (currentValue & 0xFFFFFFFFFFFFFFCF) | (((byte) value & 0x03u) << 4));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlChannelSelect, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlChannelSelect, (uint) (currentValue & 0xFFFFFFFFFFFFFFCF) | (((byte) value & 0x03u) << 4));
             }
         }
 
@@ -315,7 +315,7 @@ namespace LanraTix.Hyperion.Instrument.Device
         {
             get
             {
-                uint value = _deviceDriver.ReadRegister(0x180, false);
+                uint value = _deviceDriver.ReadRegister(RegisterAddress.LaserControlChannelSelect, false);
                 return (int) (value & 0x0000000C) >> 02;
             }
             set
@@ -323,9 +323,9 @@ namespace LanraTix.Hyperion.Instrument.Device
                 if (value < 0 || value > 3)
                     throw new ArgumentOutOfRangeException("AFPI Reference Channel Index", value, String.Format("Value must be 0, 1, 2, or 3.", (ushort) 0, (ushort) 1000));
 
-                uint currentValue = _deviceDriver.ReadRegister(0x180, false);
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlChannelSelect, false);
                 // Only bits 2-3 are replaced.
-                _deviceDriver.WriteRegister(0x180, (uint) ((long) (currentValue & 0xFFFFFFFFFFFFFFF3) + (value << 0x02)));
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlChannelSelect, (uint) ((long) (currentValue & 0xFFFFFFFFFFFFFFF3) + (value << 0x02)));
             }
         }
 
@@ -333,7 +333,7 @@ namespace LanraTix.Hyperion.Instrument.Device
         {
             get
             {
-                uint value = _deviceDriver.ReadRegister(0x180, false);
+                uint value = _deviceDriver.ReadRegister(RegisterAddress.LaserControlChannelSelect, false);
                 return (int) (value & 0x00000003);
             }
             set
@@ -341,49 +341,49 @@ namespace LanraTix.Hyperion.Instrument.Device
                 if (value < 0 || value > 3)
                     throw new ArgumentOutOfRangeException("FBG Reference Channel Index", value, String.Format("Value must be 0, 1, 2, or 3.", (ushort) 0, (ushort) 1000));
 
-                uint currentValue = _deviceDriver.ReadRegister(0x180, false);
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlChannelSelect, false);
                 // Only bits 0-1 are replaced.
-                _deviceDriver.WriteRegister(0x180, (uint) ((long) (currentValue & 0xFFFFFFFFFFFFFFFC) + value));
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlChannelSelect, (uint) ((long) (currentValue & 0xFFFFFFFFFFFFFFFC) + value));
             }
         }
 
         internal ushort BiasWaitCount
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x181, false) & 0xFFFF); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlBiasGainWait, false) & 0xFFFF); }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x181, false);
-                _deviceDriver.WriteRegister(0x181, ((currentValue & 0xFFFF0000) | (value)));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlBiasGainWait, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlBiasGainWait, ((currentValue & 0xFFFF0000) | (value)));
             }
         }
 
         internal ushort BiasGain
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x181, false) >> 16); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlBiasGainWait, false) >> 16); }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x181, false);
-                _deviceDriver.WriteRegister(0x181, (currentValue & 0xFFFF) | (((uint) value) << 16));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlBiasGainWait, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlBiasGainWait, (currentValue & 0xFFFF) | (((uint) value) << 16));
             }
         }
 
         internal ushort BiasIsReadyTargetWidth
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x182, false) & 0xFFFF); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlBiasTargetWidth, false) & 0xFFFF); }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x182, false);
-                _deviceDriver.WriteRegister(0x182, ((currentValue & 0xFFFF0000) | (value)));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlBiasTargetWidth, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlBiasTargetWidth, ((currentValue & 0xFFFF0000) | (value)));
             }
         }
 
         internal ushort BiasTargetWidth
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x182, false) >> 16); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlBiasTargetWidth, false) >> 16); }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x182, false);
-                _deviceDriver.WriteRegister(0x182, (currentValue & 0xFFFF) | (((uint) value) << 16));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlBiasTargetWidth, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlBiasTargetWidth, (currentValue & 0xFFFF) | (((uint) value) << 16));
             }
         }
 
@@ -433,51 +433,51 @@ namespace LanraTix.Hyperion.Instrument.Device
 
         internal ushort BiasResetValue
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x183, false) >> 16); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlBiasResetGrating, false) >> 16); }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x183, false);
-                _deviceDriver.WriteRegister(0x183, (currentValue & 0xFFFF) | (((uint) value) << 16));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlBiasResetGrating, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlBiasResetGrating, (currentValue & 0xFFFF) | (((uint) value) << 16));
             }
         }
 
         internal ushort ScanWaitCount
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x184, false) & 0xFFFF); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlScanGainWait, false) & 0xFFFF); }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x184, false);
-                _deviceDriver.WriteRegister(0x184, ((currentValue & 0xFFFF0000) | (value)));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlScanGainWait, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlScanGainWait, ((currentValue & 0xFFFF0000) | (value)));
             }
         }
 
         internal ushort ScanGain
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x184, false) >> 16); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlScanGainWait, false) >> 16); }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x184, false);
-                _deviceDriver.WriteRegister(0x184, (currentValue & 0xFFFF) | (((uint) value) << 16));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlScanGainWait, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlScanGainWait, (currentValue & 0xFFFF) | (((uint) value) << 16));
             }
         }
 
         internal ushort ScanIsReadyTargetWidth
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x185, false) & 0xFFFF); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlScanTargetWidth, false) & 0xFFFF); }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x185, false);
-                _deviceDriver.WriteRegister(0x185, ((currentValue & 0xFFFF0000) | (value)));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlScanTargetWidth, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlScanTargetWidth, ((currentValue & 0xFFFF0000) | (value)));
             }
         }
 
         internal ushort ScanTargetWidth
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x185, false) >> 16); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlScanTargetWidth, false) >> 16); }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x185, false);
-                _deviceDriver.WriteRegister(0x185, (currentValue & 0xFFFF) | (((uint) value) << 16));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlScanTargetWidth, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlScanTargetWidth, (currentValue & 0xFFFF) | (((uint) value) << 16));
             }
         }
 
@@ -502,94 +502,94 @@ namespace LanraTix.Hyperion.Instrument.Device
 
         internal ushort ScanResetValue
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x186, false) >> 16); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlScanResetSpan, false) >> 16); }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x186, false);
-                _deviceDriver.WriteRegister(0x186, (currentValue & 0xFFFF) | (((uint) value) << 16));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlScanResetSpan, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlScanResetSpan, (currentValue & 0xFFFF) | (((uint) value) << 16));
             }
         }
 
         internal ushort ScanAmpFixedChange
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x187, false) & 0xFFFF); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlScanChange, false) & 0xFFFF); }
             set
             {
-                uint currentValue = _deviceDriver.ReadRegister(0x187, false);
-                _deviceDriver.WriteRegister(0x187, ((currentValue & 0xFFFF0000) | (value)));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlScanChange, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlScanChange, ((currentValue & 0xFFFF0000) | (value)));
             }
         }
 
         internal ushort PeaksLeft
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x188, false) & 0xFFFF); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlScanPeaksRightLeft, false) & 0xFFFF); }
             set
             {
                 if (value < PeaksLeftMinimum || value > PeaksLeftMaximum)
                     throw new ArgumentOutOfRangeException("Peaks Left", value, String.Format("Value must be greater than {0} and less than {1}.", PeaksLeftMinimum, PeaksLeftMaximum));
 
-                uint currentValue = _deviceDriver.ReadRegister(0x188, false);
-                _deviceDriver.WriteRegister(0x188, ((currentValue & 0xFFFF0000) | (value)));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlScanPeaksRightLeft, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlScanPeaksRightLeft, ((currentValue & 0xFFFF0000) | (value)));
                 OnLaserScanSpanChanged();
             }
         }
 
         internal ushort PeaksRight
         {
-            get { return (ushort) (_deviceDriver.ReadRegister(0x188, false) >> 16); }
+            get { return (ushort) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlScanPeaksRightLeft, false) >> 16); }
             set
             {
                 if (value < PeaksRightMinimum || value > PeaksRightMaximum)
                     throw new ArgumentOutOfRangeException("Peaks Right", value, String.Format("Value must be greater than {0} and less than {1}.", PeaksRightMinimum, PeaksRightMaximum));
 
-                uint currentValue = _deviceDriver.ReadRegister(0x188, false);
-                _deviceDriver.WriteRegister(0x188, (currentValue & 0xFFFF) | (((uint) value) << 16));
+                uint currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlScanPeaksRightLeft, false);
+                _deviceDriver.WriteRegister(RegisterAddress.LaserControlScanPeaksRightLeft, (currentValue & 0xFFFF) | (((uint) value) << 16));
                 OnLaserScanSpanChanged();
             }
         }
 
         internal uint ReadyCountMin
         {
-            get { return _deviceDriver.ReadRegister(0x189, false); }
-            set { _deviceDriver.WriteRegister(0x189, value); }
+            get { return _deviceDriver.ReadRegister(RegisterAddress.LaserControlReadyCountMin, false); }
+            set { _deviceDriver.WriteRegister(RegisterAddress.LaserControlReadyCountMin, value); }
         }
 
         internal uint ReadyCountMax
         {
-            get { return _deviceDriver.ReadRegister(0x18A, false); }
-            set { _deviceDriver.WriteRegister(0x18A, value); }
+            get { return _deviceDriver.ReadRegister(RegisterAddress.LaserControlReadyCountMax, false); }
+            set { _deviceDriver.WriteRegister(RegisterAddress.LaserControlReadyCountMax, value); }
         }
 
         internal LaserControlStatus LaserControlStatus
         {
-            get { return (LaserControlStatus) ((byte) _deviceDriver.ReadRegister(0x190, true)); }
+            get { return (LaserControlStatus) ((byte) _deviceDriver.ReadRegister(RegisterAddress.LaserControlStatus, true)); }
         }
 
         internal ulong ReadyCount
         {
             // The high word comes from 0x192 and the low word from 0x191, read as two separate
             // register accesses.
-            get { return ((ulong) (_deviceDriver.ReadRegister(0x192, true)) << 32) + _deviceDriver.ReadRegister(0x191, true); }
+            get { return ((ulong) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlIsReadyCountLSB, true)) << 32) + _deviceDriver.ReadRegister(RegisterAddress.LaserControlIsReadyCountMSB, true); }
         }
 
         internal ulong CalibrationReadyCount
         {
-            get { return ((ulong) (_deviceDriver.ReadRegister(0x1b9, true)) << 32) + _deviceDriver.ReadRegister(0x1b8, true); }
+            get { return ((ulong) (_deviceDriver.ReadRegister(RegisterAddress.CalibrationIsReadyCountLSB, true)) << 32) + _deviceDriver.ReadRegister(RegisterAddress.CalibrationIsReadyCountMSB, true); }
         }
 
         internal ulong ReadyAttempts
         {
-            get { return ((ulong) (_deviceDriver.ReadRegister(0x194, true)) << 32) + _deviceDriver.ReadRegister(0x193, true); }
+            get { return ((ulong) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlIsReadyAttemptsLSB, true)) << 32) + _deviceDriver.ReadRegister(RegisterAddress.LaserControlIsReadyAttemptsMSB, true); }
         }
 
         internal ulong BiasAttempts
         {
-            get { return (ulong) (_deviceDriver.ReadRegister(0x195, true)); }
+            get { return (ulong) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlBiasAttempts, true)); }
         }
 
         internal ulong ScanAttempts
         {
-            get { return (ulong) (_deviceDriver.ReadRegister(0x196, true)); }
+            get { return (ulong) (_deviceDriver.ReadRegister(RegisterAddress.LaserControlScanAttempts, true)); }
         }
 
         public int LaserScanSpeedInHz
@@ -616,21 +616,21 @@ namespace LanraTix.Hyperion.Instrument.Device
         /// </summary>
         internal void StartAdjustLaserLinearScan(bool reset)
         {
-            if (!_linearizeScanFreqencyEnabled)
+            if (!_linearizeScanFrequencyEnabled)
             {
-                _linearizeScanFreqencyEnabled = true;
+                _linearizeScanFrequencyEnabled = true;
                 var loop = ++_linearizeScanLoop;
-                Task.Factory.StartNew(() => UpdateSlopeCorrecitonBins(reset, loop), TaskCreationOptions.LongRunning);
+                Task.Factory.StartNew(() => UpdateSlopeCorrectionBins(reset, loop), TaskCreationOptions.LongRunning);
             }
         }
 
-        internal void StopAdjustLaserLinerScan()
+        internal void StopAdjustLaserLinearScan()
         {
-            if (_linearizeScanFreqencyEnabled)
+            if (_linearizeScanFrequencyEnabled)
             {
                 // Clearing the flag ends the loop only at its next check. That can be after a
                 // sweep wait or a 5 s hold.
-                _linearizeScanFreqencyEnabled = false;
+                _linearizeScanFrequencyEnabled = false;
             }
         }
 
@@ -677,7 +677,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                 try
                 {
                     uint peakTimeoutInMicroseconds, readyTimeoutInMicroseconds, readCountMax, readCountMin, scanTargetWidth, interSweepTimeUsed, gasCellCorrectionAccumulator;
-                    uint currentSoaMode = _deviceDriver.ReadRegister(0x80, true);
+                    uint currentSoaMode = _deviceDriver.ReadRegister(RegisterAddress.SystemConfiguration, true);
                     // The gas-cell correction alpha is forced to 0x0FF during the change. It is
                     // restored only after the laser is ready again and alpha has been held at 0 for 2
                     // s.
@@ -686,7 +686,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                     // The laser is turned off and bit 0 of 0x80 is cleared before any timing register
                     // changes.
                     LaserControlMode = LaserControlModes.Off;
-                    _deviceDriver.WriteRegister(0x80, currentSoaMode & ~((uint) 0x1));
+                    _deviceDriver.WriteRegister(RegisterAddress.SystemConfiguration, currentSoaMode & ~((uint) 0x1));
 
                     // Allow at least one scan to pass to properly disable the laser. That scan runs at
                     // the previous speed, or at the new one on the first change.
@@ -978,7 +978,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                     // mode and laser are re-enabled.
                     OnLaserScanSpeedChanging(_laserScanSpeedInHz, saveToConfiguration);
                 
-                    _deviceDriver.WriteRegister(0x80, currentSoaMode);
+                    _deviceDriver.WriteRegister(RegisterAddress.SystemConfiguration, currentSoaMode);
                     // Two sweep periods at the new speed.
                     Thread.Sleep(2000/LaserScanSpeedInHz);
 
@@ -1044,8 +1044,8 @@ namespace LanraTix.Hyperion.Instrument.Device
             // samples that is 25 ns per count. So 1000 ns is 40 counts, or 2,621,440 after the
             // default shift of 16.
             var sweepTimeInNanoseconds = 1.0/(2*LaserScanSpeedInHz)*1000.0*1000.0*1000.0;
-            var nanosecondsPerSclaedScanCount = sweepTimeInNanoseconds/NumberOfSamplesPerScan;
-            var unscaledScanCounts = delayInNanoseconds/nanosecondsPerSclaedScanCount;
+            var nanosecondsPerScaledScanCount = sweepTimeInNanoseconds/NumberOfSamplesPerScan;
+            var unscaledScanCounts = delayInNanoseconds/nanosecondsPerScaledScanCount;
 
             return (uint) (unscaledScanCounts*(1 << leftShift));
         }
@@ -1072,12 +1072,12 @@ namespace LanraTix.Hyperion.Instrument.Device
         {
             for (int i = 0; i < _RampSlopeCorrectionBinCount; i++)
             {
-                _deviceDriver.WriteRegister(0x1A5, (uint) i);
-                _deviceDriver.WriteRegister(0x1A4, (uint) (int) _rampSlopeCorrections[i]);
+                _deviceDriver.WriteRegister(RegisterAddress.RampSlopeCorrectionAddress, (uint) i);
+                _deviceDriver.WriteRegister(RegisterAddress.RampSlopeCorrectionData, (uint) (int) _rampSlopeCorrections[i]);
             }
             // Loading a new table alternates the value written to 0x08A between 3 and 1. The flag
             // then flips, so the next load targets the other buffer.
-            _deviceDriver.WriteRegister(0x08A, (uint)(1 | (_isUsingSlopeCorrectionBufferB ? 0 : 2)));
+            _deviceDriver.WriteRegister(RegisterAddress.RampSlopeCorrectionConfiguration, (uint)(1 | (_isUsingSlopeCorrectionBufferB ? 0 : 2)));
             _isUsingSlopeCorrectionBufferB = !_isUsingSlopeCorrectionBufferB;
             // 2000/speed ms is two sweep periods, for example 2 ms at 1000 Hz or 2 s at 1 Hz. The
             // speed must be nonzero here.
@@ -1103,7 +1103,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             }
         }
 
-        internal void UpdateSlopeCorrecitonBins(bool reset, int loop)
+        internal void UpdateSlopeCorrectionBins(bool reset, int loop)
         {
             int timesWithErrorOverThreshold = 0;
             // Passed to the error measurement. It is speed/2 in integer division, so it is 0 at 1
@@ -1169,7 +1169,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             if (peakCount < 1)
             {
                 if (loop == _linearizeScanLoop)
-                    _linearizeScanFreqencyEnabled = false;
+                    _linearizeScanFrequencyEnabled = false;
                 return;
             }
 
@@ -1237,11 +1237,11 @@ namespace LanraTix.Hyperion.Instrument.Device
                         errors = CalculateSlopeCorrectionBinErrors(uncorrectableErrorAccumulatorMax, firstBin, lastBin, 0);
                         maxError = errors.Skip(firstPeakBin).Take(peakCount).Select(Math.Abs).Max();
                         err = _rampSlopeCorrections.Skip(firstBin).Take((lastBin - firstBin + 1)).Sum();
-                    } while (_linearizeScanFreqencyEnabled && loop == _linearizeScanLoop && maxError < startingErrorThreshold+.025);
+                    } while (_linearizeScanFrequencyEnabled && loop == _linearizeScanLoop && maxError < startingErrorThreshold+.025);
 
                     loopCount = 0;
                 }
-            } while (_linearizeScanFreqencyEnabled && loop == _linearizeScanLoop);
+            } while (_linearizeScanFrequencyEnabled && loop == _linearizeScanLoop);
         }
 
         private void WriteTargetScanAmpSpanToHardware()
@@ -1251,21 +1251,21 @@ namespace LanraTix.Hyperion.Instrument.Device
             _targetScanAmpSpanInCounts = (ushort) (_targetScanAmpSpanPercent*NumberOfSamplesPerScan/100);
             // Span per AFPI interval, used as the linearization target.
             _afpiTargetDeltaInCounts = (double) _targetScanAmpSpanInCounts/(PeaksLeft + PeaksRight - 1);
-            var currentValue = _deviceDriver.ReadRegister(0x186, false);
-            _deviceDriver.WriteRegister(0x186, ((currentValue & 0xFFFF0000) | (_targetScanAmpSpanInCounts)));
+            var currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlScanResetSpan, false);
+            _deviceDriver.WriteRegister(RegisterAddress.LaserControlScanResetSpan, ((currentValue & 0xFFFF0000) | (_targetScanAmpSpanInCounts)));
         }
 
         private void WriteTargetGratingLocationToHardware()
         {
             // The low half of 0x183 holds the grating target; BiasResetValue owns the high half.
             _targetGratingLocationInCounts = (ushort) (_targetGratingLocationPercent*NumberOfSamplesPerScan/100);
-            var currentValue = _deviceDriver.ReadRegister(0x183, false);
-            _deviceDriver.WriteRegister(0x183, ((currentValue & 0xFFFF0000) | (_targetGratingLocationInCounts)));
+            var currentValue = _deviceDriver.ReadRegister(RegisterAddress.LaserControlBiasResetGrating, false);
+            _deviceDriver.WriteRegister(RegisterAddress.LaserControlBiasResetGrating, ((currentValue & 0xFFFF0000) | (_targetGratingLocationInCounts)));
         }
 
         private void WriteGratingThresholdToHardware()
         {
-            _deviceDriver.WriteRegister(0x197, GratingAmplitudeThreshold);
+            _deviceDriver.WriteRegister(RegisterAddress.LaserControlReferenceFbgAmplitudeThreshold, GratingAmplitudeThreshold);
         }
 
         #endregion

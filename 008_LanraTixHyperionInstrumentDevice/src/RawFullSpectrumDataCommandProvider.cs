@@ -37,20 +37,20 @@ namespace LanraTix.Hyperion.Instrument.Device
 
         /// <summary>
         /// Returns the reused buffer along with the received byte count. Only the first
-        /// byteCountRecieved bytes belong to this frame.
+        /// byteCountReceived bytes belong to this frame.
         /// </summary>
         private CommandResponse GetRawSpectra(CommandRequest request)
         {
             CommandExitStatus commandExitStatus;
             string message = string.Empty;
 
-            int byteCountRecieved = _rawFullSpectrumDataController.GetNextReceivedRawDataBuffer(_rawFullSpectrumDataBuffer);
+            int byteCountReceived = _rawFullSpectrumDataController.GetNextReceivedRawDataBuffer(_rawFullSpectrumDataBuffer);
 
             commandExitStatus = CommandExitStatus.Success;
 			// Every call waits 200 ms before answering. One caller therefore gets at most about
 			// five spectra per second.
 			System.Threading.Thread.Sleep(200);
-            return new CommandResponse(commandExitStatus, message, _rawFullSpectrumDataBuffer, null, byteCountRecieved);
+            return new CommandResponse(commandExitStatus, message, _rawFullSpectrumDataBuffer, null, byteCountReceived);
         }
     }
 }

@@ -35,7 +35,7 @@ namespace LanraTix.Hyperion.Instrument.Device
         private int[] _activeFullSpectrumDutChannelIndexes;
         private int _activeFullSpectrumDataBufferSizeInBytes;
         private ushort _activeFullSpectrumDataBufferBitField;
-        private object _upddateActiveFullSpectrumDutChannelIndexesLock = new object();
+        private object _updateActiveFullSpectrumDutChannelIndexesLock = new object();
         private int[] _updatedActiveFullSpectrumDutChannelIndexes;
         private bool _isActiveFullSpectrumDutChannelIndexesUpdate;
 
@@ -45,8 +45,8 @@ namespace LanraTix.Hyperion.Instrument.Device
         /// Per-slot snapshot of the channel list that was active when that slot was filled, so
         /// readers decode each buffer with its own layout.
         /// </summary>
-        int[][] _foo = new int[_NumberOfCachedUserDataBuffers][];
-        public int[] _foo2 = new int[_NumberOfCachedUserDataBuffers];
+        int[][] _cachedActiveFullSpectrumDutChannelIndexes = new int[_NumberOfCachedUserDataBuffers][];
+        public int[] CachedFullSpectrumDataBufferSizesInBytes = new int[_NumberOfCachedUserDataBuffers];
 
         int[] _activeMegablockIndexes;
         int[] _oddActiveMegablockIndexes;
@@ -137,7 +137,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             {
                 // While acquisition runs, the new list is only staged; the loop applies it between
                 // averaged spectra so one buffer never mixes layouts.
-                lock (_upddateActiveFullSpectrumDutChannelIndexesLock)
+                lock (_updateActiveFullSpectrumDutChannelIndexesLock)
                 {
                     if (Enabled)
                     {
@@ -196,15 +196,15 @@ namespace LanraTix.Hyperion.Instrument.Device
                     //Check for/execute any pending DUT updates
                     if (_isActiveFullSpectrumDutChannelIndexesUpdate)
                     {
-                        lock (_upddateActiveFullSpectrumDutChannelIndexesLock)
+                        lock (_updateActiveFullSpectrumDutChannelIndexesLock)
                         {
                             UpdateActiveFullSpectrumDutChannelIndexes(_updatedActiveFullSpectrumDutChannelIndexes);
                             _isActiveFullSpectrumDutChannelIndexesUpdate = false;
                         }
                     }
                     // Snapshot stored before filling the slot so readers match buffer and layout.
-                    _foo[IncomingCacheIndex] = _activeFullSpectrumDutChannelIndexes;
-                    _foo2[IncomingCacheIndex] = _activeFullSpectrumDataBufferSizeInBytes;
+                    _cachedActiveFullSpectrumDutChannelIndexes[IncomingCacheIndex] = _activeFullSpectrumDutChannelIndexes;
+                    CachedFullSpectrumDataBufferSizesInBytes[IncomingCacheIndex] = _activeFullSpectrumDataBufferSizeInBytes;
                     while (averagingIteration < localNumAvg)
                     {
                         while (_rawCacheIndex == _rawFullSpectrumDataController.IncomingCacheIndex)
@@ -332,7 +332,7 @@ namespace LanraTix.Hyperion.Instrument.Device
         }
         public void WriteDataBufferToStream(System.IO.Stream stream, int index)
         {
-            _userFullSpectrumDataConverter.WriteActiveFullSpectrumChannelIndexesToStream(stream, _cachedFullSpectrumPointers[index], _foo[index]);
+            _userFullSpectrumDataConverter.WriteActiveFullSpectrumChannelIndexesToStream(stream, _cachedFullSpectrumPointers[index], _cachedActiveFullSpectrumDutChannelIndexes[index]);
         }
         public int GetNextReceivedDataBuffer(out byte[] buffer, int? channelIndex = null)
         {
@@ -352,7 +352,7 @@ namespace LanraTix.Hyperion.Instrument.Device
             buffer = _userFullSpectrumDataBuffer;
             // Uses the slot's stored channel snapshot, not the current setting, which may have
             // changed since.
-            var activeIndex = _foo[MostRecentCacheIndex];
+            var activeIndex = _cachedActiveFullSpectrumDutChannelIndexes[MostRecentCacheIndex];
             return _userFullSpectrumDataConverter.RemoveInactiveFullSpectrumChannelData(_cachedFullSpectrumPointers[MostRecentCacheIndex], buffer, activeIndex);
         }
 

@@ -16,7 +16,7 @@ namespace LanraTix.Hyperion.Instrument.Device
   {
     internal readonly int MaximumUserFullSpectrumDataBufferSizeInBytes;
 
-    #region Custumer Spectrum TLV offsets and lengths
+    #region Customer Spectrum TLV offsets and lengths
 
     private const int _UserSpectrumResponseAmplitudeSizeInBytes = 2;
 

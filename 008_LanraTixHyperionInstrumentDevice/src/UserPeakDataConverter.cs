@@ -20,7 +20,7 @@ namespace LanraTix.Hyperion.Instrument.Device
     private const int _UserPeakResponseHeaderLengthOffsetInBytes = 0;
     private const int _UserPeakResponseHeaderLengthSizeInBytes = 2;
 
-    private const int _UserPeakResponseStatusffsetInBytes = 2;
+    private const int _UserPeakResponseStatusOffsetInBytes = 2;
     private const int _UserPeakResponseStatusSizeInBytes = 1;
 
     private const int _UserPeakResponseAvailableBufferPercentageOffsetInBytes = 3;
@@ -153,7 +153,7 @@ namespace LanraTix.Hyperion.Instrument.Device
       }
 
       Array.Copy(BitConverter.GetBytes(UserPeakResponseHeaderLengthInBytes), 0, userPeakDataBuffer, _UserPeakResponseHeaderLengthOffsetInBytes, _UserPeakResponseHeaderLengthSizeInBytes);
-      userPeakDataBuffer[_UserPeakResponseStatusffsetInBytes] = *((byte*)rawPeakDataPointer + DataControllerBase.StatusOffsetInBytes);
+      userPeakDataBuffer[_UserPeakResponseStatusOffsetInBytes] = *((byte*)rawPeakDataPointer + DataControllerBase.StatusOffsetInBytes);
       userPeakDataBuffer[_UserPeakResponseAvailableBufferPercentageOffsetInBytes] = _rawPeakDataHeaderPointer->AvailableBuffer;
       Array.Clear(userPeakDataBuffer, _UserPeakResponseReserved2OffsetInBytes, _UserPeakResponseReserved2SizeInBytes);
       Array.Copy(BitConverter.GetBytes(_rawPeakDataHeaderPointer->SerialNumber), 0, userPeakDataBuffer, _UserPeakResponseSerialNumberOffsetInBytes, _UserPeakResponseSerialNumberSizeInBytes);

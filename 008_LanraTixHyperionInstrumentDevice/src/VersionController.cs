@@ -14,7 +14,7 @@ namespace LanraTix.Hyperion.Instrument.Device
     private IDeviceDriver _deviceDriver;    
     private string _cpuModelName;
     #endregion
-    #region Construcotrs
+    #region Constructors
     /// <summary>
     /// Creates new instance of version controller bound to the given device driver
     /// </summary>

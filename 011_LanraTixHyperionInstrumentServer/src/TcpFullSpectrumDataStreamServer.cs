@@ -273,7 +273,7 @@ namespace LanraTix.Hyperion.Instrument.Server
                         {
                             // The header must precede the buffer content on the same stream.
                             // Header and content are written separately, with no batching.
-                            response.WriteStreamingResponseHeader(networkStream, _userFullSpectrumDataController._foo2[_readIndex]);
+                            response.WriteStreamingResponseHeader(networkStream, _userFullSpectrumDataController.CachedFullSpectrumDataBufferSizesInBytes[_readIndex]);
 
                             // Write the content from the buffer.
                             _userFullSpectrumDataController.WriteDataBufferToStream(networkStream, _readIndex);

@@ -5,7 +5,7 @@ namespace LanraTix.Hyperion.Instrument.Device
   /// <summary>
   /// Provides extension methods dedicated to versioning approach implemented in FPGA with source release
   /// </summary>
-  public static class _VersionExtensions
+  public static class VersionExtensions
   {
     /// <summary>
     /// Constructs version from the provided big-endian unsigned integer
@@ -28,7 +28,7 @@ namespace LanraTix.Hyperion.Instrument.Device
     {
       // Needs at least four bytes, otherwise an IndexOutOfRangeException is thrown; index 3 is the
       // major version.
-      return new System.Version((int)bytes[3], (int)bytes[2], (int)bytes[1], (int)bytes[0]);
+      return new System.Version(bytes[3], bytes[2], bytes[1], bytes[0]);
     }
 
     /// <summary>
