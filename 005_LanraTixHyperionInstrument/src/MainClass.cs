@@ -686,8 +686,8 @@ namespace LanraTix.Hyperion.Instrument
 				sensorDataController.Stop ();
 				// Entering UDP mode stops the console server, the OEM command server if it exists,
 				// every TCP streaming server and the user-facing data controllers, then writes
-				// 0x32 to register 0x1F0. The TCP command servers are not stopped here.
-				deviceDriver.WriteRegister (0x1F0, 0x32);
+				// 0x32 to the hardware notifications register. The TCP command servers are not stopped here.
+				deviceDriver.WriteRegister (RegisterAddress.HardwareNotifications, 0x32);
 			} else {
 				consoleCommandServer.Start ();
 				developmentTcpCommandServer.Start ();
@@ -700,7 +700,7 @@ namespace LanraTix.Hyperion.Instrument
 				userPeakDataController.Start ();
 				userFullSpectrumDataController.Start ();
 				sensorDataController.Start ();
-				deviceDriver.WriteRegister (0x1F0, 0x36);
+				deviceDriver.WriteRegister (RegisterAddress.HardwareNotifications, 0x36);
 			}
 		}
 	}
