@@ -1,4 +1,5 @@
 using System;
+using LanraTix.Hyperion.Instrument.Device;
 
 namespace LanraTix.Hyperion.Instrument.Test
 {
@@ -35,12 +36,12 @@ namespace LanraTix.Hyperion.Instrument.Test
 
             uint ramAddress = (uint)((channelNumber - 1) * _amplitudesPerRamBlock);
 
-            // Each sample is written by first loading the RAM address into 0x1A1 and then the
-            // value into 0x1A0, so this order must be kept.
+            // Each sample is written by first loading the RAM address register and then the
+            // data register, so this order must be kept.
             for (uint i = 0; i < _amplitudesPerChannel; i++)
             {
-                _deviceAccess.WriteRegister(0x1A1, ramAddress + i);
-                _deviceAccess.WriteRegister(0x1A0, amplitudes[i]);
+                _deviceAccess.WriteRegister(RegisterAddress.TestPatternRamAddress, ramAddress + i);
+                _deviceAccess.WriteRegister(RegisterAddress.TestPatternRamData, amplitudes[i]);
             }
         }
 
@@ -55,9 +56,9 @@ namespace LanraTix.Hyperion.Instrument.Test
 
             for (uint i = 0; i < _amplitudesPerChannel; i++)
             {
-                _deviceAccess.WriteRegister(0x1A1, ramAddress + i);
+                _deviceAccess.WriteRegister(RegisterAddress.TestPatternRamAddress, ramAddress + i);
                 // Only the low 16 bits of the register read are kept as the sample.
-                data[i] = (UInt16)(_deviceAccess.ReadRegister(0x1A0, true) & 0x00FFFF);
+                data[i] = (UInt16)(_deviceAccess.ReadRegister(RegisterAddress.TestPatternRamData, true) & 0x00FFFF);
             }
 
             return data;
