@@ -915,11 +915,11 @@ namespace LanraTix.Hyperion.Instrument.Device
         private CommandResponse GetLaserControlStatus
             (CommandRequest request)
         {
-            bool isready = _laserController.IsReady;
-            string message = isready ? "The system is ready" : "The system is not ready";
+            bool isReady = _laserController.IsReady;
+            string message = isReady ? "The system is ready" : "The system is not ready";
             // new byte[1] holds a single zero byte, so the payload is always one byte long either
             // way.
-            byte[] data = isready ? new byte[] { 1 } : new byte[1];
+            byte[] data = isReady ? new byte[] { 1 } : new byte[1];
 
             return new CommandResponse(CommandExitStatus.Success,
                 message,
