@@ -114,14 +114,14 @@ namespace LanraTix.Hyperion.Instrument.Host
 					System.Net.IPAddress ip = null;
 					System.Net.IPAddress netmask = null;
 					System.Net.IPAddress gateway = null;
-					var content1 = request.Content.AsCommandFields();
+					var fields = request.Content.AsCommandFields();
 
 					// Only one or three fields are accepted, and every one must parse as an IP
 					// address; any other count falls through to the usage message.
-					if ((content1.Length == 1 && System.Net.IPAddress.TryParse(content1[0], out ip)) ||
-						(content1.Length == 3 && System.Net.IPAddress.TryParse(content1[0], out ip) && System.Net.IPAddress.TryParse(content1[1], out netmask) && System.Net.IPAddress.TryParse(content1[2], out gateway)))
+					if ((fields.Length == 1 && System.Net.IPAddress.TryParse(fields[0], out ip)) ||
+						(fields.Length == 3 && System.Net.IPAddress.TryParse(fields[0], out ip) && System.Net.IPAddress.TryParse(fields[1], out netmask) && System.Net.IPAddress.TryParse(fields[2], out gateway)))
 					{
-						if (content1.Length == 1)
+						if (fields.Length == 1)
 						{
 							var bytes = ip.GetAddressBytes();
 							// Indexes 0–2 assume four address bytes, so an IPv6 address gives a

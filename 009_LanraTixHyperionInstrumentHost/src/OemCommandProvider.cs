@@ -71,8 +71,7 @@ namespace LanraTix.Hyperion.Instrument.Host
             }
             else
             {
-                var tmp = request.Content;
-                var args = tmp.AsCommandFields();
+                var args = request.Content.AsCommandFields();
                 // Any single field is accepted, including an empty one; there is no length or
                 // character check.
                 if (args.Length == 1)

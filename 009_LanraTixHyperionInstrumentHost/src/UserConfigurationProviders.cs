@@ -41,7 +41,7 @@ namespace LanraTix.Hyperion.Instrument.Host
         {
             if (includeUnitSpecificSettings)
             {
-                ConfigurationManager.UpdateFromConfiguration(configuration, _IsUsingDhcpKey, (bool iud) => _networkController.IsUsingDhcp = iud, true);
+                ConfigurationManager.UpdateFromConfiguration(configuration, _IsUsingDhcpKey, (bool isUsingDhcp) => _networkController.IsUsingDhcp = isUsingDhcp, true);
                 ConfigurationManager.UpdateFromConfiguration(configuration, _StaticIpAddressKey, (string s) => _networkController.StaticIpAddress = System.Net.IPAddress.Parse(s), "10.0.0.55");
                 ConfigurationManager.UpdateFromConfiguration(configuration, _StaticNetmaskKey, (string s) => _networkController.StaticNetmask = System.Net.IPAddress.Parse(s), "255.255.255.0");
                 ConfigurationManager.UpdateFromConfiguration(configuration, _StaticGatewayKey, (string s) => _networkController.StaticGateway = System.Net.IPAddress.Parse(s), "10.0.0.1");

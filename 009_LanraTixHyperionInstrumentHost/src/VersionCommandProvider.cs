@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using LanraTix.Hyperion.Instrument.Commanding;
 using LanraTix.Hyperion.Instrument;
+using LanraTix.Hyperion.Instrument.Device;
 using System.Reflection;
 
 namespace LanraTix.Hyperion.Instrument.Host
@@ -87,14 +88,14 @@ namespace LanraTix.Hyperion.Instrument.Host
             try
             {
                 //get fpgaversion
-                byte[] versionBytes = BitConverter.GetBytes(_deviceDriver.ReadRegister(1u, false));
-                string fpgaVerstion = string.Format("{0}.{1}.{2}.{3}",
+                byte[] versionBytes = BitConverter.GetBytes(_deviceDriver.ReadRegister(RegisterAddress.FpgaVersion, false));
+                string fpgaVersion = string.Format("{0}.{1}.{2}.{3}",
                     versionBytes[3],
                     versionBytes[2],
                     versionBytes[1],
                     versionBytes[0]);
-                response = string.Format("{0}{1}", "  FPGA Version: ", fpgaVerstion);
-                commandData = Encoding.ASCII.GetBytes(fpgaVerstion);
+                response = string.Format("{0}{1}", "  FPGA Version: ", fpgaVersion);
+                commandData = Encoding.ASCII.GetBytes(fpgaVersion);
                 exitStatus = CommandExitStatus.Success;
             }
             catch (Exception ex)
