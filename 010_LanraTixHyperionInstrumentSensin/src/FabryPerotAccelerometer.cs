@@ -219,12 +219,12 @@ namespace LanraTix.Hyperion.Instrument.Sensing
 
             // Model names match case-insensitively. The model sets how many orders the array
             // starts with on each side of the first order.
-            if (model.ToLower() == "os7520")
+            if (model.ToLower() == SensorModel.os7520)
             {
                 _orderArrayOrdersLeftInit = _orderArrayOrdersLeftInit7520;
                 _orderArrayOrdersRightInit = _orderArrayOrdersRightInit7520;
             }
-            else if (model.ToLower() == "os7510")
+            else if (model.ToLower() == SensorModel.os7510)
             {
                 _orderArrayOrdersLeftInit = _orderArrayOrdersLeftInit7510;
                 _orderArrayOrdersRightInit = _orderArrayOrdersRightInit7510;

@@ -50,20 +50,20 @@ namespace LanraTix.Hyperion.Instrument.Sensing
             {
                // If one entry fails to rebuild, only that entry is logged and skipped, and the
                // rest are still restored.
-               var s = SensorBase.Create(name, binary);
+               var sensor = SensorBase.Create(name, binary);
 
                // If the sensor does not already exist, add it. Otherwise, update the existing sensor.
                if (!sensorNames.Contains(name.ToLower()))
                {
-                  _sensorController.AddSensor(s);
+                  _sensorController.AddSensor(sensor);
                }
                else
                {
-                  _sensorController.UpdateSensor(s);
+                  _sensorController.UpdateSensor(sensor);
                }
 
                // Set if available based on the DUT channel count.
-               s.IsAvailable = s.DutChannelIndex < _dutChannelCount;
+               sensor.IsAvailable = sensor.DutChannelIndex < _dutChannelCount;
             }
             catch (Exception ex)
             {
