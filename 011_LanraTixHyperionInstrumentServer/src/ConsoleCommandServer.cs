@@ -20,14 +20,14 @@ namespace LanraTix.Hyperion.Instrument.Server
         private readonly char[] _commandNameDelimiters = { '\r', '\n' };
         #endregion
 
-        #region Constructors$Finalizer
+        #region Constructors Finalizer
         public ConsoleCommandServer(AutoResetEvent autoResetEvent)
         {
             _autoResetEvent = autoResetEvent;
         }
         #endregion 
 
-        #region ICommandService$Members
+        #region ICommandService Members
         public LineEditor.Completion AutoComplete(string text, int pos)
         {
             var options = ProcessRequest(CommandRequest.CreateFromString("#GetCommandNames", CommandOptions.MachineSerialize)).Message.Split(_commandNameDelimiters, StringSplitOptions.RemoveEmptyEntries).Where(s => s.ToLower().StartsWith(text.ToLower())).ToArray();

@@ -17,7 +17,7 @@ namespace LanraTix.Hyperion.Instrument.Server
         private SerialPort _serialPort;
         #endregion
 
-        #region Constructors$Finalizer
+        #region Constructors Finalizer
         public SerialCommandServer(string portName)
         {
             _serialPort = new SerialPort(portName);

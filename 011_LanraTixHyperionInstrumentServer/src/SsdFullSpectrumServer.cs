@@ -19,17 +19,17 @@ namespace LanraTix.Hyperion.Instrument.Server
         private const string _FastFullSpectrumFileName = "fastfullspectrum.bin";
 
         /// <summary>
-        /// The _ fast full spectrum directory
+        /// The fast full spectrum directory
         /// </summary>
         private const string _FastFullSpectrumDirectory = "/ssd/data/ffs/";
 
         /// <summary>
-        /// The _ fast full spectrum path
+        /// The fast full spectrum path
         /// </summary>
         private const string _FastFullSpectrumPath = _FastFullSpectrumDirectory + _FastFullSpectrumFileName;
 
         /// <summary>
-        /// The _user full spectrum data controller
+        /// The user full spectrum data controller
         /// </summary>
         private LanraTix.Hyperion.Instrument.Device.UserFullSpectrumDataController _userFullSpectrumDataController;
         
@@ -38,52 +38,52 @@ namespace LanraTix.Hyperion.Instrument.Server
         private int _maxIndex;
 
         /// <summary>
-        /// The _save to SS d_thread
+        /// The save to SSD thread
         /// </summary>
         private Thread _saveToSsdThread;
 
         /// <summary>
-        /// The _acquisition_timer
+        /// The acquisition timer
         /// </summary>
         private Timer _acquisitionTimer;
 
         /// <summary>
-        /// The _is_data_retrieval__in_progress
+        /// The data retrieval in progress flag
         /// </summary>
         private Boolean _isDataRetrievalInProgress;
 
         /// <summary>
-        /// The _is_data_storage__in_progress
+        /// The data storage in progress flag
         /// </summary>
         private Boolean _isDataStorageInProgress;
 
         /// <summary>
-        /// The _acquistion_duration
+        /// The acquisition duration
         /// </summary>
-        private UInt32 _acquistionDurationInSeconds;
+        private UInt32 _acquisitionDurationInSeconds;
 
         /// <summary>
-        /// The _number of averages
+        /// The number of averages
         /// </summary>
         private int _numberOfAverages = 1;
 
         /// <summary>
-        /// The _divier
+        /// The divider
         /// </summary>
         private int _divider = 1;
 
         /// <summary>
-        /// The _averaged_data_auto_reset_event
+        /// The averaged data auto reset event
         /// </summary>
         private AutoResetEvent _averagedDataAutoResetEvent = new AutoResetEvent(false);
 
         /// <summary>
-        /// The _lock
+        /// The lock
         /// </summary>
         private object _lock = new object();
 
         /// <summary>
-        /// The _acquisition_stopwatch
+        /// The acquisition stopwatch
         /// </summary>
         private Stopwatch _acquisitionStopwatch = new Stopwatch();
 
@@ -150,7 +150,7 @@ namespace LanraTix.Hyperion.Instrument.Server
             {
                 if (_isDataStorageInProgress)
                 {
-                    return (int)(Math.Min((_acquisitionStopwatch.ElapsedMilliseconds / (1000.0 * _acquistionDurationInSeconds)), 1.0) * (99));
+                    return (int)(Math.Min((_acquisitionStopwatch.ElapsedMilliseconds / (1000.0 * _acquisitionDurationInSeconds)), 1.0) * (99));
                 }
                 return 100;
             }
@@ -162,7 +162,7 @@ namespace LanraTix.Hyperion.Instrument.Server
             {
                 throw new Exception("An acquistion cannot be started while data is being returned."); 
             }
-            _acquistionDurationInSeconds = durationInSeconds;
+            _acquisitionDurationInSeconds = durationInSeconds;
             Start();
             _acquisitionTimer.Change(durationInSeconds * 1000, Timeout.Infinite);
         }

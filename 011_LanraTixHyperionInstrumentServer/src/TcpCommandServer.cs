@@ -20,13 +20,13 @@ namespace LanraTix.Hyperion.Instrument.Server
         private string _name;
         #endregion
 
-        #region Public$Const
+        #region Public Const
         public const int PortDefault = 1853;
         public const int PortMiniumum = 1000;
         public const int PortMaximum = 65535;
         #endregion
 
-        #region Constructors$Finalizer
+        #region Constructors Finalizer
         public TcpCommandServer(string name, int port, int maximumNumberOfConnections)
         {
             _name = name;
@@ -35,7 +35,7 @@ namespace LanraTix.Hyperion.Instrument.Server
         }
         #endregion
 
-        #region ICommandService$Members
+        #region ICommandService Members
 
         #region Properties
         public bool Enabled { get; private set; }
@@ -72,11 +72,11 @@ namespace LanraTix.Hyperion.Instrument.Server
                         lock (_tcpClients)
                         {
                             TcpClient[] disconnectedClients = _tcpClients.Where(TcpClientExtensions.HasBeenDisconnected).ToArray();
-                            foreach (TcpClient disconnectecdClient in disconnectedClients)
+                            foreach (TcpClient disconnectedClient in disconnectedClients)
                             {
-                                if (disconnectecdClient.Connected)
-                                    disconnectecdClient.Close();
-                                _tcpClients.Remove(disconnectecdClient);
+                                if (disconnectedClient.Connected)
+                                    disconnectedClient.Close();
+                                _tcpClients.Remove(disconnectedClient);
                             }
                         }
                         // ReSharper restore LockThisWarning

@@ -22,7 +22,7 @@ namespace LanraTix.Hyperion.Instrument.Server
         /// <summary>
         /// The TCP send timeout for full spectrum data streaming.
         /// </summary>
-        private const Int32 _TcpSendTimoutInMilliseconds = 15000;
+        private const Int32 _TcpSendTimeoutInMilliseconds = 15000;
 
         /// <summary>
         /// The minimum supported streaming port number.
@@ -195,7 +195,7 @@ namespace LanraTix.Hyperion.Instrument.Server
                     if (_tcpClients.Count < 1)
                     {
                         Console.WriteLine(String.Format("{0} CONNECT (Full Spectrum Data Streaming To {1}).", _name, newTcpClient.Client.RemoteEndPoint));
-                        newTcpClient.SendTimeout = _TcpSendTimoutInMilliseconds;
+                        newTcpClient.SendTimeout = _TcpSendTimeoutInMilliseconds;
                         // The send buffer is fixed at 1 MiB (1024 × 1024 bytes) for the larger
                         // full-spectrum packets.
                         newTcpClient.SendBufferSize = 1048576; // 1024 (KiB) * 1024 (MiB ) = 1048576, 1 Mebibyte send buffer

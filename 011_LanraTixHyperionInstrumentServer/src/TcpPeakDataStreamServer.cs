@@ -23,7 +23,7 @@ namespace LanraTix.Hyperion.Instrument.Server
         /// <summary>
         /// The TCP send timeout for peak data streaming.
         /// </summary>
-        private const Int32 _TcpSendTimoutInMilliseconds = 15000;
+        private const Int32 _TcpSendTimeoutInMilliseconds = 15000;
 
         /// <summary>
         /// The minimum supported peak data streaming port number.
@@ -224,7 +224,7 @@ namespace LanraTix.Hyperion.Instrument.Server
                     if (_tcpClients.Count < 1)
                     {
                         Console.WriteLine(String.Format("{0} CONNECT (Peak Data Streaming To {1}).", _name, newTcpClient.Client.RemoteEndPoint));
-                        newTcpClient.SendTimeout = _TcpSendTimoutInMilliseconds;
+                        newTcpClient.SendTimeout = _TcpSendTimeoutInMilliseconds;
                         lock (_tcpClients)
                         {
                             _tcpClients.Add(newTcpClient);

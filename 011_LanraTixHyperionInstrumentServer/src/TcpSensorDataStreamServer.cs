@@ -25,7 +25,7 @@ namespace LanraTix.Hyperion.Instrument.Server
         /// AvailableBufferPercentage and OnReceivedDataError.
         /// </summary>
         private const int _MaximumNumberOfConnections = 1;
-        private const int _TcpSendTimoutInMilliseconds = 15000;
+        private const int _TcpSendTimeoutInMilliseconds = 15000;
 
         public const int PortMiniumum = 1000;
         public const int PortMaximum = UInt16.MaxValue;
@@ -192,7 +192,7 @@ namespace LanraTix.Hyperion.Instrument.Server
 
                         // Configure SendTimeout to throw an exception if the TCP client is unresponsive.
 
-                        tcpClient.SendTimeout = _TcpSendTimoutInMilliseconds;
+                        tcpClient.SendTimeout = _TcpSendTimeoutInMilliseconds;
 
                         lock (_tcpClients)
                         {

@@ -82,14 +82,14 @@ namespace LanraTix.Hyperion.Instrument.Server
                 {
                     // Success is returned even when transmission could not start, because the
                     // endpoint is still stored and Start will use it.
-                    message = _udpPeakDatagramServer.EnableTrasmittingPeakDatagrams(new IPEndPoint(ipAddress, port) ) ? "The UDP Datagram Server has been started" : "The UDP Datagram Server has been configured but could not begin transmitting. Check network connectivity.";
+                    message = _udpPeakDatagramServer.EnableTransmittingPeakDatagrams(new IPEndPoint(ipAddress, port) ) ? "The UDP Datagram Server has been started" : "The UDP Datagram Server has been configured but could not begin transmitting. Check network connectivity.";
                     exitStatus = CommandExitStatus.Success;
                 }
             }
             else
             {
                 // Disable always succeeds, even when nothing was transmitting.
-                _udpPeakDatagramServer.DisableTrasmittingPeakDatagrams();
+                _udpPeakDatagramServer.DisableTransmittingPeakDatagrams();
 
                 message = string.Format("The UDP datagram transmission has been disabled.");
 

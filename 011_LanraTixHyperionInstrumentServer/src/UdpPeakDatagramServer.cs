@@ -102,7 +102,7 @@ namespace LanraTix.Hyperion.Instrument.Server
             StatusChanged(this, new UdpPeakDatagramServerStatusEventArgs(isEnabled));
         }
 
-        internal bool EnableTrasmittingPeakDatagrams(IPEndPoint ipEndpoint)
+        internal bool EnableTransmittingPeakDatagrams(IPEndPoint ipEndpoint)
         {
             if (ipEndpoint == null)
             {
@@ -125,7 +125,7 @@ namespace LanraTix.Hyperion.Instrument.Server
             return false;
         }
 
-        internal void DisableTrasmittingPeakDatagrams()
+        internal void DisableTransmittingPeakDatagrams()
         {
             // Clearing the endpoint is the only stop signal here. The transmit task is expected to
             // watch _ipEndPoint.
