@@ -20,9 +20,9 @@ namespace shell
 		{
 			var waitHandle = new AutoResetEvent(false);
 
-			var ccs = new ConsoleCommandServer(waitHandle);
-			ccs.ProcessRequest = ProcessRequest;
-			ccs.Start();
+			var consoleCommandServer = new ConsoleCommandServer(waitHandle);
+			consoleCommandServer.ProcessRequest = ProcessRequest;
+			consoleCommandServer.Start();
 
 			_= Task.Run(() =>
 			{
@@ -30,8 +30,8 @@ namespace shell
 					{
 						new UnixSignal(SIGTERM)
 					};
-				int id= UnixSignal.WaitAny(signals, -1);
-				// Signals the main thread whatever WaitAny returned; id goes unused.
+				UnixSignal.WaitAny(signals, Timeout.Infinite);
+				// Signals the main thread whatever WaitAny returned.
 				waitHandle.Set();
 			});
 
@@ -49,12 +49,12 @@ namespace shell
 				{
 					tcpClient.Connect(HYPERION_IP_ADDRESS, 51_971);
 					var networkStream = tcpClient.GetStream();
-					var commandResponseV1 =Command.Execute(networkStream, CommandOptions.InstrumentTransaction,
+					var instrumentResponse =Command.Execute(networkStream, CommandOptions.InstrumentTransaction,
 						commandRequest.Name, commandRequest.Content);
 					// Maps any status other than Success to Failure.
-					return new CommandResponse(commandResponseV1.Status== CommandStatus.Success?
+					return new CommandResponse(instrumentResponse.Status== CommandStatus.Success?
 						CommandExitStatus.Success : CommandExitStatus.Failure,
-						commandResponseV1.Message, commandResponseV1.Content);
+						instrumentResponse.Message, instrumentResponse.Content);
 				}
 			}
 			catch (Exception e) when (e is SocketException || e is System.IO.IOException)
