@@ -220,7 +220,7 @@ namespace LanraTix.Hyperion.Instrument.Device
                         {
                             if (useMegablockCheckerboard)
                             {
-                                var simWL = _laserController.IsAcquiringSimultaneousFullSpectra;
+                                var isAcquiringSimultaneousFullSpectra = _laserController.IsAcquiringSimultaneousFullSpectra;
                                 int[] mainActiveMegablocks;
                                 // Even serials feed the odd megablocks and odd serials the even
                                 // ones, alternating halves.
@@ -235,7 +235,7 @@ namespace LanraTix.Hyperion.Instrument.Device
 
                                 // averagingIteration / 2 because each average position takes two
                                 // raw spectra in this mode.
-                                _userFullSpectrumDataConverter.UpdateUserFullSpectrumResponse(_rawFullSpectrumDataPointer, _cachedFullSpectrumPointers[IncomingCacheIndex], averagingIteration / 2, _numberOfAverages, !simWL, mainActiveMegablocks, _activeFullSpectrumDataBufferBitField);
+                                _userFullSpectrumDataConverter.UpdateUserFullSpectrumResponse(_rawFullSpectrumDataPointer, _cachedFullSpectrumPointers[IncomingCacheIndex], averagingIteration / 2, _numberOfAverages, !isAcquiringSimultaneousFullSpectra, mainActiveMegablocks, _activeFullSpectrumDataBufferBitField);
                             }
                             else
                             {
